@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class Shooter : MonoBehaviour {
+	
+	private void Shoot(Transform target) {
+		target.SendMessage("Damage", this);
+	}
+	
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class StatsGUIDisplay : MonoBehaviour
+{
+	
+	public bool displayHealthBar = true;
+}

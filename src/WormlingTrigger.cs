@@ -1,0 +1,11 @@
+using UnityEngine;
+
+public class WormlingTrigger : MonoBehaviour 
+{
+	internal AIWormling wormling;
+		
+	void OnTriggerEnter(Collider col)
+	{
+		wormling.WormlingTriggerHit(col);
+	}
+}
