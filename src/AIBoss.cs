@@ -343,7 +343,7 @@ public class AIBoss : AISoldier
 					PhotonView pv = g.GetComponent<PhotonView>();
 					if(pv != null)
 					{
-						viewIDs[j] = pv.ID;
+						viewIDs[j] = pv.viewID;
 					}
 				}
 			}

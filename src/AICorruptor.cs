@@ -143,7 +143,7 @@ public class AICorruptor : AI
 				f.plant = p;
 				GameEventManager.instance.OnPlantMutated(f, targetPlant, p);
 				if(NetworkManager.connected)
-					photonView.RPC("RPCCompleteCorruption", PhotonTargets.OthersBuffered, p.photonView.ID, f.photonView.ID, corruption);
+					photonView.RPC("RPCCompleteCorruption", PhotonTargets.OthersBuffered, p.photonView.viewID, f.photonView.viewID, corruption);
 			}
 	
 			if(sound != null)

@@ -1,7 +1,6 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
-using ExitGames.Client.Photon;
 
 public class AIMother : AI
 {
@@ -212,7 +211,7 @@ public class AIMother : AI
         cc.mother = this;
         if (NetworkManager.connected)
         {
-            photonView.RPC("RPCCompleteBirth", PhotonTargets.OthersBuffered, (int)c, cc.networkView.viewID);
+            photonView.RPC("RPCCompleteBirth", PhotonTargets.OthersBuffered, cc.GetComponent<PhotonView>().viewID, (int)c);
         }
         mode = Mode.IDLE;
         Think(1);

@@ -267,7 +267,7 @@ public class AIThief : AI
 		RecycleManager.instance.InstantiateGameObject(ObjectManager.instance.splatterEffects, transform.position, transform.rotation);
 		GameObject newAI = RecycleManager.instance.InstantiateGameObject(evolvingInto, transform.position, transform.rotation, viewID);
 		
-		Debug.Log(name+" ("+photonView.ID+") evolved into "+ newAI.name+" ("+viewID+")");
+		Debug.Log(name+" ("+photonView.viewID+") evolved into "+ newAI.name+" ("+viewID+")");
 		
 		GameEventManager.instance.OnMutate(this, newAI.GetComponent<Item>());
 	}

@@ -98,7 +98,7 @@ public class IntroScene : MonoBehaviour
 
 	void Update()
 	{
-		if(XInput.inputType == InputType.MouseAndKeyboard)
+		if(XInput.inputType == XInput.InputType.MOUSE)
 		{
 			if(Input.GetKeyDown(KeyCode.Escape))
 			{

@@ -1,7 +1,5 @@
 using System.Collections;
 using UnityEngine;
-using Holoville.HOTween.Core;
-using Holoville.HOTween;
 
 public class MonsterTube : Spawner {
 

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Pathfinding.RVO;
 
 
 public class Obstacle : MonoBehaviour {

@@ -201,7 +201,7 @@ public class Player : Stats
 				if (currentTurret && !currentTurret.gameObject.activeInHierarchy)
 					Drop(null);
 				
-				if (XInput.inputType==XInput.BluetoothInputType.MOUSE && canCommand)
+				if (XInput.inputType==XInput.InputType.MOUSE && canCommand)
 				{
 					Stats stats = Controllable.FindClosestStatsInAngle(transform, commandEnemy, commandRange, 0, 60);
 					if (stats)
@@ -248,7 +248,7 @@ public class Player : Stats
 	
 	private void CalculateCommandRange()
 	{
-		if (XInput.inputType==XInput.BluetoothInputType.MOUSE)
+		if (XInput.inputType==XInput.InputType.MOUSE)
 		{
 			canCommand = false;
 			commandEnemy = 0;

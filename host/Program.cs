@@ -1,0 +1,171 @@
+// The start: Unity's part of running McDROID and no more. It builds the objects that the game's scenes
+// hold (scene files can't be had here), with blank placeholder art and the plainest scene data, loads the
+// intro and runs frames, fed by lines on standard input.
+using System;
+using System.Globalization;
+using UnityEngine;
+
+public static class Game
+{
+	// the game's web service, from the setting MCDROID_SERVER
+	public static string server = Environment.GetEnvironmentVariable("MCDROID_SERVER") ?? "http://127.0.0.1:8090";
+
+	// registers the levels of the level list and loads the intro
+	public static void Start()
+	{
+		Engine.Reset();
+		Engine.RegisterLevel("_intro", Intro);
+		foreach (string level in ProjectSettings.levels)
+			if (level != "_intro")
+				Engine.RegisterLevel(level, Managers);
+		Application.LoadLevel(0);
+		Engine.Step();
+	}
+
+	// a blank placeholder
+	static Texture2D Art(string name, int width, int height)
+	{
+		Texture2D t = new Texture2D(width, height);
+		t.name = name;
+		return t;
+	}
+
+	// adds a component to an inactive object, so the scene data is in place before its Awake
+	static T Make<T>(GameObject g, Action<T> setup = null) where T : Component
+	{
+		bool active = g.activeSelf;
+		g.SetActive(false);
+		T c = g.AddComponent<T>();
+		if (setup != null) setup(c);
+		g.SetActive(active);
+		return c;
+	}
+
+	static GameObject New(string name, Vector3 position)
+	{
+		GameObject g = new GameObject(name);
+		g.transform.position = position;
+		return g;
+	}
+
+	// the managers that every scene of the game holds
+	static void Managers()
+	{
+		Make<GameEventManager>(New("GameEventManager", Vector3.zero));
+		GameObject network = New("NetworkManager", Vector3.zero);
+		network.SetActive(false);
+		network.AddComponent<PhotonView>();
+		Make<NetworkManager>(network);
+		network.SetActive(true);
+		Make<GameGUIManager>(New("GameGUIManager", Vector3.zero), gui =>
+		{
+			gui.skin = new GUISkin();
+			gui.pauseBlackOutTex = Art("black", 4, 4);
+			gui.infoButtonTex = Art("info", 64, 64);
+			gui.customiseSwatchTex = Art("swatch", 64, 64);
+			gui.spiderColours = new[] {
+				new GameGUIManager.SpiderColour { name = "white", color = Color.white },
+				new GameGUIManager.SpiderColour { name = "red", color = Color.red },
+				new GameGUIManager.SpiderColour { name = "blue", color = Color.blue } };
+			gui.spiderDecals = new[] {
+				new GameGUIManager.SpiderDecal { name = "none", tex = Art("decal none", 64, 64) },
+				new GameGUIManager.SpiderDecal { name = "stripes", tex = Art("decal stripes", 64, 64) } };
+		});
+		Make<CampaignMap>(New("CampaignMap", Vector3.zero), map =>
+		{
+			map.skin = new GUISkin();
+			map.levels = new[] {
+				Level("Stage00", "Tutorial", "Learn to carry, mount and feed turrets."),
+				Level("Stage00a", "First Contact", "Grow fruit and sell it at the shuttle."),
+				Level("Stage00b", "Research", "Open the research chest and buy a laser."),
+				Level("Stage0a", "Strawberry Fields", "Defend the shuttle while the fields grow."),
+				Level("Stage0b", "Corruption", "Repair the bliss generator.") };
+			map.coopLevels = new[] {
+				Level("Stage10", "Co-op Outpost", "Hold the outpost together."),
+				Level("Stage101", "Co-op Siege", "Survive every wave together.") };
+		});
+		Make<ObjectManager>(New("ObjectManager", Vector3.zero), o => { o.skin = new GUISkin(); o.skinSmall = new GUISkin(); });
+		Make<Interaction>(New("Interaction", Vector3.zero));
+		Make<MechanicalGUIManager>(New("MechanicalGUIManager", Vector3.zero));
+		Make<RecycleManager>(New("RecycleManager", Vector3.zero));
+		Make<SoundManager>(New("SoundManager", Vector3.zero));
+		Make<Muzak>(New("Muzak", Vector3.zero));
+		Make<CustomCursor>(New("CustomCursor", Vector3.zero), c => { c.cursor = Art("cursor", 32, 32); });
+		GameObject camera = New("Main Camera", new Vector3(0, 10, -10));
+		camera.tag = "MainCamera";
+		Make<Camera>(camera);
+		Make<DepthOfFieldScatter>(camera);
+		Make<MouseOrbitAndZoomCamera>(camera);
+	}
+
+	static CampaignMap.MapLevel Level(string name, string title, string description)
+	{
+		return new CampaignMap.MapLevel { name = name, title = title, description = description, picture = Art(name, 256, 128) };
+	}
+
+	// the intro: the persistent level manager and web service settings, the managers, then the title scene
+	static void Intro()
+	{
+		Make<LevelManager>(New("LevelManager", Vector3.zero), l =>
+		{
+			l.tutorialLevelName = "Stage00";
+			l.loadBG = Art("load background", 1024, 768);
+			l.loadTexture = Art("load bar", 512, 32);
+			l.hints = new[] { "Fruit sells for gold at the shuttle.", "Mount turrets on bases to defend the shuttle." };
+		});
+		Make<WebSocialConfig>(New("WebSocialConfig", Vector3.zero), w => { w.server = server; });
+		Managers();
+		GameObject container = New("Intro scene", Vector3.zero);
+		GameObject normal = New("Camera target", new Vector3(0, 1, 0));
+		GameObject customise = New("Customise camera target", new Vector3(2, 1, 0));
+		normal.transform.parent = container.transform;
+		customise.transform.parent = container.transform;
+		Make<IntroScene>(New("IntroScene", Vector3.zero), intro =>
+		{
+			intro.title = Art("McDROID", 512, 256);
+			intro.whiteoutPNG = Art("whiteout", 4, 4);
+			intro.skin = new GUISkin();
+			intro.gameVersion = "v1.0";
+			intro.normalCameraTarget = normal.transform;
+			intro.customiseCameraTarget = customise.transform;
+			intro.sceneObjectContainer = container;
+			intro.creditsLevelName = "Credits";
+			intro.loginButtonRect = new Rect(250, 0, 128, 64);
+			intro.registerButtonRect = new Rect(20, 600, 160, 64);
+			intro.skipRegisterButtonRect = new Rect(200, 600, 160, 64);
+		});
+	}
+
+	// one input line: click X Y, key NAME, type TEXT, frames N, screen; false on quit
+	public static bool Command(string line, System.IO.TextWriter output)
+	{
+		string[] part = line.Trim().Split(new[] { ' ' }, 2);
+		string rest = part.Length > 1 ? part[1] : "";
+		switch (part[0])
+		{
+			case "click":
+				string[] xy = rest.Split(' ');
+				Engine.Click(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture));
+				break;
+			case "key": Engine.Key(rest); break;
+			case "type": Engine.Type(rest); break;
+			case "frames": Engine.Step(int.Parse(rest)); break;
+			case "screen":
+				foreach (Engine.Drawn d in Engine.drawn)
+					output.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} ({1:0},{2:0} {3:0}x{4:0}) {5}",
+						d.kind, d.rect.x, d.rect.y, d.rect.width, d.rect.height, d.text));
+				break;
+			case "quit": return false;
+			case "": break;
+			default: output.WriteLine("unknown command: " + line); break;
+		}
+		return !Engine.quitRequested;
+	}
+
+	public static void Main()
+	{
+		Start();
+		string line;
+		while ((line = Console.ReadLine()) != null && Command(line, Console.Out)) { }
+	}
+}

@@ -1,0 +1,18 @@
+// Stand-in's own surface (no Unity counterpart): feeding input and reading what OnGUI drew.
+using System.Collections.Generic;
+
+namespace UnityEngine {
+	public static partial class Engine {
+		public class Drawn { public string kind; public Rect rect; public string text; }
+
+		// controls OnGUI drew in the last frame, in drawing order, rects in screen coordinates (top-left origin)
+		public static List<Drawn> drawn = new List<Drawn>();
+
+		// left click at GUI coordinates (top-left origin): down next frame, up the frame after
+		public static void Click(float x, float y) { Input.FeedClick(new Vector2(x, y)); }
+		// press a key (KeyCode name, e.g. "Escape", "E") next frame, release it the frame after
+		public static void Key(string keyCodeName) { Input.FeedKey(Input.KeyOf(keyCodeName)); }
+		// text for the focused GUI text field (or the next one drawn); '\b' deletes a character
+		public static void Type(string text) { Input.FeedText(text ?? ""); }
+	}
+}

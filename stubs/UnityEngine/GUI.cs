@@ -1,0 +1,236 @@
+// Stand-in for Unity 4's UnityEngine.GUI and GUIUtility (engine not available here).
+// Immediate-mode controls are not drawn: each is recorded into Engine.drawn with its screen rect
+// (GUI.matrix and groups applied). Clicks: a fed click is taken by the first clickable control
+// (Button, RepeatButton, Toggle, TextField, slider) drawn that frame whose screen rect holds the point.
+// Focus: the text field last clicked or named by FocusControl; typed text goes to it, or to the
+// next text field drawn when none is focused.
+using System.Collections.Generic;
+
+namespace UnityEngine {
+	public static class GUI {
+		static GUISkin _skin, defaultSkin;
+		static readonly List<Vector2> groups = new List<Vector2>();
+		static string nextName, focused;
+		static int fieldCount;
+		static bool focusSeen;
+		// the frame's pending click in GUI coords, and text typed but not yet taken by a field
+		static Vector2? click;
+		static string pendingText = "";
+
+		public static Color color = Color.white, backgroundColor = Color.white, contentColor = Color.white;
+		public static bool enabled = true, changed;
+		public static int depth;
+		public static Matrix4x4 matrix = Matrix4x4.identity;
+
+		static GUI() { Engine.OnReset += Clear; }
+
+		static void Clear() {
+			_skin = defaultSkin = null;
+			click = null; pendingText = ""; focused = null; focusSeen = false;
+			depth = 0;
+			BeginOnGUI();
+			Engine.drawn = new List<Engine.Drawn>();
+		}
+
+		public static GUISkin skin {
+			get {
+				if (_skin != null) return _skin;
+				if (defaultSkin == null) defaultSkin = new GUISkin();
+				return defaultSkin;
+			}
+			set { _skin = value; }
+		}
+
+		// state Unity resets before each script's OnGUI
+		internal static void BeginOnGUI() {
+			matrix = Matrix4x4.identity;
+			color = backgroundColor = contentColor = Color.white;
+			enabled = true; changed = false;
+			_skin = null; nextName = null;
+			groups.Clear();
+		}
+
+		internal static void BeginFrame() {
+			Engine.drawn = new List<Engine.Drawn>();
+			BeginOnGUI();
+			fieldCount = 0;
+			focusSeen = false;
+			if (Input.clickFrame) click = Input.guiMouse;
+			pendingText += Input.typedThisFrame;
+			Event.current.Begin();
+		}
+
+		// the click is used once; a focused field not drawn this frame loses focus
+		internal static void EndFrame() {
+			click = null;
+			if (!focusSeen) focused = null;
+		}
+
+		internal static void UseClick() { click = null; }
+
+		// GUI point in the current group to unclipped GUI space, and on to the screen (top-left origin)
+		internal static Vector2 Unclip(Vector2 p) {
+			for (int i = 0; i < groups.Count; i++) p += groups[i];
+			return p;
+		}
+		static Vector2 ToScreen(Vector2 p) { return matrix.MultiplyPoint3x4(Unclip(p)); }
+
+		internal static Vector2 ToLocal(Vector2 screen) {
+			Vector2 p = matrix.inverse.MultiplyPoint3x4(screen);
+			for (int i = 0; i < groups.Count; i++) p -= groups[i];
+			return p;
+		}
+
+		static Rect ScreenRect(Rect r) {
+			Vector2 a = ToScreen(new Vector2(r.xMin, r.yMin)), b = ToScreen(new Vector2(r.xMax, r.yMin));
+			Vector2 c = ToScreen(new Vector2(r.xMin, r.yMax)), d = ToScreen(new Vector2(r.xMax, r.yMax));
+			return Rect.MinMaxRect(Mathf.Min(Mathf.Min(a.x, b.x), Mathf.Min(c.x, d.x)), Mathf.Min(Mathf.Min(a.y, b.y), Mathf.Min(c.y, d.y)),
+				Mathf.Max(Mathf.Max(a.x, b.x), Mathf.Max(c.x, d.x)), Mathf.Max(Mathf.Max(a.y, b.y), Mathf.Max(c.y, d.y)));
+		}
+
+		static string Text(GUIContent c) {
+			if (c == null) return "";
+			if (!string.IsNullOrEmpty(c.text)) return c.text;
+			return c.image != null ? c.image.name : "";
+		}
+
+		// records the control; returns its screen rect
+		static Rect Record(string kind, Rect r, string text) {
+			Rect s = ScreenRect(r);
+			Engine.drawn.Add(new Engine.Drawn { kind = kind, rect = s, text = text ?? "" });
+			return s;
+		}
+
+		// a control name from SetNextControlName, used once
+		static string TakeName() { string n = nextName; nextName = null; return n; }
+
+		// true when this frame's click falls in the control; the click is then used up
+		static bool Hit(Rect screen) {
+			if (!enabled || click == null || !screen.Contains(click.Value)) return false;
+			click = null;
+			Event.current.Use();
+			return true;
+		}
+
+		public static void Label(Rect r, string text) { Label(r, new GUIContent(text), skin.label); }
+		public static void Label(Rect r, Texture image) { Label(r, new GUIContent(image), skin.label); }
+		public static void Label(Rect r, GUIContent content) { Label(r, content, skin.label); }
+		public static void Label(Rect r, string text, GUIStyle style) { Label(r, new GUIContent(text), style); }
+		public static void Label(Rect r, Texture image, GUIStyle style) { Label(r, new GUIContent(image), style); }
+		public static void Label(Rect r, GUIContent content, GUIStyle style) { TakeName(); Record("Label", r, Text(content)); }
+
+		public static void Box(Rect r, string text) { Box(r, new GUIContent(text), skin.box); }
+		public static void Box(Rect r, Texture image) { Box(r, new GUIContent(image), skin.box); }
+		public static void Box(Rect r, GUIContent content) { Box(r, content, skin.box); }
+		public static void Box(Rect r, string text, GUIStyle style) { Box(r, new GUIContent(text), style); }
+		public static void Box(Rect r, GUIContent content, GUIStyle style) { TakeName(); Record("Box", r, Text(content)); }
+
+		public static bool Button(Rect r, string text) { return Button(r, new GUIContent(text), skin.button); }
+		public static bool Button(Rect r, Texture image) { return Button(r, new GUIContent(image), skin.button); }
+		public static bool Button(Rect r, GUIContent content) { return Button(r, content, skin.button); }
+		public static bool Button(Rect r, string text, GUIStyle style) { return Button(r, new GUIContent(text), style); }
+		public static bool Button(Rect r, Texture image, GUIStyle style) { return Button(r, new GUIContent(image), style); }
+		public static bool Button(Rect r, GUIContent content, GUIStyle style) { TakeName(); return Hit(Record("Button", r, Text(content))); }
+
+		// held: true every frame the mouse button is down over it
+		public static bool RepeatButton(Rect r, string text) { return RepeatButton(r, new GUIContent(text), skin.button); }
+		public static bool RepeatButton(Rect r, GUIContent content, GUIStyle style) {
+			TakeName();
+			Rect s = Record("RepeatButton", r, Text(content));
+			if (Hit(s)) return true;
+			return enabled && Input.GetMouseButton(0) && s.Contains(Input.guiMouse);
+		}
+
+		public static bool Toggle(Rect r, bool value, string text) { return Toggle(r, value, new GUIContent(text), skin.toggle); }
+		public static bool Toggle(Rect r, bool value, Texture image) { return Toggle(r, value, new GUIContent(image), skin.toggle); }
+		public static bool Toggle(Rect r, bool value, GUIContent content) { return Toggle(r, value, content, skin.toggle); }
+		public static bool Toggle(Rect r, bool value, string text, GUIStyle style) { return Toggle(r, value, new GUIContent(text), style); }
+		public static bool Toggle(Rect r, bool value, GUIContent content, GUIStyle style) {
+			TakeName();
+			if (!Hit(Record("Toggle", r, (value ? "[x] " : "[ ] ") + Text(content)))) return value;
+			changed = true;
+			return !value;
+		}
+
+		public static float HorizontalSlider(Rect r, float value, float left, float right) { return HorizontalSlider(r, value, left, right, skin.horizontalSlider, skin.horizontalSliderThumb); }
+		public static float HorizontalSlider(Rect r, float value, float left, float right, GUIStyle slider, GUIStyle thumb) {
+			TakeName();
+			Vector2? p = click;
+			Rect s = Record("HorizontalSlider", r, value.ToString());
+			if (!Hit(s)) return value;
+			changed = true;
+			return Mathf.Lerp(left, right, (p.Value.x - s.x) / s.width);
+		}
+
+		public static string TextField(Rect r, string text) { return Field("TextField", r, text, -1, skin.textField, false, '\0'); }
+		public static string TextField(Rect r, string text, int maxLength) { return Field("TextField", r, text, maxLength, skin.textField, false, '\0'); }
+		public static string TextField(Rect r, string text, GUIStyle style) { return Field("TextField", r, text, -1, style, false, '\0'); }
+		public static string TextField(Rect r, string text, int maxLength, GUIStyle style) { return Field("TextField", r, text, maxLength, style, false, '\0'); }
+		public static string PasswordField(Rect r, string password, char mask) { return Field("PasswordField", r, password, -1, skin.textField, false, mask); }
+		public static string PasswordField(Rect r, string password, char mask, int maxLength) { return Field("PasswordField", r, password, maxLength, skin.textField, false, mask); }
+		public static string PasswordField(Rect r, string password, char mask, GUIStyle style) { return Field("PasswordField", r, password, -1, style, false, mask); }
+		public static string TextArea(Rect r, string text) { return Field("TextArea", r, text, -1, skin.textArea, true, '\0'); }
+		public static string TextArea(Rect r, string text, GUIStyle style) { return Field("TextArea", r, text, -1, style, true, '\0'); }
+
+		// unnamed fields are known by their order among the frame's fields (prefix \u0001)
+		static string Field(string kind, Rect r, string text, int maxLength, GUIStyle style, bool multiline, char mask) {
+			text = text ?? "";
+			string id = TakeName() ?? "\u0001" + fieldCount;
+			fieldCount++;
+			Rect s = ScreenRect(r);
+			if (Hit(s)) focused = id;
+			// while a click is pending it may still move the focus: typed text waits
+			if (focused == null && pendingText.Length > 0 && enabled && click == null) focused = id;
+			if (focused == id) {
+				focusSeen = true;
+				if (pendingText.Length > 0 && click == null) {
+					foreach (char ch in pendingText) {
+						if (ch == '\b') { if (text.Length > 0) text = text.Substring(0, text.Length - 1); }
+						else if (ch == '\n' || ch == '\r') { if (multiline) text += '\n'; }
+						else text += ch;
+					}
+					pendingText = "";
+					if (maxLength >= 0 && text.Length > maxLength) text = text.Substring(0, maxLength);
+					changed = true;
+				}
+			}
+			Engine.drawn.Add(new Engine.Drawn { kind = kind, rect = s, text = mask != '\0' ? new string(mask, text.Length) : text });
+			return text;
+		}
+
+		public static void SetNextControlName(string name) { nextName = name; }
+		public static void FocusControl(string name) { focused = name; focusSeen = true; }
+		public static string GetNameOfFocusedControl() { return focused == null || focused.StartsWith("\u0001") ? "" : focused; }
+
+		public static void DrawTexture(Rect r, Texture image) { DrawTexture(r, image, ScaleMode.StretchToFill, true, 0f); }
+		public static void DrawTexture(Rect r, Texture image, ScaleMode scaleMode) { DrawTexture(r, image, scaleMode, true, 0f); }
+		public static void DrawTexture(Rect r, Texture image, ScaleMode scaleMode, bool alphaBlend) { DrawTexture(r, image, scaleMode, alphaBlend, 0f); }
+		public static void DrawTexture(Rect r, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) {
+			Record("Texture", r, image != null ? image.name : "");
+		}
+		public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords) { DrawTextureWithTexCoords(r, image, texCoords, true); }
+		public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords, bool alphaBlend) {
+			Record("Texture", r, image != null ? image.name : "");
+		}
+
+		public static void BeginGroup(Rect r) { BeginGroup(r, GUIContent.none, GUIStyle.none); }
+		public static void BeginGroup(Rect r, GUIStyle style) { BeginGroup(r, GUIContent.none, style); }
+		public static void BeginGroup(Rect r, GUIContent content, GUIStyle style) {
+			if (content != null && (!string.IsNullOrEmpty(content.text) || content.image != null)) Record("Group", r, Text(content));
+			groups.Add(new Vector2(r.x, r.y));
+		}
+		public static void EndGroup() { if (groups.Count > 0) groups.RemoveAt(groups.Count - 1); }
+	}
+
+	public static class GUIUtility {
+		// pivot in the current group's GUI space (groups added, GUI.matrix not applied)
+		public static void ScaleAroundPivot(Vector2 scale, Vector2 pivot) {
+			Vector3 p = GUI.Unclip(pivot);
+			GUI.matrix = Matrix4x4.TRS(p, Quaternion.identity, new Vector3(scale.x, scale.y, 1f)) * Matrix4x4.TRS(-p, Quaternion.identity, Vector3.one) * GUI.matrix;
+		}
+		public static void RotateAroundPivot(float angle, Vector2 pivot) {
+			Vector3 p = GUI.Unclip(pivot);
+			GUI.matrix = Matrix4x4.TRS(p, Quaternion.Euler(0f, 0f, angle), Vector3.one) * Matrix4x4.TRS(-p, Quaternion.identity, Vector3.one) * GUI.matrix;
+		}
+	}
+}
