@@ -63,6 +63,10 @@ public static class Game
 			gui.pauseBlackOutTex = Art("black", 4, 4);
 			gui.infoButtonTex = Art("info", 64, 64);
 			gui.customiseSwatchTex = Art("swatch", 64, 64);
+			gui.playerHealthIconBG = Art("health icon background", 32, 32);
+			gui.playerHealthIcon = Art("health icon", 32, 32);
+			gui.playerHealthIconHighlight = Art("health icon highlight", 32, 32);
+			gui.playerHealthIconSolid = Art("health icon solid", 32, 32);
 			gui.spiderColours = new[] {
 				new GameGUIManager.SpiderColour { name = "white", color = Color.white },
 				new GameGUIManager.SpiderColour { name = "red", color = Color.red },
@@ -88,6 +92,7 @@ public static class Game
 		Make<Interaction>(New("Interaction", Vector3.zero));
 		Make<MechanicalGUIManager>(New("MechanicalGUIManager", Vector3.zero));
 		Make<RecycleManager>(New("RecycleManager", Vector3.zero));
+		Make<ResearchResourceManager>(New("ResearchResourceManager", Vector3.zero));
 		Make<SoundManager>(New("SoundManager", Vector3.zero));
 		Make<Muzak>(New("Muzak", Vector3.zero));
 		Make<CustomCursor>(New("CustomCursor", Vector3.zero), c => { c.cursor = Art("cursor", 32, 32); });
@@ -112,6 +117,9 @@ public static class Game
 			l.loadBG = Art("load background", 1024, 768);
 			l.loadTexture = Art("load bar", 512, 32);
 			l.hints = new[] { "Fruit sells for gold at the shuttle.", "Mount turrets on bases to defend the shuttle." };
+			l.hintIcon = Art("hint", 64, 64);
+			l.introProfiles = new[] { new LevelManager.IntroProfile { name = "McDROID", icon = Art("McDROID icon", 64, 64), description = "A robot spider that carries turrets and farms fruit." } };
+			l.loadLevelReadyButtonCurve = AnimationCurve.Linear(0, 0, 0.3f, 1);
 		});
 		Make<WebSocialConfig>(New("WebSocialConfig", Vector3.zero), w => { w.server = server; });
 		Managers();

@@ -49,7 +49,6 @@ public class Level : MonoBehaviour {
 	bool showResult = false;
 	LossReason lossReason;
 	float startTime;
-	internal int kills = 0;
 	internal int resourcesCollected = 0;
 
 	//every enemy in the level, and whether it came with a wave
@@ -213,8 +212,6 @@ public class Level : MonoBehaviour {
 
 	public void LogKill(AI ai)
 	{
-		kills++;
-
 		//the master scores it, the score goes to everyone
 		if (NetworkManager.isMaster && ai.killScore > 0)
 		{
@@ -289,7 +286,7 @@ public class Level : MonoBehaviour {
 		{
 			return;
 		}
-		EndLevel(true, LossReason.SHUTTLE_DESTROYED);
+		EndLevel(true, 0);
 	}
 
 	public void TriggerGameOver(LossReason reason)
@@ -298,16 +295,16 @@ public class Level : MonoBehaviour {
 		{
 			return;
 		}
-		EndLevel(false, reason);
+		EndLevel(false, (int)reason);
 	}
 
-	void EndLevel(bool win, LossReason reason)
+	void EndLevel(bool win, int reason)
 	{
 		if (NetworkManager.connected && photonView)
 		{
-			photonView.RPC("RPCEndLevel", PhotonTargets.Others, win, (int)reason);
+			photonView.RPC("RPCEndLevel", PhotonTargets.Others, win, reason);
 		}
-		RPCEndLevel(win, (int)reason);
+		RPCEndLevel(win, reason);
 	}
 
 	[RPC]

@@ -367,7 +367,7 @@ public class NetworkManager : MonoBehaviour {
 		LeaveRoom();
 		timeScale = 1.0f;
 		instance.Disconnect();
-		Application.LoadLevelAsync(1);
+		Application.LoadLevelAsync(0);
 	}
 	
 	public void SendChat(string message)
@@ -1254,6 +1254,6 @@ public class NetworkManager : MonoBehaviour {
 		connectionFail = true;
 		connecting = false;
 		gameInProgress = false;
-		Application.LoadLevel(1);
+		Application.LoadLevel(0);
 	}
 }

@@ -54,7 +54,7 @@ public class ResearchItem : Item
 			return;
 		Interaction.instance.interactLock = true;
 		researching = true;
-		if (NetworkManager.connected)
+		if (NetworkManager.connected && photonView)
 			photonView.RPC("RPCStartResearch", PhotonTargets.Others);
 		arm = Player.me.Researching(this);
 	}
@@ -74,7 +74,7 @@ public class ResearchItem : Item
 		if (progress < researchTime)
 			return false;
 		Open();
-		if (NetworkManager.connected)
+		if (NetworkManager.connected && photonView)
 			photonView.RPC("RPCOpen", PhotonTargets.Others);
 		return true;
 	}

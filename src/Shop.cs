@@ -52,7 +52,7 @@ public class Shop : MonoBehaviour
 	//where robots shop; the shuttle if none
 	public Transform[] shopLocations;
 	public float shopRange = 8;
-	internal Transform lastShop;	//the shop the robot was last near
+	internal Transform lastShop;	//the shop the robot last had open
 
 	//the shortcut bar: 0 shown, 1 hidden below the display
 	internal float shopShortcutShowOffset = 1;
@@ -131,10 +131,10 @@ public class Shop : MonoBehaviour
 
 	void Update()
 	{
-		Transform near = NearShop();
-		if (near)
-			lastShop = near;
-		shopShortcutShowOffset = Mathf.MoveTowards(shopShortcutShowOffset, CanShop() ? 0 : 1, shortcutSlideSpeed * Time.deltaTime);
+		bool can = CanShop();
+		if (can)
+			lastShop = NearShop();
+		shopShortcutShowOffset = Mathf.MoveTowards(shopShortcutShowOffset, can ? 0 : 1, shortcutSlideSpeed * Time.deltaTime);
 		if (shopShortcutShowOffset >= 1)
 			selectedCategory = null;
 		UpdateButtons();
@@ -236,19 +236,19 @@ public class Shop : MonoBehaviour
 
 	// ---- buying ----
 
-	public bool Buy(Purchaseable p)
+	bool Buy(Purchaseable p)
 	{
 		Player pl = Player.me;
-		if (!pl || State(p, pl) != NORMAL)
+		int index = all.IndexOf(p);
+		if (!pl || index < 0 || State(p, pl) != NORMAL)
 		{
 			if (failSound)
 				AudioSource.PlayClipAtPoint(failSound, Camera.main ? Camera.main.transform.position : transform.position);
 			return false;
 		}
-		int index = all.IndexOf(p);
 		if (!NetworkManager.connected || NetworkManager.isMaster)
 			Purchase(index, pl);
-		else
+		else if (photonView)
 			photonView.RPC("RPCRequestPurchase", PhotonTargets.MasterClient, index, pl.photonView.viewID);
 		return true;
 	}
@@ -304,6 +304,8 @@ public class Shop : MonoBehaviour
 	void RPCDeliverTurret(int index, PhotonViewID playerID, PhotonViewID turretID, int slot)
 	{
 		Player pl = PlayerOf(playerID);
+		if (!pl)
+			return;
 		Purchaseable p = all[index];
 		GameObject ob = RecycleManager.instance.InstantiateGameObject(p.turret.gameObject, pl.transform.position + Vector3.up * deliveryHeight, pl.transform.rotation, turretID);
 		DeliverTurret(p, pl, ob.GetComponent<TurretAI>(), slot);
@@ -329,7 +331,9 @@ public class Shop : MonoBehaviour
 	[RPC]
 	void RPCDeliver(int index, PhotonViewID playerID)
 	{
-		Deliver(all[index], PlayerOf(playerID));
+		Player pl = PlayerOf(playerID);
+		if (pl)
+			Deliver(all[index], pl);
 	}
 
 	void Deliver(Purchaseable p, Player pl)

@@ -66,7 +66,7 @@ public class UpgradeItem : Item
 		if (Level.instance.gold < cost)
 			return;
 		StartUpgrade();
-		if (NetworkManager.connected)
+		if (NetworkManager.connected && photonView)
 			photonView.RPC("RPCStartUpgrade", PhotonTargets.Others);
 		arm = Player.me.Repairing(this);
 	}
@@ -96,7 +96,7 @@ public class UpgradeItem : Item
 		progress += amount;
 		if (progress < timeToUpgrade)
 			return false;
-		if (!NetworkManager.connected || NetworkManager.isMaster)
+		if (!NetworkManager.connected || NetworkManager.isMaster || !photonView)
 			Finish();
 		else
 			photonView.RPC("RPCFinish", PhotonTargets.MasterClient);
@@ -119,10 +119,10 @@ public class UpgradeItem : Item
 		{
 			ob = RecycleManager.instance.InstantiateGameObject(upgradeTo, transform.position, transform.rotation);
 			PhotonView pv = ob.GetComponent<PhotonView>();
-			if (NetworkManager.connected && pv)
+			if (NetworkManager.connected && photonView && pv)
 				photonView.RPC("RPCBecome", PhotonTargets.Others, pv.viewID);
 		}
-		else if (NetworkManager.connected)
+		else if (NetworkManager.connected && photonView)
 			photonView.RPC("RPCBecomeNothing", PhotonTargets.Others);
 		Become(ob);
 	}

@@ -155,6 +155,9 @@ public class WaveGenerator : MonoBehaviour {
 	[RPC]
 	void RPCWaveSpawn(int wave, int index, int point, Vector3 pos, PhotonViewID viewID)
 	{
+		//kept in step, so that a new master carries on where the old one was
+		current = wave;
+		spawned = index + 1;
 		Spawn(wave, index, point, pos, viewID);
 	}
 
@@ -207,7 +210,7 @@ public class WaveGenerator : MonoBehaviour {
 			if (p) p.StartOfWave();
 		}
 
-		if (ObjectManager.instance.waveWarningSound && Camera.main)
+		if (ObjectManager.instance && ObjectManager.instance.waveWarningSound && Camera.main)
 		{
 			AudioSource.PlayClipAtPoint(ObjectManager.instance.waveWarningSound, Camera.main.transform.position);
 		}

@@ -1,7 +1,7 @@
 // Stand-in for Unity 4's colliders: UnityEngine.Collider, SphereCollider, BoxCollider, CapsuleCollider,
 // CharacterController and CollisionFlags (engine not available here).
 // Every shape is reduced to a "core": round shapes (sphere, capsule, character controller) are a segment swollen by a radius,
-// boxes are an oriented box from the transform (rotation, lossy scale); a plain Collider is its world bounds (a point).
+// boxes are an oriented box from the transform (rotation, lossy scale); a plain Collider is a point at its transform.
 namespace UnityEngine
 {
 	public class Collider : Component
@@ -17,8 +17,8 @@ namespace UnityEngine
 				return null;
 			}
 		}
-		public virtual Bounds bounds { get { return new Bounds(transform.position, Vector3.zero); } }
-		internal virtual Shape shape { get { Bounds b = bounds; return Shape.Box(b.center, Vector3.right, Vector3.up, Vector3.forward, b.extents); } }
+		public Bounds bounds { get { return shape.bounds; } }
+		internal virtual Shape shape { get { return Shape.Box(transform.position, Vector3.right, Vector3.up, Vector3.forward, Vector3.zero); } }
 		public Vector3 ClosestPointOnBounds(Vector3 p) {
 			Bounds b = bounds;
 			return Vector3.Min(Vector3.Max(p, b.min), b.max);
@@ -34,7 +34,6 @@ namespace UnityEngine
 		internal override Shape shape {
 			get { Vector3 c = transform.TransformPoint(center); return Shape.Round(c, c, radius * MaxScale(transform.lossyScale)); }
 		}
-		public override Bounds bounds { get { return shape.bounds; } }
 	}
 
 	public class BoxCollider : Collider
@@ -48,7 +47,6 @@ namespace UnityEngine
 				return Shape.Box(transform.TransformPoint(center), q * Vector3.right, q * Vector3.up, q * Vector3.forward, new Vector3(Mathf.Abs(h.x), Mathf.Abs(h.y), Mathf.Abs(h.z)));
 			}
 		}
-		public override Bounds bounds { get { return shape.bounds; } }
 	}
 
 	public class CapsuleCollider : Collider
@@ -58,7 +56,6 @@ namespace UnityEngine
 		public int direction = 1;	// 0 = X, 1 = Y, 2 = Z
 		public Vector3 center;
 		internal override Shape shape { get { return Shape.Capsule(transform, center, radius, height, direction); } }
-		public override Bounds bounds { get { return shape.bounds; } }
 	}
 
 	public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
@@ -74,7 +71,6 @@ namespace UnityEngine
 		public Vector3 velocity;
 		float fallSpeed;
 		internal override Shape shape { get { return Shape.Capsule(transform, center, radius, height, 1); } }
-		public override Bounds bounds { get { return shape.bounds; } }
 
 		public CollisionFlags Move(Vector3 motion) {
 			Vector3 start = transform.position;

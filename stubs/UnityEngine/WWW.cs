@@ -1,5 +1,6 @@
 // Stand-in for Unity 4's UnityEngine.WWW and WWWForm (engine not available here): real HTTP through
-// System.Net.Http, run on a task so `yield return www` waits without blocking the frame loop.
+// System.Net.Http, run on a task. Time here is simulated, so a request takes none of it: the first look at
+// the answer waits for it, and runs stay repeatable.
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -15,9 +16,10 @@ namespace UnityEngine {
 	}
 
 	public class WWW : IDisposable, IYieldWait {
-		static readonly HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+		static readonly HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
 		readonly CancellationTokenSource cancel = new CancellationTokenSource();
 		volatile bool done;
+		readonly Task task;
 		byte[] _bytes;
 		string _error;
 		public readonly string url;
@@ -27,7 +29,7 @@ namespace UnityEngine {
 		// with a form: POST its fields url-encoded, else GET
 		public WWW(string url, WWWForm form) {
 			this.url = url;
-			Task.Run(() => Fetch(form));
+			task = Task.Run(() => Fetch(form));
 		}
 
 		async Task Fetch(WWWForm form) {
@@ -43,13 +45,15 @@ namespace UnityEngine {
 			done = true;
 		}
 
-		public bool isDone { get { return done; } }
-		public float progress { get { return done ? 1f : 0f; } }
+		bool Finish() { if (!done) task.Wait(); return done; }
+
+		public bool isDone { get { return Finish(); } }
+		public float progress { get { return Finish() ? 1f : 0f; } }
 		// null on success; HTTP errors and connection failures give a message
-		public string error { get { return done ? _error : null; } }
-		public byte[] bytes { get { return done && _bytes != null ? _bytes : new byte[0]; } }
+		public string error { get { return Finish() ? _error : null; } }
+		public byte[] bytes { get { return Finish() && _bytes != null ? _bytes : new byte[0]; } }
 		public string text { get { return Encoding.UTF8.GetString(bytes); } }
-		bool IYieldWait.keepWaiting { get { return !done; } }
+		bool IYieldWait.keepWaiting { get { return !Finish(); } }
 
 		public void Dispose() { if (!done) cancel.Cancel(); }
 	}

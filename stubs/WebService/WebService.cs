@@ -62,8 +62,8 @@ public class WebService
 			catch (Exception e) { body = Fail("bad request", "The server could not read the request: " + e.Message); }
 			byte[] bytes = Encoding.UTF8.GetBytes(body);
 			ctx.Response.ContentType = "application/json";
-			ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-			ctx.Response.Close();
+			// a client that went away doesn't stop the service
+			try { ctx.Response.OutputStream.Write(bytes, 0, bytes.Length); ctx.Response.Close(); } catch (Exception) { }
 		}
 	}
 
