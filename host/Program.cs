@@ -49,7 +49,7 @@ public static class Game
 	}
 
 	// the managers that every scene of the game holds
-	static void Managers()
+	public static void Managers()
 	{
 		Make<GameEventManager>(New("GameEventManager", Vector3.zero));
 		GameObject network = New("NetworkManager", Vector3.zero);
@@ -78,6 +78,7 @@ public static class Game
 		Make<CampaignMap>(New("CampaignMap", Vector3.zero), map =>
 		{
 			map.skin = new GUISkin();
+			map.resourceFloatPrefab = Asset<FloatingText>("Resource float", null);
 			map.levels = new[] {
 				Level("Stage00", "Tutorial", "Learn to carry, mount and feed turrets."),
 				Level("Stage00a", "First Contact", "Grow fruit and sell it at the shuttle."),
@@ -88,19 +89,103 @@ public static class Game
 				Level("Stage10", "Co-op Outpost", "Hold the outpost together."),
 				Level("Stage101", "Co-op Siege", "Survive every wave together.") };
 		});
-		Make<ObjectManager>(New("ObjectManager", Vector3.zero), o => { o.skin = new GUISkin(); o.skinSmall = new GUISkin(); });
-		Make<Interaction>(New("Interaction", Vector3.zero));
-		Make<MechanicalGUIManager>(New("MechanicalGUIManager", Vector3.zero));
+		Make<ObjectManager>(New("ObjectManager", Vector3.zero), o =>
+		{
+			o.skin = new GUISkin(); o.skinSmall = new GUISkin();
+			o.healthBar = Art("health bar", 64, 8);
+			o.growBar = Art("grow bar", 64, 8);
+			o.deadPlayerArrow = Art("dead player arrow", 32, 32);
+			o.turretSpeaking = Art("speaking", 32, 32);
+			o.healthBarScaleCurveX = AnimationCurve.Linear(0, 0, 0.2f, 1);
+			o.healthBarScaleCurveY = AnimationCurve.Linear(0, 0, 0.2f, 1);
+			o.speechIndicatorMovementCurve = AnimationCurve.Linear(-4, 0, 0, 1);
+			o.damageFloatText = FloatText();
+			o.splatterEffects = Effect("splatter");
+			o.upgrading = Art("upgrade available", 32, 32);
+			o.blissBoosted = Art("bliss boosted", 32, 32);
+			o.turretUpgradeAvailableAlphaCurve = AnimationCurve.Linear(0, 1, 1, 0.3f);
+			o.upgradeScaffold = Asset<UpgradeScaffold>("Upgrade scaffold", null);
+			o.turretControlHighlight = Asset<TurretControlHighlight>("Turret control highlight", h =>
+			{
+				GameObject ring = new GameObject("Ring");
+				ring.transform.parent = h.transform;
+				h.targetRenderer = ring.AddComponent<MeshRenderer>();
+			});
+		});
+		Make<Interaction>(New("Interaction", Vector3.zero), i =>
+		{
+			//what a click picks: the ground (a touch walks there, a carried turret fires there), or anything but the robot itself
+			int ground = 1 << LayerMask.NameToLayer("GROUND"), player = 1 << LayerMask.NameToLayer("PLAYER");
+			i.touchMoveMask = ground;
+			i.touchInteractionMask = ~(ground | player | 1 << LayerMask.NameToLayer("Ignore Raycast"));
+			i.notPlayerMask = ~player;
+		});
+		//3D buttons sit on the layer that the click on the world leaves out
+		Make<MechanicalGUIManager>(New("MechanicalGUIManager", Vector3.zero), m => { m.mechanicalGUIMask = 1 << LayerMask.NameToLayer("Ignore Raycast"); });
 		Make<RecycleManager>(New("RecycleManager", Vector3.zero));
+		//bliss and burn indicators are particles the manager places each frame
+		GameObject indicators = New("IndicatorManager", Vector3.zero);
+		Make<ParticleSystem>(indicators, p => { p.enableEmission = false; });
+		GameObject burns = New("Burn decals", Vector3.zero);
+		burns.transform.parent = indicators.transform;
+		Make<IndicatorManager>(indicators, m => { m.burnParticleSystem = Make<ParticleSystem>(burns, p => { p.enableEmission = false; }); });
 		Make<ResearchResourceManager>(New("ResearchResourceManager", Vector3.zero));
 		Make<SoundManager>(New("SoundManager", Vector3.zero));
 		Make<Muzak>(New("Muzak", Vector3.zero));
-		Make<CustomCursor>(New("CustomCursor", Vector3.zero), c => { c.cursor = Art("cursor", 32, 32); });
+		Make<ScreenShots>(New("ScreenShots", Vector3.zero));
+		Make<CustomCursor>(New("CustomCursor", Vector3.zero), c =>
+		{
+			c.cursor = Art("cursor", 32, 32);
+			c.interact = Art("interact cursor", 32, 32);
+			c.interactInactive = Art("interact inactive cursor", 32, 32);
+			c.attack = Art("attack cursor", 32, 32);
+		});
 		GameObject camera = New("Main Camera", new Vector3(0, 10, -10));
 		camera.tag = "MainCamera";
 		Make<Camera>(camera);
 		Make<DepthOfFieldScatter>(camera);
 		Make<MouseOrbitAndZoomCamera>(camera);
+	}
+
+	// the damage, heal, gold and score numbers that float up where they happen: a front and a back text
+	static DamageFloatText FloatText()
+	{
+		GameObject g = new GameObject("Damage float text");
+		g.SetActive(false);
+		DamageFloatText f = g.AddComponent<DamageFloatText>();
+		foreach (string side in new[] { "Foreground", "Background" })
+		{
+			GameObject t = new GameObject(side);
+			t.transform.parent = g.transform;
+			t.AddComponent<MeshRenderer>();
+			if (side == "Foreground") f.foreground = t.AddComponent<TextMesh>(); else f.background = t.AddComponent<TextMesh>();
+		}
+		f.yChange = AnimationCurve.Linear(0, 2, 1, 0);
+		f.xChange = AnimationCurve.Linear(0, 1, 1, 0);
+		f.alphaChange = AnimationCurve.Linear(0, 1, 1, 0);
+		Engine.Prefab(g).SetActive(true);
+		return f;
+	}
+
+	// a prefab asset holding a component of type T, set up before it becomes an asset
+	static T Asset<T>(string name, Action<T> setup) where T : Component
+	{
+		GameObject g = new GameObject(name);
+		g.SetActive(false);
+		T c = g.AddComponent<T>();
+		if (setup != null) setup(c);
+		Engine.Prefab(g).SetActive(true);
+		return c;
+	}
+
+	// a one-off effect that goes back to the pool after a second
+	public static GameObject Effect(string name)
+	{
+		GameObject g = new GameObject(name);
+		g.SetActive(false);
+		g.AddComponent<AutoDestroy>().timeToLive = 1;
+		Engine.Prefab(g).SetActive(true);
+		return g;
 	}
 
 	static CampaignMap.MapLevel Level(string name, string title, string description)
@@ -120,6 +205,16 @@ public static class Game
 			l.hintIcon = Art("hint", 64, 64);
 			l.introProfiles = new[] { new LevelManager.IntroProfile { name = "McDROID", icon = Art("McDROID icon", 64, 64), description = "A robot spider that carries turrets and farms fruit." } };
 			l.loadLevelReadyButtonCurve = AnimationCurve.Linear(0, 0, 0.3f, 1);
+			//the loading screen: the level's name and description at the top, the hint or profile below, the bar under them
+			l.levelInfoBG = Art("level info background", 1024, 160);
+			l.levelInfoRect = new Rect(0, 40, 1024, 160);
+			l.levelNameRect = new Rect(60, 20, 700, 48);
+			l.levelDescriptionRect = new Rect(60, 72, 700, 72);
+			l.loadBarPosition = new Rect(0, 560, 512, 24);
+			l.loadingProfileContainerRect = new Rect(60, 260, 600, 220);
+			l.loadingProfileTitleRect = new Rect(20, 10, 560, 40);
+			l.loadingProfileIconRect = new Rect(20, 60, 64, 64);
+			l.loadingProfileDescriptionRect = new Rect(100, 60, 480, 140);
 		});
 		Make<WebSocialConfig>(New("WebSocialConfig", Vector3.zero), w => { w.server = server; });
 		Managers();
@@ -144,7 +239,7 @@ public static class Game
 		});
 	}
 
-	// one input line: click X Y, key NAME, type TEXT, frames N, screen; false on quit
+	// one input line: click X Y, key NAME [FRAMES HELD], type TEXT, frames N, screen; false on quit
 	public static bool Command(string line, System.IO.TextWriter output)
 	{
 		string[] part = line.Trim().Split(new[] { ' ' }, 2);
@@ -155,7 +250,10 @@ public static class Game
 				string[] xy = rest.Split(' ');
 				Engine.Click(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture));
 				break;
-			case "key": Engine.Key(rest); break;
+			case "key":
+				string[] key = rest.Split(' ');
+				if (key.Length > 1) Engine.Key(key[0], int.Parse(key[1])); else Engine.Key(rest);
+				break;
 			case "type": Engine.Type(rest); break;
 			case "frames": Engine.Step(int.Parse(rest)); break;
 			case "screen":

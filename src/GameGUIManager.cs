@@ -78,7 +78,7 @@ public class GameGUIManager : MonoBehaviour {
 	public Texture2D resourceIcon;
 	public Rect countdownRect = new Rect(0, 8, 400, 40);
 	public Rect moveHintRect = new Rect(0, 120, 480, 48);
-	public string moveHintText = "CLICK ON THE GROUND TO MOVE";
+	public string moveHintText = "USE W A S D OR THE ARROW KEYS TO MOVE";
 	public string moveHintTouchText = "TAP THE GROUND TO MOVE";
 	public Rect aimButtonRect = new Rect(8, 8, 140, 44);
 	string countdownText;

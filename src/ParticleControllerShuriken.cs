@@ -31,7 +31,7 @@ public class ParticleControllerShuriken : MonoBehaviour {
 	}
 
 	void OnReviveRecycled() {
-		foreach (ParticleSystem s in GetComponentsInChildren<ParticleSystem>()) {
+		foreach (ParticleSystem s in GetComponentsInChildren<ParticleSystem>(true)) {
 			s.enableEmission = true;
 			s.gameObject.SetActive (true);
 		}

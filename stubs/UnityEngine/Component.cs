@@ -13,6 +13,8 @@ namespace UnityEngine {
 		// hooks for the other stand-ins: after the component is attached (fields copied for clones) and when it is destroyed
 		internal virtual void Attached() { }
 		internal virtual void Detached() { }
+		// when its GameObject becomes active again
+		internal virtual void Activated() { }
 
 		public Component GetComponent(Type type) { return go.GetComponent(type); }
 		public T GetComponent<T>() where T : Component { return go.GetComponent<T>(); }

@@ -168,6 +168,7 @@ namespace UnityEngine {
 			bool act = g.activeInHierarchy;
 			foreach (Component c in g.components.ToArray())
 				if (c is MonoBehaviour b) { if (!act) StopRoutines(b, null); Sync(b); }
+				else if (act) c.Activated();
 			foreach (Transform t in g.transform.children.ToArray())
 				if (t.gameObject.activeSelf) ActivationChanged(t.gameObject);
 		}

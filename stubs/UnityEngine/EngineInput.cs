@@ -12,6 +12,8 @@ namespace UnityEngine {
 		public static void Click(float x, float y) { Input.FeedClick(new Vector2(x, y)); }
 		// press a key (KeyCode name, e.g. "Escape", "E") next frame, release it the frame after
 		public static void Key(string keyCodeName) { Input.FeedKey(Input.KeyOf(keyCodeName)); }
+		// hold a key down for that many frames (GetKeyDown only in the first)
+		public static void Key(string keyCodeName, int frames) { Input.FeedKey(Input.KeyOf(keyCodeName), frames); }
 		// text for the focused GUI text field (or the next one drawn); '\b' deletes a character
 		public static void Type(string text) { Input.FeedText(text ?? ""); }
 	}

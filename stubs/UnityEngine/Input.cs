@@ -1,6 +1,6 @@
 // Stand-in for Unity 4's UnityEngine.Input, Touch and TouchPhase (engine not available here).
 // No devices: input is fed through Engine.Click/Key/Type and applied at the start of a frame
-// (Input.BeginFrame): a fed key or click is down that frame and released the next; clicks move the mouse.
+// (Input.BeginFrame): a fed key or click is down that frame and released the next (a key may be held for more frames); clicks move the mouse.
 using System;
 using System.Collections.Generic;
 
@@ -19,6 +19,8 @@ namespace UnityEngine {
 		static readonly HashSet<KeyCode> down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
 		static readonly Queue<Vector2> clicks = new Queue<Vector2>();
 		static readonly Queue<KeyCode> keys = new Queue<KeyCode>();
+		static readonly Queue<int> keyFrames = new Queue<int>();
+		static readonly Dictionary<KeyCode, int> held = new Dictionary<KeyCode, int>();	// keys held past their first frame: frames left
 		static string typed = "";
 		static Vector2 lastMouse;
 		internal static bool clickFrame;
@@ -29,20 +31,23 @@ namespace UnityEngine {
 		static Input() { Engine.OnReset += Clear; }
 
 		static void Clear() {
-			down.Clear(); up.Clear(); clicks.Clear(); keys.Clear();
+			down.Clear(); up.Clear(); clicks.Clear(); keys.Clear(); keyFrames.Clear(); held.Clear();
 			typed = typedThisFrame = "";
 			clickFrame = false; guiMouse = lastMouse = Vector2.zero;
 			firstKeyDown = firstKeyUp = KeyCode.None;
 		}
 
 		internal static void FeedClick(Vector2 p) { clicks.Enqueue(p); }
-		internal static void FeedKey(KeyCode k) { keys.Enqueue(k); }
+		internal static void FeedKey(KeyCode k, int frames = 1) { keys.Enqueue(k); keyFrames.Enqueue(frames); }
 		internal static void FeedText(string t) { typed += t; }
 
 		internal static void BeginFrame() {
 			up.Clear();
 			up.UnionWith(down);
 			down.Clear();
+			foreach (KeyCode k in new List<KeyCode>(held.Keys))
+				if (held[k]-- > 0) up.Remove(k);
+				else { held.Remove(k); up.Add(k); }
 			firstKeyUp = firstKeyDown = KeyCode.None;
 			foreach (KeyCode k in up) if (k != KeyCode.Mouse0) { firstKeyUp = k; break; }
 			lastMouse = guiMouse;
@@ -53,8 +58,10 @@ namespace UnityEngine {
 				down.Add(KeyCode.Mouse0);
 				clickFrame = true;
 			}
-			while (keys.Count > 0 && !up.Contains(keys.Peek()) && !down.Contains(keys.Peek())) {
+			while (keys.Count > 0 && !up.Contains(keys.Peek()) && !down.Contains(keys.Peek()) && !held.ContainsKey(keys.Peek())) {
 				KeyCode k = keys.Dequeue();
+				int frames = keyFrames.Dequeue();
+				if (frames > 1) held[k] = frames - 1;
 				down.Add(k);
 				if (firstKeyDown == KeyCode.None) firstKeyDown = k;
 			}
@@ -78,7 +85,7 @@ namespace UnityEngine {
 			return '\0';
 		}
 
-		public static bool GetKey(KeyCode k) { return down.Contains(k); }
+		public static bool GetKey(KeyCode k) { return down.Contains(k) || held.ContainsKey(k); }
 		public static bool GetKeyDown(KeyCode k) { return down.Contains(k); }
 		public static bool GetKeyUp(KeyCode k) { return up.Contains(k); }
 		public static bool GetKey(string name) { return GetKey(KeyOf(name)); }
@@ -115,7 +122,7 @@ namespace UnityEngine {
 		public static float GetAxis(string axis) { return GetAxisRaw(axis); }
 		static float Dir(KeyCode a, KeyCode b) { return GetKey(a) || GetKey(b) ? 1f : 0f; }
 
-		public static bool anyKey { get { return down.Count > 0; } }
+		public static bool anyKey { get { return down.Count > 0 || held.Count > 0; } }
 		public static bool anyKeyDown { get { return down.Count > 0; } }
 		public static string inputString { get { return typedThisFrame; } }
 

@@ -36,6 +36,8 @@ namespace UnityEngine {
 		static float Now { get { return Time.time; } }
 
 		void Begin() { if (!begun) { begun = true; if (playOnAwake) { Play(); playStart = born; flow.from = born + startDelay; } } }
+		// an object switched on again starts afresh: empty, and playing if it plays on awake
+		internal override void Activated() { begun = playing = false; born = Time.time; deaths.Clear(); flow = new Emission(); }
 		float EmitUntil { get { return loop ? float.MaxValue : playStart + startDelay + duration; } }
 		public bool isPlaying {
 			get {
@@ -64,7 +66,8 @@ namespace UnityEngine {
 		public void Play() { Play(true); }
 		public void Play(bool withChildren) {
 			begun = true;
-			if (!playing) { playing = true; playStart = Now; if (_emission) flow.Begin(Now + startDelay, _rate); }
+			// a finished one-shot system starts over
+			if (!isPlaying) { playing = true; playStart = Now; if (_emission) flow.Begin(Now + startDelay, _rate); }
 			if (withChildren) foreach (ParticleSystem p in Children()) p.Play(false);
 		}
 		public void Stop() { Stop(true); }

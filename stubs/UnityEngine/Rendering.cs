@@ -46,7 +46,7 @@ namespace UnityEngine {
 	public class ParticleRenderer : Renderer { }
 
 	public class LineRenderer : Renderer {
-		List<Vector3> points = new List<Vector3>();
+		List<Vector3> points = new List<Vector3> { Vector3.zero, Vector3.forward };	// a new line has two points, as in Unity
 		public float startWidth = 1f, endWidth = 1f;
 		public void SetVertexCount(int count) {
 			while (points.Count > count) points.RemoveAt(points.Count - 1);
@@ -117,8 +117,10 @@ namespace UnityEngine {
 		public Texture2D(int width, int height, TextureFormat format, bool mipmap) : this(width, height) { this.format = format; }
 		Color[] Pixels() { if (pixels == null || pixels.Length != w * h) pixels = new Color[w * h]; return pixels; }
 		public void SetPixels(Color[] colors) {
-			if (colors.Length != w * h) throw new ArgumentException("Texture2D.SetPixels: array size does not match the texture");
-			pixels = (Color[])colors.Clone();
+			// like Unity, too few pixels is an error; a longer array gives its first width * height
+			if (colors.Length < w * h) throw new ArgumentException("Texture2D.SetPixels: invalid number of pixels in the array");
+			pixels = new Color[w * h];
+			Array.Copy(colors, pixels, pixels.Length);
 		}
 		public Color[] GetPixels() { return (Color[])Pixels().Clone(); }
 		public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < w && y < h) Pixels()[y * w + x] = c; }
