@@ -17,7 +17,7 @@ public static class Game
 		Engine.RegisterLevel("_intro", Intro);
 		foreach (string level in ProjectSettings.levels)
 			if (level != "_intro")
-				Engine.RegisterLevel(level, Managers);
+				Engine.RegisterLevel(level, () => { Managers(); LevelObjects(); });
 		Application.LoadLevel(0);
 		Engine.Step();
 	}
@@ -186,6 +186,17 @@ public static class Game
 		g.AddComponent<AutoDestroy>().timeToLive = 1;
 		Engine.Prefab(g).SetActive(true);
 		return g;
+	}
+
+	// a level's own singletons in their plainest form (its content, the terrain, shuttle and stage script, is not written)
+	static void LevelObjects()
+	{
+		GameObject ground = New("Ground", new Vector3(0, -0.5f, 0));
+		ground.layer = LayerMask.NameToLayer("GROUND");
+		Make<BoxCollider>(ground, b => b.size = new Vector3(200, 1, 200));
+		GameObject level = New("Level", Vector3.zero);
+		Make<Level>(level);
+		Make<LevelSpecifics>(level);
 	}
 
 	static CampaignMap.MapLevel Level(string name, string title, string description)
