@@ -245,6 +245,9 @@ public static class Game
 			intro.sceneObjectContainer = container;
 			intro.creditsLevelName = "Credits";
 			intro.loginButtonRect = new Rect(250, 0, 128, 64);
+			intro.logoutButtonRect = new Rect(0, -80, 128, 64);
+			intro.loggedInMessageRect = new Rect(0, -152, 300, 32);
+			intro.linkRect = new Rect(0, -196, 260, 28);
 			intro.registerButtonRect = new Rect(20, 600, 160, 64);
 			intro.skipRegisterButtonRect = new Rect(200, 600, 160, 64);
 		});
