@@ -31,17 +31,7 @@ public class RecycleManager : MonoBehaviour {
 	//a networked object takes the view ID it is given (a copy of another player's), or gets a fresh one
 	public GameObject InstantiateGameObject(GameObject prefab, Vector3 position, Quaternion rotation, PhotonViewID viewID)
 	{
-		GameObject ob = null;
-		List<GameObject> waiting;
-		if (pool.TryGetValue(prefab, out waiting))
-		{
-			waiting.RemoveAll(o => o == null);
-			if (waiting.Count > 0)
-			{
-				ob = waiting[waiting.Count - 1];
-				waiting.RemoveAt(waiting.Count - 1);
-			}
-		}
+		GameObject ob = Take(pool, prefab);
 
 		if (ob)
 		{
@@ -71,19 +61,23 @@ public class RecycleManager : MonoBehaviour {
 		return ob;
 	}
 
+	//the last recycled instance waiting under this key, if any
+	static T Take<K, T>(Dictionary<K, List<T>> waitingBy, K key) where T : Object
+	{
+		List<T> waiting;
+		if (!waitingBy.TryGetValue(key, out waiting))
+			return null;
+		waiting.RemoveAll(o => o == null);
+		if (waiting.Count == 0)
+			return null;
+		T found = waiting[waiting.Count - 1];
+		waiting.RemoveAt(waiting.Count - 1);
+		return found;
+	}
+
 	public Projectile InstantiateProjectile(Projectile prefab, Vector3 position, Quaternion rotation, PhotonViewID viewID)
 	{
-		Projectile p = null;
-		List<Projectile> waiting;
-		if (projectiles.TryGetValue(prefab.name, out waiting))
-		{
-			waiting.RemoveAll(o => o == null);
-			if (waiting.Count > 0)
-			{
-				p = waiting[waiting.Count - 1];
-				waiting.RemoveAt(waiting.Count - 1);
-			}
-		}
+		Projectile p = Take(projectiles, prefab.name);
 
 		if (p)
 		{

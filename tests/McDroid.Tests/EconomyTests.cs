@@ -40,14 +40,6 @@ public class EconomyTests
 	// pickups shown in a robot's sockets
 	static int Carried(Transform[] sockets) { return sockets.Count(t => t.childCount > 0); }
 
-	// the robot's kinematic body: its scoops and the level's triggers find it as attachedRigidbody
-	static GameObject Body()
-	{
-		GameObject robot = Player.me.gameObject;
-		robot.AddComponent<Rigidbody>().isKinematic = true;
-		return robot;
-	}
-
 	// besides Scene's level: the shop, the shuttle's beam origin, the object manager's pickup curves and seed, the robot's scoops
 	static void Economy(params Shop.Category[] categories)
 	{
@@ -57,7 +49,7 @@ public class EconomyTests
 		ObjectManager om = ObjectManager.instance;
 		om.pickupFailCurveX = om.pickupFailCurveY = om.pickupFailCurveZ = AnimationCurve.Linear(0, 0, 0.5f, 0);
 		om.seedObject = PickupPrefab("Seed", Pickup.PickupType.SEED, 0).gameObject;
-		Transform robot = Body().transform;
+		Transform robot = Player.me.transform;
 		foreach (Type scoop in new[] { typeof(SeedScoop), typeof(PickupScoop) })
 		{
 			GameObject g = Scene.New(scoop.Name, robot.position, robot);
@@ -360,7 +352,6 @@ public class EconomyTests
 		NavMeshAgent monster = null;
 		Player robot = Scene.Load(() =>
 		{
-			Body();
 			Scene.New("Gates", Vector3.zero).AddComponent<GateManager>();
 			wall = Scene.New("Wall", new Vector3(0, 0, -20));
 			gate = Scene.Make<Gate>(Scene.New("Gate", new Vector3(0, 0, -20)), g => { g.layerName = "gate A"; g.deactivate = new[] { wall }; });
@@ -536,7 +527,6 @@ public class EconomyTests
 		GameObject door = null;
 		Player robot = Scene.Load(() =>
 		{
-			Body();
 			door = Scene.New("Door", new Vector3(0, 0, -20));
 			Scene.Make<TriggerEvent>(Zone("Trigger", new Vector3(0, 0, -10)).gameObject, t =>
 			{

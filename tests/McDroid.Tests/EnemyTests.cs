@@ -57,17 +57,6 @@ public class EnemyTests
 		};
 	}
 
-	// the level with the camera on the robot, which has its body (monsters find bodies)
-	static Player Level(Action content = null)
-	{
-		return Scene.Load(() =>
-		{
-			MouseOrbitAndZoomCamera.instance.target = Player.me.cameraTarget;
-			if (!Player.me.rigidbody) Player.me.gameObject.AddComponent<Rigidbody>().isKinematic = true;
-			if (!BlissManager.instance) Scene.New("Bliss", Vector3.zero).AddComponent<BlissManager>();
-			if (content != null) content();
-		});
-	}
 
 	static void NoErrors() { Assert.True(Engine.exceptions.Count == 0, string.Join("\n", Engine.exceptions)); }
 
@@ -125,7 +114,7 @@ public class EnemyTests
 		Pickup fruit = null;
 		Field field = null;
 		GameObject plant = null, cocoon = null;
-		Player robot = Level(() =>
+		Player robot = Scene.Load(() =>
 		{
 			events = Scene.New("Events", Vector3.zero).AddComponent<Events>();
 			ObjectManager om = ObjectManager.instance;
@@ -255,7 +244,7 @@ public class EnemyTests
 		WaveGenerator waves = null;
 		Spawner spawner = null;
 		MonsterTube tube = null;
-		Player robot = Level(() =>
+		Player robot = Scene.Load(() =>
 		{
 			events = Scene.New("Events", Vector3.zero).AddComponent<Events>();
 			AISoldier grunt = Monster<AISoldier>("Grunt", ENEMY, null, Claws(0));
@@ -330,7 +319,7 @@ public class EnemyTests
 		int player = Mask("PLAYER");
 		Events events = null;
 		AISoldier soldier = null;
-		Player robot = Level(() =>
+		Player robot = Scene.Load(() =>
 		{
 			events = Scene.New("Events", Vector3.zero).AddComponent<Events>();
 			soldier = Monster<AISoldier>("Soldier", ENEMY, s => { s.attackMe = player; s.patrol = false; }, Claws(player, 40));
@@ -388,7 +377,7 @@ public class EnemyTests
 	{
 		int enemies = 1 << ENEMY;
 		AISoldier monster = null;
-		Player robot = Level(() =>
+		Player robot = Scene.Load(() =>
 		{
 			AISoldier guard = Monster<AISoldier>("Defence robot", FRIEND, s => { s.isEnemy = false; s.tetherRange = 12; s.patrol = false; }, g =>
 			{
@@ -423,7 +412,7 @@ public class EnemyTests
 	public void DamageAndRepairRules()
 	{
 		Stats a = null, b = null, c = null;
-		Level(() =>
+		Scene.Load(() =>
 		{
 			a = Scene.Make<Stats>(Scene.New("A", new Vector3(5, 0, 0)), x => { x.maxHealth = 100; x.resistance = Damageable.DamageType.HEAT; x.vulnerability = Damageable.DamageType.ELECTRICAL; });
 			b = Scene.Make<Stats>(Scene.New("B", new Vector3(-5, 0, 0)), x => { x.maxHealth = 100; x.lastChanceRepair = true; });
@@ -460,7 +449,7 @@ public class EnemyTests
 		AISoldier[] minions = null;
 		TurretAI guard = null;
 		AISoldier monster = null;
-		Player robot = Level(() =>
+		Player robot = Scene.Load(() =>
 		{
 			AISoldier minion = Monster<AISoldier>("Minion", FRIEND, s => { s.isEnemy = false; s.patrol = false; }, Claws(1 << ENEMY, 50));
 			monster = Monster<AISoldier>("Dummy", ENEMY, s => s.patrol = false, Claws(0));
@@ -504,7 +493,7 @@ public class EnemyTests
 	{
 		Events events = null;
 		WaveGenerator waves = null;
-		Level(() =>
+		Scene.Load(() =>
 		{
 			events = Scene.New("Events", Vector3.zero).AddComponent<Events>();
 			AISoldier grunt = Monster<AISoldier>("Grunt", ENEMY, null, Claws(0));

@@ -102,6 +102,7 @@ public static class Scene
 		g.SetActive(false);
 		Make<PhotonView>(g);
 		Make<CharacterController>(g, cc => { cc.height = 1; cc.radius = 0.5f; cc.center = new Vector3(0, 0.5f, 0); });
+		Make<Rigidbody>(g, r => r.isKinematic = true);	//monsters, scoops and triggers find the robot by its body
 		Parts(g);
 		Make<PickupCollector>(g, c => c.fruitSockets = Sockets(g, c.maxFruitStored));
 		Make<SeedCollector>(g, c => c.seedSockets = Sockets(g, c.maxSeedStored));
