@@ -16,8 +16,9 @@ public static class Game
 		Engine.Reset();
 		Engine.RegisterLevel("_intro", Intro);
 		foreach (string level in ProjectSettings.levels)
-			if (level != "_intro")
+			if (level != "_intro" && level != "Credits")
 				Engine.RegisterLevel(level, () => { Managers(); LevelObjects(); });
+		Engine.RegisterLevel("Credits", () => { Managers(); Make<CreditScene>(New("Credits", Vector3.zero), c => { c.skin = new GUISkin(); c.title = Art("credits title", 256, 64); }); });
 		Application.LoadLevel(0);
 		Engine.Step();
 	}
@@ -129,7 +130,12 @@ public static class Game
 		GameObject burns = New("Burn decals", Vector3.zero);
 		burns.transform.parent = indicators.transform;
 		Make<IndicatorManager>(indicators, m => { m.burnParticleSystem = Make<ParticleSystem>(burns, p => { p.enableEmission = false; }); });
-		Make<ResearchResourceManager>(New("ResearchResourceManager", Vector3.zero));
+		Make<ResearchResourceManager>(New("ResearchResourceManager", Vector3.zero), r =>
+		{
+			//a repair kit: using it at a level's start drops a pickup that heals the robot
+			r.consumableTypes = new[] { new Consumable { name = "repair kit", title = "Repair Kit", icon = Art("repair kit", 64, 64),
+				spawn = Asset<RobotUpgradePickup>("Repair kit pickup", u => { u.healAmount = 50; u.gameObject.AddComponent<SphereCollider>().isTrigger = true; }).gameObject } };
+		});
 		Make<SoundManager>(New("SoundManager", Vector3.zero));
 		Make<Muzak>(New("Muzak", Vector3.zero));
 		Make<ScreenShots>(New("ScreenShots", Vector3.zero));
@@ -196,7 +202,7 @@ public static class Game
 		Make<BoxCollider>(ground, b => b.size = new Vector3(200, 1, 200));
 		GameObject level = New("Level", Vector3.zero);
 		Make<Level>(level);
-		Make<LevelSpecifics>(level);
+		Make<LevelSpecifics>(level, s => s.consumableType = "repair kit");
 	}
 
 	static CampaignMap.MapLevel Level(string name, string title, string description)

@@ -144,6 +144,11 @@ public class CampaignMap : MonoBehaviour
 			last = levels[i + 1];
 			mapMessage = "NEW LEVEL UNLOCKED: " + Title(last);
 		}
+		else if (last != null && lm.lastLevelFirstTimeCompleted && i >= 0 && i + 1 == levels.Length)
+		{
+			//the campaign is done: roll the credits
+			Application.LoadLevel(IntroScene.instance.creditsLevelName);
+		}
 		lm.lastLevelFirstTimeCompleted = false;
 		if (last == null && selectedLevel == null && levels != null)
 		{

@@ -80,7 +80,6 @@ public class GameGUIManager : MonoBehaviour {
 	public Rect moveHintRect = new Rect(0, 120, 480, 48);
 	public string moveHintText = "USE W A S D OR THE ARROW KEYS TO MOVE";
 	public string moveHintTouchText = "TAP THE GROUND TO MOVE";
-	public Rect aimButtonRect = new Rect(8, 8, 140, 44);
 	string countdownText;
 
 	//robot customisation
@@ -150,6 +149,12 @@ public class GameGUIManager : MonoBehaviour {
 		//options the player chose before
 		damageNumbers = PlayerPrefs.GetInt("damageNumbers", damageNumbers ? 1 : 0) == 1;
 		turretsmuted = PlayerPrefs.GetInt("turretsmuted", turretsmuted ? 1 : 0) == 1;
+	}
+
+	void Start()
+	{
+		//the saved colour and decal go on the level's robot
+		LoadSpiderColourAndDecal();
 	}
 
 	void Update()
@@ -505,19 +510,6 @@ public class GameGUIManager : MonoBehaviour {
 			r.x = Screen.width / 2 - r.width / 2;
 			r.y -= bounceForAttention.Evaluate(NetworkManager.time) * r.height;
 			GUI.Label(r, XInput.inputType == XInput.InputType.TOUCH ? moveHintTouchText : moveHintText, GUI.skin.GetStyle("move hint"));
-		}
-
-		//aim the carried turret with the pointer until the next click
-		if (!HideObjectGUI() && Player.me && !Player.me.dead && Player.me.currentTurret && Player.me.currentTurret.weapon && Interaction.instance)
-		{
-			Rect r = XGUI.GScale(aimButtonRect);
-			r.x = Screen.width - r.width - r.x;
-			r.y = Screen.height - r.height - r.y;
-			if (XGUI.Button(r, "AIM TURRET"))
-			{
-				ClickSound();
-				Interaction.instance.StartTurretDrag(Player.me.currentTurret);
-			}
 		}
 	}
 

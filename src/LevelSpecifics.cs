@@ -25,12 +25,19 @@ public class LevelSpecifics : MonoBehaviour {
 	public Animation introAnimation;
 	public string introAnimationName = string.Empty;
 
+	//the consumable the level uses up at its start (unless the player chose one already)
+	public string consumableType = string.Empty;
+
 	bool started = false;
 	bool scriptFinished = false;
 
 	void Awake()
 	{
 		instance = this;
+		if (LevelManager.instance && LevelManager.instance.chosenConsumable == string.Empty)
+		{
+			LevelManager.instance.chosenConsumable = consumableType;
+		}
 	}
 
 	void Start()

@@ -431,9 +431,12 @@ public class Shop : MonoBehaviour
 		GUI.skin = ObjectManager.instance.skin;
 		Rect bar = ShopShortcutRect();
 
-		//the tabs, and a sell button at the end
+		//the tabs, and sell and upgrade buttons at the end
 		TurretAI sellable = SellableTurret();
-		int tabs = categories.Length + (sellable ? 1 : 0);
+		float upgradeModifier = sellable && sellable.spiderMountTurret ? miniTurretCostModifier : 1f;
+		int upgradeCost = sellable && sellable.CanUpgrade() ? Mathf.FloorToInt(sellable.upgrade.cost * upgradeModifier) : 0;
+		bool upgradeable = sellable && sellable.CanUpgrade() && Level.instance.gold >= upgradeCost;
+		int tabs = categories.Length + (sellable ? 1 : 0) + (upgradeable ? 1 : 0);
 		Rect tab = bar;
 		tab.width = bar.width / tabs;
 		for (int i = 0; i < categories.Length; i++)
@@ -452,6 +455,12 @@ public class Shop : MonoBehaviour
 		{
 			ClickSound();
 			SellTurret(sellable);
+		}
+		tab.x += tab.width;
+		if (upgradeable && XGUI.Button(tab, "UPGRADE " + upgradeCost))
+		{
+			ClickSound();
+			sellable.StartUpgrade(upgradeModifier);
 		}
 
 		//the open category's items, above the tabs

@@ -462,6 +462,26 @@ public class EconomyTests
 		NoErrors();
 	}
 
+	// 23: a player who owns the level's consumable uses one at its start: the count drops by one, its pickup is dropped and the change is logged
+	[Fact]
+	public void OwnedConsumableIsUsedUpAtTheLevelStart()
+	{
+		using (Run run = new Run())
+		{
+			ResearchResourceManager.AddStaticConsumable("repair kit", 2);
+			run.Click("START");
+			run.Click("DONE");
+			run.Click("SKIP THIS");
+			run.WaitFor("READY");
+			var owned = (System.Collections.Generic.Dictionary<string, int>)typeof(ResearchResourceManager).GetField("consumables", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+			Assert.Equal(1, owned["repair kit"]);
+			Assert.Single(UnityEngine.Object.FindObjectsOfType(typeof(RobotUpgradePickup)));
+			Assert.StartsWith("repair kit:-1:", PlayerPrefs.GetString("consumable-change"));
+			Assert.EndsWith("used in Stage00", PlayerPrefs.GetString("consumable-change"));
+			NoErrors();
+		}
+	}
+
 	// a robot upgrade pickup, touched, heals the robot and fits armour (more health), then is gone
 	[Fact]
 	public void RobotUpgradePickupHealsAndArmoursTheRobot()

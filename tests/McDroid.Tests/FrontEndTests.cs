@@ -166,6 +166,18 @@ public class FrontEndTests
 		}
 	}
 
+	// job 7: the saved colour is on the robot of a single-player level
+	[Fact]
+	public void SavedColourIsOnTheRobotInALevel()
+	{
+		Player p = Scene.Load(() =>
+		{
+			PlayerPrefs.SetString("player-spidercolour", "red");
+			Player.me.colourMe = Scene.Make<SkinnedMeshRenderer>(Scene.New("Body", Vector3.zero, Player.me.transform));
+		});
+		Assert.Equal(Color.red, p.colourMe.material.color);
+	}
+
 	[Fact]
 	public void CustomisedColourAndDecalAreKeptAndSavedToTheAccountWhileCancelLeavesThem()
 	{

@@ -38,14 +38,13 @@ public class LevelTests
 		}
 	}
 
-	// job 5: the ways out of a level: cancel the loading screen, restart, back to the map, and the credits' Play Again
+	// job 5: the ways out of a level: cancel the loading screen, restart, back to the map
 	[Fact]
-	public void RestartBackToMapCancelAndCreditsPlayAgain()
+	public void RestartBackToMapAndCancel()
 	{
 		using (Run run = new Run())
 		{
 			Scene.Register("Stage00");
-			Engine.RegisterLevel("Credits", () => { Game.Managers(); Scene.Make<CreditScene>(Scene.New("Credits", Vector3.zero), c => { c.skin = new GUISkin(); c.title = new Texture2D(256, 64); }); });
 			run.Click("START");
 			run.Click("DONE");
 			run.Click("SKIP THIS");
@@ -65,11 +64,30 @@ public class LevelTests
 			run.Click("MENU");
 			run.Click("BACK TO MAP");
 			run.WaitFor("CAMPAIGN");
-			Application.LoadLevel("Credits");
-			run.Click("Play Again");
-			run.WaitFor("CAMPAIGN");
+			Assert.Empty(Engine.exceptions);
+		}
+	}
+
+	// job 5: the first completion of the campaign's last level rolls the credits, whose Play Again brings back the map and, from there, the intro
+	[Fact]
+	public void CompletingTheLastLevelRollsTheCreditsAndPlayAgainBringsTheIntroBack()
+	{
+		using (Run run = new Run())
+		{
+			foreach (string level in new[] { "Stage00", "Stage00a", "Stage00b", "Stage0a" })
+				PlayerPrefs.SetInt("level-completed-" + level, 1);
+			Scene.Register("Stage0b");
+			run.Click("STORY");
+			run.Click("Corruption");
 			run.Click("PLAY");
-			run.WaitFor("READY");
+			run.Click("READY");
+			Engine.Step(300);
+			Level.instance.WinConditionAchieved();
+			run.Click("Play Again");
+			Assert.Equal("Credits", Application.loadedLevelName);
+			run.Click("BACK");
+			run.WaitFor("STORY");
+			Assert.Equal("_intro", Application.loadedLevelName);
 			Assert.Empty(Engine.exceptions);
 		}
 	}
@@ -429,6 +447,37 @@ public class LevelTests
 		Engine.Step(180);
 		Assert.NotEqual(t, b.turret);
 		Assert.Equal(30, b.turret.GetComponent<Weapon>().hitDamage);
+		Assert.Empty(Engine.exceptions);
+	}
+
+	// job 13: the shop's bar offers UPGRADE for the robot's researched turret only while the gold covers it; it takes the cost and the robot carries the upgrade
+	[Fact]
+	public void TheShopBarUpgradesTheRobotsTurretWhenTheGoldCoversIt()
+	{
+		ShopLevel(() =>
+		{
+			TurretAI prefab = Scene.Turret<RaycastAttack>(null, 1 << ENEMY);
+			prefab.upgrade = Scene.Turret<RaycastAttack>(w => w.hitDamage = 30, 1 << ENEMY);
+			prefab.upgrade.cost = 300;
+			prefab.timeToUpgrade = 2;
+			Player.me.transform.position = new Vector3(0, 0, 3);
+			UnityEngine.Object.Instantiate(prefab, new Vector3(0, 0.5f, 4.5f), Quaternion.identity);
+		});
+		Engine.Step(30);
+		Level.instance.gold = 299;
+		Engine.Key("E");
+		Engine.Step(40);
+		Assert.NotNull(Drawn("SELL"));
+		Assert.Null(Drawn("UPGRADE"));
+		Level.instance.gold = 1000;
+		Engine.Step();
+		Engine.Drawn up = Drawn("UPGRADE");
+		Assert.Equal("UPGRADE 300", up.text);
+		Engine.Click(up.rect.center.x, up.rect.center.y);
+		Engine.Step(2);
+		Assert.Equal(700, Level.instance.gold);
+		Engine.Step(240);
+		Assert.Equal(30, Player.me.turretLocation.GetComponentInChildren<Weapon>().hitDamage);
 		Assert.Empty(Engine.exceptions);
 	}
 }

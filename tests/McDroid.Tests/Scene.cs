@@ -199,7 +199,7 @@ public static class Scene
 		});
 		TurretAI t = Make<TurretAI>(g, a =>
 		{
-			a.enemy = enemies; a.maxHealth = 100; a.isEnemy = false;
+			a.enemy = enemies; a.maxHealth = 100; a.isEnemy = false; a.voiceAudio = g.GetComponent<AudioSource>();
 			a.eyeTransform = New("Eye", new Vector3(0, 0.8f, 0), g.transform).transform;
 		});
 		Engine.Prefab(g);
