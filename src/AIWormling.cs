@@ -176,7 +176,7 @@ public class AIWormling : AI
 			if(rb)
 			{
 				AIWormling wormling = rb.GetComponent<AIWormling>();
-				if(wormling && !wormling.evolving)
+				if(wormling && !wormling.evolving && wormling.evolveCount <= this.evolveCount)
 				{
 					wormling.CombineWormling();
 					this.EvolvingAction();

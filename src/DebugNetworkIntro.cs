@@ -71,6 +71,7 @@ public class DebugNetworkIntro : MonoBehaviour {
                 if (NetworkManager.isMaster && PhotonNetwork.room.playerCount > 1)
                 {
                     // Make sure we load Level 1.
+                    NetworkManager.instance.LoadRemoteCampaignLevel(CampaignMap.instance.coopLevels[0].name, false);
                     LevelManager.instance.LoadLevel(CampaignMap.instance.coopLevels[0].name , true);
                     loading = true;
                 }

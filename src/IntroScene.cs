@@ -151,6 +151,7 @@ public class IntroScene : MonoBehaviour
 	void CancelCustomisation()
 	{
 		showCustomisation = false;
+		customiseToStart = false;
 		MouseOrbitAndZoomCamera.instance.target = normalCameraTarget;
 		if(dofScatter)
 			dofScatter.focalTransform = normalCameraTarget;

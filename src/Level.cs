@@ -176,7 +176,7 @@ public class Level : MonoBehaviour {
 			f.val = amount;
 			f.text = "+" + amount;
 			Vector2 target = kind == GOLD ? goldFloatTarget : kind == SCORE ? scoreFloatTarget : resourceFloatTarget;
-			f.Float(position, target * XGUI.gscale);
+			f.Float(position, target * XGUI.gscale + new Vector2(XGUI.xoffset, 0));
 			floats.Add(f);
 		}
 	}
@@ -251,14 +251,10 @@ public class Level : MonoBehaviour {
 		}
 	}
 
+	//a dead enemy counts until it is disabled (the AI scores its kill first)
 	static bool Alive(Item i)
 	{
-		if (!i || !i.gameObject.activeInHierarchy)
-		{
-			return false;
-		}
-		Stats s = i as Stats;
-		return !(s && s.dead);
+		return i && i.gameObject.activeInHierarchy;
 	}
 
 	static bool IsWaveSpawn(Item i)

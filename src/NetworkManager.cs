@@ -1081,7 +1081,7 @@ public class NetworkManager : MonoBehaviour {
 		oldMasterID = masterID;
 		if(isMaster)
 		{
-			Level.instance.RecalculateEnemyCount();
+			if(Level.instance) Level.instance.RecalculateEnemyCount();
 			waitingForPlayerLoad = false;
 			masterChanged = true;
 			Hashtable h = PhotonNetwork.room.customProperties;

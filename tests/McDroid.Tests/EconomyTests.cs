@@ -243,8 +243,8 @@ public class EconomyTests
 		NoErrors();
 	}
 
-	// the tutorial's content: its stage script, one wave (no monsters) held back until the script wakes it, a shuttle hull that can die
-	static Stats Tutorial()
+	// the tutorial's content: its stage script, one wave (of these monsters) held back until the script wakes it, a shuttle hull that can die
+	static Stats Tutorial(params GameObject[] monsters)
 	{
 		Shuttle.instance.gameObject.SetActive(false);
 		GameObject hull = Scene.New("Shuttle", new Vector3(0, 0, 10));
@@ -252,7 +252,7 @@ public class EconomyTests
 		Scene.Make<Shuttle>(hull, x => stats = Scene.Make<Stats>(hull, st => { st.maxHealth = 100; st.isEnemy = false; st.noDestroy = true; }));
 		WaveGenerator waves = Scene.Make<WaveGenerator>(Scene.New("Waves", Vector3.zero), w =>
 		{
-			w.waves = new[] { new WaveGenerator.Wave { monsters = new GameObject[0], delay = 1 } };
+			w.waves = new[] { new WaveGenerator.Wave { monsters = monsters, delay = 1 } };
 			w.spawnPoints = new WaveSpawnPointMonster[0];
 		});
 		Scene.Make<Stage00>(Scene.New("Stage script", Vector3.zero), st =>
@@ -264,14 +264,14 @@ public class EconomyTests
 	}
 
 	// 21: from the start, a new player's tutorial: the shuttle destroyed loses it (back to the map, not completed); played
-	// again, the script wakes the waves and the last wave cleared wins it, which completes it and unlocks the next level
+	// again, the script wakes the waves and the last wave cleared wins it with the last kill's score, which completes it and unlocks the next level
 	[Fact]
 	public void TutorialIsLostWhenTheShuttleDiesAndWonWhenItsWavesAreCleared()
 	{
 		using (Run run = new Run())
 		{
 			Stats hull = null;
-			Scene.Register("Stage00", () => hull = Tutorial());
+			Scene.Register("Stage00", () => hull = Tutorial(EnemyTests.Monster<AISoldier>("Grunt", 13, a => a.killScore = 40, EnemyTests.Claws(0)).gameObject));
 			run.Click("START");
 			run.Click("DONE");
 			run.Click("SKIP THIS");
@@ -283,9 +283,11 @@ public class EconomyTests
 			Assert.NotNull(run.Find("First Contact - LOCKED"));
 			run.Click("PLAY");
 			run.Click("READY");
-			Engine.Step(60 * 20);
-			Assert.Null(run.Find("MISSION ACCOMPLISHED\nSCORE 0"));
-			run.WaitFor("MISSION ACCOMPLISHED\nSCORE 0", 60 * 8);
+			Engine.Step(60 * 30);
+			Assert.Null(run.Find("MISSION ACCOMPLISHED\nSCORE 40"));
+			UnityEngine.Object.FindObjectsOfType(typeof(AISoldier)).Cast<AISoldier>().Single().Damage(Player.me.transform, 1000, Damageable.DamageType.PHYSICAL);
+			run.WaitFor("MISSION ACCOMPLISHED\nSCORE 40", 60 * 8);
+			Assert.Equal(40, LevelManager.GetLevelScore("Stage00"));
 			run.WaitFor("NEW LEVEL UNLOCKED: First Contact");
 			Assert.NotNull(run.Find("Tutorial *"));
 			Assert.True(LevelManager.IsLevelCompleted("Stage00"));

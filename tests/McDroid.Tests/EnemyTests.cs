@@ -26,7 +26,7 @@ public class EnemyTests
 	}
 
 	// a monster prefab: kinematic body, collider, agent, view, animations, sound, its parts, then the AI of type T
-	static T Monster<T>(string name, int layer, Action<T> setup = null, Action<GameObject> parts = null) where T : AI
+	internal static T Monster<T>(string name, int layer, Action<T> setup = null, Action<GameObject> parts = null) where T : AI
 	{
 		return Prefab(name, layer, g =>
 		{
@@ -44,7 +44,7 @@ public class EnemyTests
 	}
 
 	// a melee weapon with a trigger in front of the monster that hurts what is on the layers of affect
-	static Action<GameObject> Claws(int affect, int damage = 10)
+	internal static Action<GameObject> Claws(int affect, int damage = 10)
 	{
 		return g =>
 		{
@@ -235,6 +235,28 @@ public class EnemyTests
 
 	static int Count(string name) { return All<AI>().Count(a => a.name.Contains(name)); }
 
+	// 14: two wormlings in contact merge and the third crawls into the bigger one: they end as one great worm, whoever
+	// touches whom first (a wormling never swallows a bigger one)
+	[Fact]
+	public void ThreeWormlingsMergeIntoOneGreatWorm()
+	{
+		for (int seed = 1; seed <= 6; seed++)
+		{
+			AIWormling worm = null;
+			Scene.Load(() =>
+			{
+				AISoldier big = Monster<AISoldier>("Big worm", ENEMY, null, Claws(0));
+				worm = Monster<AIWormling>("Wormling", ENEMY, w => { w.wormlings = 1 << ENEMY; w.evolveInto = big.gameObject; });
+			});
+			UnityEngine.Random.seed = seed;
+			Spawn(worm, 0, -20); Spawn(worm, 0.6f, -20); Spawn(worm, 4, -20);
+			Engine.Step(60 * 10);
+			Assert.Equal(1, Count("Big worm"));
+			Assert.DoesNotContain(All<AIWormling>(), w => w.gameObject.activeInHierarchy);
+			NoErrors();
+		}
+	}
+
 	// 16: the waves come out of their spawn point one after another, and a wave is over only when its monsters are dead;
 	// a spawner blows spawn bubbles that pop into monsters tethered to it, never more than its limit; a monster tube breaks open and spawns
 	[Fact]
@@ -290,7 +312,7 @@ public class EnemyTests
 		Engine.Step(60 * 5);
 		Assert.DoesNotContain("wave done 1/2", events.heard);
 		foreach (AI a in All<AI>().Where(a => a.name.StartsWith("Grunt"))) a.Damage(robot.transform, 1000, Damageable.DamageType.PHYSICAL);
-		Engine.Step(60);
+		Engine.Step(90);	// the dead count until their death animation ends and they go back to the pool
 		Assert.Contains("wave done 1/2", events.heard);
 		Assert.DoesNotContain("wave 2/2", events.heard);
 		AI imp1 = All<AI>().First(a => a.tether == spawner.transform);

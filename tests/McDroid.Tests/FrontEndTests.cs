@@ -18,6 +18,10 @@ public class FrontEndTests
 			Assert.NotNull(run.Find("QUIT"));
 			run.Click("START");
 			run.WaitFor("CUSTOMISE YOUR McDROID");
+			run.Click("CANCEL");
+			Register(run, "Ada", "ada@example.org");
+			Engine.Step(60);
+			Assert.NotNull(run.Find("STORY"));
 			Assert.Empty(Engine.exceptions);
 		}
 	}
@@ -310,6 +314,26 @@ public class FrontEndTests
 		}
 	}
 
+	// job 6: the host leaves the room before a level starts: the player left becomes the master, with no level to recount
+	[Fact]
+	public void WhenTheHostLeavesTheLobbyRoomTheOtherPlayerTakesOver()
+	{
+		using (Run run = new Run())
+		{
+			Register(run, "Bob", "bob@example.org");
+			run.Click("CO-OP");
+			run.WaitFor("NO GAMES FOUND");
+			PhotonPlayer ada = AdasRoom();
+			run.Click("JOIN");
+			run.WaitFor("WAITING FOR HOST");
+			PhotonNetwork.RemoveRemotePlayer(ada);
+			Engine.Step(2);
+			Assert.True(PhotonNetwork.isMasterClient);
+			Assert.Equal("Bob", PhotonNetwork.room.customProperties["owner"]);
+			Assert.Empty(Engine.exceptions);
+		}
+	}
+
 	[Fact]
 	public void KickedOrCutOffPlayersSeeWhyAndGoBackToTheTitle()
 	{
@@ -348,6 +372,7 @@ public class FrontEndTests
 			for (int i = 0; i < 600 && Application.loadedLevelName != "Stage10"; i++)
 				Engine.Step();
 			Assert.Equal("Stage10", Application.loadedLevelName);
+			Assert.Equal(new object[] { "Stage10", false }, Sent("RPCLoadRemoteCampaignLevel").args);
 		}
 	}
 }
