@@ -24,7 +24,7 @@ namespace UnityEngine {
 		static readonly List<string> extraLevels = new List<string>();
 		static string pendingLevel;
 		static readonly List<AsyncOperation> pendingOps = new List<AsyncOperation>();
-		static bool quitSent;
+		static bool quitSent, building;	// building: a level's build is running, its objects wake after it
 
 		internal sealed class Timer { public MonoBehaviour owner; public string name; public double due; public float rate; public bool dead; }
 		internal sealed class Hooks { public MethodInfo Awake, OnEnable, OnDisable, Start, Update, FixedUpdate, LateUpdate, OnGUI, OnDestroy; }
@@ -126,7 +126,10 @@ namespace UnityEngine {
 			Application.loadedLevelName = name;
 			Time.levelT = Time.t;
 			Action build;
+			building = true;
 			if (builds.TryGetValue(name, out build)) Guard(build);
+			building = false;
+			foreach (MonoBehaviour b in behaviours.ToArray()) Sync(b);	// Awake, OnEnable of what the build made, in the order made
 			foreach (MonoBehaviour b in behaviours.ToArray())
 				if (!b.destroyed && b.go.activeInHierarchy) Call(b, "OnLevelWasLoaded", index);
 			foreach (AsyncOperation op in ops) op.done = true;
@@ -153,7 +156,7 @@ namespace UnityEngine {
 		internal static void Sync(MonoBehaviour b) {
 			if (b.destroyed || b.go.prefab) return;
 			if (!b.awoken) {
-				if (!b.go.activeInHierarchy) return;
+				if (!b.go.activeInHierarchy || building) return;
 				b.awoken = true;
 				Call(b, b.hooks.Awake);
 				if (b.destroyed) return;

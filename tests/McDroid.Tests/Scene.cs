@@ -24,8 +24,11 @@ public static class Scene
 	// what the level loads: the host's managers, then the level's own objects, then the test's content
 	public static void Register(string name, Action content = null)
 	{
-		Engine.RegisterLevel(name, () => { Game.Managers(); Level(); if (content != null) content(); });
+		Engine.RegisterLevel(name, () => { Game.Managers(); Level(); if (content != null) Make<Content>(New("Content", Vector3.zero), c => c.build = content); });
 	}
+
+	// the test's content is made once the level's objects are awake: it sets their scene data through their instances
+	public class Content : MonoBehaviour { public Action build; void Awake() { build(); } }
 
 	// adds a component to an inactive object, so its fields are set before Awake (as a scene holds them)
 	public static T Make<T>(GameObject g, Action<T> setup = null) where T : Component
@@ -90,12 +93,11 @@ public static class Scene
 		Make<PickupCollectionPoint>(point);
 		Make<Shuttle>(shuttle, s => { s.dummySpider = dummy.transform; s.fruitCollectionPoint = point.GetComponent<PickupCollectionPoint>(); });
 
-		ScenePlayer();
-		MouseOrbitAndZoomCamera.instance.target = global::Player.me.cameraTarget;
+		Camera.main.GetComponent<MouseOrbitAndZoomCamera>().target = ScenePlayer().cameraTarget;
 	}
 
 	// the scene player: PhotonView (scene view), CharacterController, controller, animation queue, sound, collectors
-	static void ScenePlayer()
+	static global::Player ScenePlayer()
 	{
 		GameObject g = New("Player", new Vector3(0, 0.05f, 0));
 		g.layer = LayerMask.NameToLayer("PLAYER");
@@ -108,7 +110,7 @@ public static class Scene
 		Make<SeedCollector>(g, c => c.seedSockets = Sockets(g, c.maxSeedStored));
 		Make<DeployableCollector>(g, c => c.deployPoint = New("Deploy point", new Vector3(0, 0, 1.5f), g.transform).transform);
 		Make<ThirdPersonControllerStrafe>(g);
-		Make<global::Player>(g, p =>
+		global::Player player = Make<global::Player>(g, p =>
 		{
 			p.cameraTarget = New("Camera target", new Vector3(0, 1, 0), g.transform).transform;
 			p.turretLocation = New("Turret location", new Vector3(0, 1, 0), g.transform).transform;
@@ -124,6 +126,7 @@ public static class Scene
 			p.isEnemy = false;
 		});
 		g.SetActive(true);
+		return player;
 	}
 
 	// a prefab asset holding a component of type T, set up before it becomes an asset
