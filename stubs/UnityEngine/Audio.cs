@@ -75,7 +75,8 @@ namespace UnityEngine {
 			s.clip = c; s.volume = volume; s.Play();
 			Destroy(go, c.length);
 		}
-		// a clone of a source with a clip plays on awake
+		// a source with a clip plays on awake: as a clone, and again whenever it becomes active and enabled (pooled sounds)
 		internal override void Attached() { if (playOnAwake && clip != null && enabled && gameObject.activeInHierarchy) Play(); }
+		internal override void Activated() { Attached(); }
 	}
 }

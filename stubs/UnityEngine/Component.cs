@@ -13,7 +13,7 @@ namespace UnityEngine {
 		// hooks for the other stand-ins: after the component is attached (fields copied for clones) and when it is destroyed
 		internal virtual void Attached() { }
 		internal virtual void Detached() { }
-		// when its GameObject becomes active again
+		// when its GameObject becomes active again (or the Behaviour enabled)
 		internal virtual void Activated() { }
 
 		public Component GetComponent(Type type) { return go.GetComponent(type); }
@@ -44,7 +44,7 @@ namespace UnityEngine {
 		internal bool _enabled = true;
 		public bool enabled {
 			get { return _enabled; }
-			set { if (_enabled == value) return; _enabled = value; if (this is MonoBehaviour b) Engine.Sync(b); }
+			set { if (_enabled == value) return; _enabled = value; if (this is MonoBehaviour b) Engine.Sync(b); else if (value && go.activeInHierarchy) Activated(); }
 		}
 	}
 }

@@ -310,6 +310,22 @@ public class HudTests
 	}
 
 	[Fact]
+	public void PooledSoundPlaysAgainEachTimeItIsTakenFromThePool()
+	{
+		Scene.Load();
+		GameObject prefab = Engine.NewPrefab("Bang", typeof(AudioSource), typeof(AutoDestroy));
+		prefab.GetComponent<AudioSource>().clip = AudioClip.Create("bang", 22050, 1, 44100, false, false);
+		prefab.GetComponent<AutoDestroy>().timeToLive = 1;
+		GameObject a = RecycleManager.instance.InstantiateGameObject(prefab, Vector3.zero, Quaternion.identity);
+		Assert.True(a.audio.isPlaying);
+		Engine.Step(70);
+		Assert.False(a.activeSelf);
+		Assert.Same(a, RecycleManager.instance.InstantiateGameObject(prefab, Vector3.zero, Quaternion.identity));
+		Assert.True(a.audio.isPlaying);
+		Assert.Empty(Engine.exceptions);
+	}
+
+	[Fact]
 	public void TimedObjectShowsItsTimerAndIsRecycledAndARevivedOneLivesItsFullTimeAgain()
 	{
 		// the timer shows when the camera is zoomed in near it
