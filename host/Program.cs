@@ -253,7 +253,7 @@ public static class Game
 		});
 	}
 
-	// one input line: click X Y, key NAME [FRAMES HELD], type TEXT, frames N, screen; false on quit
+	// one input line: click X Y, move X Y, scroll N, key NAME [FRAMES HELD], type TEXT, frames N, screen; false on quit
 	public static bool Command(string line, System.IO.TextWriter output)
 	{
 		string[] part = line.Trim().Split(new[] { ' ' }, 2);
@@ -261,9 +261,12 @@ public static class Game
 		switch (part[0])
 		{
 			case "click":
+			case "move":
 				string[] xy = rest.Split(' ');
-				Engine.Click(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture));
+				float x = float.Parse(xy[0], CultureInfo.InvariantCulture), y = float.Parse(xy[1], CultureInfo.InvariantCulture);
+				if (part[0] == "click") Engine.Click(x, y); else Engine.Move(x, y);
 				break;
+			case "scroll": Engine.Scroll(float.Parse(rest, CultureInfo.InvariantCulture)); break;
 			case "key":
 				string[] key = rest.Split(' ');
 				if (key.Length > 1) Engine.Key(key[0], int.Parse(key[1])); else Engine.Key(rest);

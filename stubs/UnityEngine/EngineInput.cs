@@ -10,6 +10,10 @@ namespace UnityEngine {
 
 		// left click at GUI coordinates (top-left origin): down next frame, up the frame after
 		public static void Click(float x, float y) { Input.FeedClick(new Vector2(x, y)); }
+		// move the pointer to GUI coordinates without a press, next frame
+		public static void Move(float x, float y) { Input.FeedMove(new Vector2(x, y)); }
+		// turn the scroll wheel (Unity's "Mouse ScrollWheel" axis: + away from the player) for the next frame
+		public static void Scroll(float delta) { Input.FeedScroll(delta); }
 		// press a key (KeyCode name, e.g. "Escape", "E") next frame, release it the frame after
 		public static void Key(string keyCodeName) { Input.FeedKey(Input.KeyOf(keyCodeName)); }
 		// hold a key down for that many frames (GetKeyDown only in the first)

@@ -1,6 +1,7 @@
 // Stand-in for Unity 4's UnityEngine.Input, Touch and TouchPhase (engine not available here).
 // No devices: input is fed through Engine.Click/Key/Type and applied at the start of a frame
-// (Input.BeginFrame): a fed key or click is down that frame and released the next (a key may be held for more frames); clicks move the mouse.
+// (Input.BeginFrame): a fed key or click is down that frame and released the next (a key may be held for more frames); clicks and
+// moves move the mouse; a wheel turn counts for one frame.
 using System;
 using System.Collections.Generic;
 
@@ -23,6 +24,8 @@ namespace UnityEngine {
 		static readonly Dictionary<KeyCode, int> held = new Dictionary<KeyCode, int>();	// keys held past their first frame: frames left
 		static string typed = "";
 		static Vector2 lastMouse;
+		static Vector2? moveTo;
+		static float wheel, wheelNow;
 		internal static bool clickFrame;
 		internal static Vector2 guiMouse;
 		internal static string typedThisFrame = "";
@@ -33,13 +36,15 @@ namespace UnityEngine {
 		static void Clear() {
 			down.Clear(); up.Clear(); clicks.Clear(); keys.Clear(); keyFrames.Clear(); held.Clear();
 			typed = typedThisFrame = "";
-			clickFrame = false; guiMouse = lastMouse = Vector2.zero;
+			clickFrame = false; guiMouse = lastMouse = Vector2.zero; moveTo = null; wheel = wheelNow = 0f;
 			firstKeyDown = firstKeyUp = KeyCode.None;
 		}
 
 		internal static void FeedClick(Vector2 p) { clicks.Enqueue(p); }
 		internal static void FeedKey(KeyCode k, int frames = 1) { keys.Enqueue(k); keyFrames.Enqueue(frames); }
 		internal static void FeedText(string t) { typed += t; }
+		internal static void FeedMove(Vector2 p) { moveTo = p; }
+		internal static void FeedScroll(float delta) { wheel += delta; }
 
 		internal static void BeginFrame() {
 			up.Clear();
@@ -51,6 +56,8 @@ namespace UnityEngine {
 			firstKeyUp = firstKeyDown = KeyCode.None;
 			foreach (KeyCode k in up) if (k != KeyCode.Mouse0) { firstKeyUp = k; break; }
 			lastMouse = guiMouse;
+			if (moveTo != null) { guiMouse = moveTo.Value; moveTo = null; }
+			wheelNow = wheel; wheel = 0f;
 			clickFrame = false;
 			// a new click waits for the previous release
 			if (clicks.Count > 0 && !up.Contains(KeyCode.Mouse0)) {
@@ -115,7 +122,7 @@ namespace UnityEngine {
 				case "Vertical": return Dir(KeyCode.UpArrow, KeyCode.W) - Dir(KeyCode.DownArrow, KeyCode.S);
 				case "Mouse X": return (guiMouse.x - lastMouse.x) * 0.1f;
 				case "Mouse Y": return (lastMouse.y - guiMouse.y) * 0.1f;
-				case "Mouse ScrollWheel": return 0f;
+				case "Mouse ScrollWheel": return wheelNow;
 			}
 			throw new ArgumentException("Input Axis " + axis + " is not setup.");
 		}

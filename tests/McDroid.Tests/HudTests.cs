@@ -95,7 +95,7 @@ public class HudTests
 	static Texture2D CursorShown() { return (Texture2D)typeof(Cursor).GetField("texture", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null); }
 
 	[Fact]
-	public void CursorShowsAttackOverWhatTheCarriedTurretCanShootThenTurnsBack()
+	public void CursorShowsAttackWhenThePointerMovesOverWhatTheCarriedTurretCanShootThenTurnsBack()
 	{
 		// turrets and what they shoot on one layer: the pointer picks them
 		Scene.Load(() => Interaction.instance.touchInteractionMask = 1 << 4);
@@ -111,10 +111,10 @@ public class HudTests
 		Engine.Step(120);
 		Assert.NotSame(c.attack, CursorShown());
 		g = Tools.WorldToGUIPos(enemy.transform.position);
-		Engine.Click(g.x, g.y);
+		Engine.Move(g.x, g.y);
 		Engine.Step(3);
 		Assert.Same(c.attack, CursorShown());
-		Engine.Click(100, 700);
+		Engine.Move(100, 700);
 		Engine.Step(3);
 		Assert.Same(c.cursor, CursorShown());
 		Assert.Empty(Engine.exceptions);

@@ -124,6 +124,23 @@ public class LevelTests
 		Assert.Empty(Engine.exceptions);
 	}
 
+	// job 9: the scroll wheel zooms the camera in on the robot and back out
+	[Fact]
+	public void ScrollWheelZoomsTheCamera()
+	{
+		Player p = Scene.Load();
+		Engine.Step(60);
+		float far = (Camera.main.transform.position - p.cameraTarget.position).magnitude;
+		Engine.Scroll(0.2f);
+		Engine.Step(60);
+		float near = (Camera.main.transform.position - p.cameraTarget.position).magnitude;
+		Assert.InRange(far - near, 3.5f, 4.5f);
+		Engine.Scroll(-0.2f);
+		Engine.Step(60);
+		Assert.InRange((Camera.main.transform.position - p.cameraTarget.position).magnitude, far - 0.5f, far + 0.5f);
+		Assert.Empty(Engine.exceptions);
+	}
+
 	// job 9 rules: the robot keeps still during the level's start script and once the level has ended
 	[Fact]
 	public void RobotKeepsStillDuringStartScriptAndAfterTheEnd()
