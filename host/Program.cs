@@ -119,6 +119,7 @@ public static class Game
 			i.touchMoveMask = ground;
 			i.touchInteractionMask = ~(ground | player | 1 << LayerMask.NameToLayer("Ignore Raycast"));
 			i.notPlayerMask = ~player;
+			i.touchOffsetPoints = new[] { Vector2.zero };	//a touch picks what is right under the finger
 		});
 		//3D buttons sit on the layer that the click on the world leaves out
 		Make<MechanicalGUIManager>(New("MechanicalGUIManager", Vector3.zero), m => { m.mechanicalGUIMask = 1 << LayerMask.NameToLayer("Ignore Raycast"); });
@@ -253,7 +254,7 @@ public static class Game
 		});
 	}
 
-	// one input line: click X Y, move X Y, scroll N, key NAME [FRAMES HELD], type TEXT, frames N, screen; false on quit
+	// one input line: click X Y, move X Y, touch X Y [FRAMES HELD], scroll N, key NAME [FRAMES HELD], type TEXT, frames N, screen; false on quit
 	public static bool Command(string line, System.IO.TextWriter output)
 	{
 		string[] part = line.Trim().Split(new[] { ' ' }, 2);
@@ -262,9 +263,12 @@ public static class Game
 		{
 			case "click":
 			case "move":
+			case "touch":
 				string[] xy = rest.Split(' ');
 				float x = float.Parse(xy[0], CultureInfo.InvariantCulture), y = float.Parse(xy[1], CultureInfo.InvariantCulture);
-				if (part[0] == "click") Engine.Click(x, y); else Engine.Move(x, y);
+				if (part[0] == "click") Engine.Click(x, y);
+				else if (part[0] == "move") Engine.Move(x, y);
+				else Engine.Touch(x, y, xy.Length > 2 ? int.Parse(xy[2]) : 1);
 				break;
 			case "scroll": Engine.Scroll(float.Parse(rest, CultureInfo.InvariantCulture)); break;
 			case "key":

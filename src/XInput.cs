@@ -9,7 +9,7 @@ public static class XInput
 		TOUCH
 	}
 
-	public static InputType inputType = InputType.MOUSE;
+	public static InputType inputType { get { return Application.platform == RuntimePlatform.Android || Application.platform == RuntimePlatform.IPhonePlayer ? InputType.TOUCH : InputType.MOUSE; } }
 
 	//touch movement stick (set by Interaction)
 	public static Vector2 input;

@@ -4,7 +4,10 @@ using System.IO;
 using System.IO.Compression;
 
 namespace UnityEngine {
+	public enum RuntimePlatform { WindowsPlayer, IPhonePlayer, Android }
+
 	public static class Application {
+		public static RuntimePlatform platform { get { return Engine.platform; } }
 		public static bool isPlaying { get { return true; } }
 		public static bool isEditor { get { return false; } }
 		public static string dataPath { get { return Path.GetFullPath(Engine.dataFolder).Replace('\\', '/'); } }

@@ -11,6 +11,7 @@ namespace UnityEngine {
 		public static event Action OnFrame;
 		public static bool quitRequested;
 		public static string dataFolder = Environment.GetEnvironmentVariable("MCDROID_DATA") ?? "mcdroid-data";
+		public static RuntimePlatform platform = Enum.Parse<RuntimePlatform>(Environment.GetEnvironmentVariable("MCDROID_PLATFORM") ?? "WindowsPlayer");	// Application.platform
 		public static readonly List<string> openedURLs = new List<string>();   // Application.OpenURL calls
 		public static readonly List<Exception> exceptions = new List<Exception>();   // exceptions thrown by game callbacks (logged, not rethrown)
 

@@ -14,6 +14,8 @@ namespace UnityEngine {
 		public static void Move(float x, float y) { Input.FeedMove(new Vector2(x, y)); }
 		// turn the scroll wheel (Unity's "Mouse ScrollWheel" axis: + away from the player) for the next frame
 		public static void Scroll(float delta) { Input.FeedScroll(delta); }
+		// a finger down at GUI coordinates next frame, lifted after that many frames
+		public static void Touch(float x, float y, int frames = 1) { Input.FeedTouch(new Vector2(x, y), frames); }
 		// press a key (KeyCode name, e.g. "Escape", "E") next frame, release it the frame after
 		public static void Key(string keyCodeName) { Input.FeedKey(Input.KeyOf(keyCodeName)); }
 		// hold a key down for that many frames (GetKeyDown only in the first)

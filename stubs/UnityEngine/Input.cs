@@ -1,7 +1,8 @@
 // Stand-in for Unity 4's UnityEngine.Input, Touch and TouchPhase (engine not available here).
-// No devices: input is fed through Engine.Click/Key/Type and applied at the start of a frame
+// No devices: input is fed through Engine.Click/Move/Scroll/Touch/Key/Type and applied at the start of a frame
 // (Input.BeginFrame): a fed key or click is down that frame and released the next (a key may be held for more frames); clicks and
-// moves move the mouse; a wheel turn counts for one frame.
+// moves move the mouse; a wheel turn counts for one frame; a touch begins, stays for its frames, ends the frame after, and the GUI
+// takes its start as a click.
 using System;
 using System.Collections.Generic;
 
@@ -9,9 +10,8 @@ namespace UnityEngine {
 	public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
 
 	public struct Touch {
-		public int fingerId, tapCount;
-		public Vector2 position, deltaPosition;
-		public float deltaTime;
+		public int fingerId;
+		public Vector2 position;
 		public TouchPhase phase;
 	}
 
@@ -26,6 +26,9 @@ namespace UnityEngine {
 		static Vector2 lastMouse;
 		static Vector2? moveTo;
 		static float wheel, wheelNow;
+		static readonly Queue<KeyValuePair<Vector2, int>> taps = new Queue<KeyValuePair<Vector2, int>>();
+		static Touch[] touching = new Touch[0];
+		static int touchFrames;	// frames the touch stays down
 		internal static bool clickFrame;
 		internal static Vector2 guiMouse;
 		internal static string typedThisFrame = "";
@@ -37,6 +40,7 @@ namespace UnityEngine {
 			down.Clear(); up.Clear(); clicks.Clear(); keys.Clear(); keyFrames.Clear(); held.Clear();
 			typed = typedThisFrame = "";
 			clickFrame = false; guiMouse = lastMouse = Vector2.zero; moveTo = null; wheel = wheelNow = 0f;
+			taps.Clear(); touching = new Touch[0];
 			firstKeyDown = firstKeyUp = KeyCode.None;
 		}
 
@@ -45,6 +49,7 @@ namespace UnityEngine {
 		internal static void FeedText(string t) { typed += t; }
 		internal static void FeedMove(Vector2 p) { moveTo = p; }
 		internal static void FeedScroll(float delta) { wheel += delta; }
+		internal static void FeedTouch(Vector2 p, int frames) { taps.Enqueue(new KeyValuePair<Vector2, int>(p, frames)); }
 
 		internal static void BeginFrame() {
 			up.Clear();
@@ -74,6 +79,15 @@ namespace UnityEngine {
 			}
 			typedThisFrame = typed;
 			typed = "";
+			// one finger: Began, Stationary while held, Ended the frame after; the next touch waits for it to end
+			if (touching.Length > 0) touching = touching[0].phase == TouchPhase.Ended ? new Touch[0]
+				: new[] { new Touch { position = touching[0].position, phase = --touchFrames > 0 ? TouchPhase.Stationary : TouchPhase.Ended } };
+			if (touching.Length == 0 && taps.Count > 0) {
+				KeyValuePair<Vector2, int> tap = taps.Dequeue();
+				touchFrames = tap.Value;
+				touching = new[] { new Touch { position = new Vector2(tap.Key.x, Screen.height - tap.Key.y), phase = TouchPhase.Began } };
+				guiMouse = tap.Key; clickFrame = true;
+			}
 		}
 
 		// a key by KeyCode name ("Escape", "E", "F12") or Unity's key names ("escape", "left shift", "up", "1")
@@ -133,8 +147,7 @@ namespace UnityEngine {
 		public static bool anyKeyDown { get { return down.Count > 0; } }
 		public static string inputString { get { return typedThisFrame; } }
 
-		public static Touch[] touches { get { return new Touch[0]; } }
-		public static int touchCount { get { return 0; } }
-		public static Touch GetTouch(int i) { return touches[i]; }
+		public static Touch[] touches { get { return (Touch[])touching.Clone(); } }
+		public static int touchCount { get { return touching.Length; } }
 	}
 }

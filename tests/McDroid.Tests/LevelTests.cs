@@ -141,6 +141,28 @@ public class LevelTests
 		Assert.Empty(Engine.exceptions);
 	}
 
+	// job 9 on a touch screen (the platform Android): a finger held on the ground walks the robot there, lifting it stops the robot
+	[Fact]
+	public void OnTheTouchPlatformATouchOnTheGroundWalksTheRobotThere()
+	{
+		Engine.platform = RuntimePlatform.Android;
+		try
+		{
+			Player p = Scene.Load();
+			Engine.Step(30);
+			Vector3 s = Camera.main.WorldToScreenPoint(new Vector3(0, 0, -4));
+			Engine.Touch(s.x, Screen.height - s.y, 40);
+			Engine.Step(60);
+			Vector3 at = p.transform.position;
+			Assert.InRange(at.z, -4.6f, -3.4f);
+			Assert.InRange(at.x, -0.1f, 0.1f);
+			Engine.Step(30);
+			Assert.True((p.transform.position - at).magnitude < 0.01f);
+			Assert.Empty(Engine.exceptions);
+		}
+		finally { Engine.platform = RuntimePlatform.WindowsPlayer; }
+	}
+
 	// job 9 rules: the robot keeps still during the level's start script and once the level has ended
 	[Fact]
 	public void RobotKeepsStillDuringStartScriptAndAfterTheEnd()
