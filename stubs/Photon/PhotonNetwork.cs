@@ -249,12 +249,7 @@ public static class PhotonNetwork
 		sentRPCs.Add(s);
 		bool toSelf = to != null ? to == player
 			: target == PhotonTargets.All || target == PhotonTargets.AllBuffered || (target == PhotonTargets.MasterClient && isMasterClient);
-		if (room != null)
-		{
-			if (target == PhotonTargets.AllBuffered || target == PhotonTargets.OthersBuffered) room.buffered.Add(s);
-			// a remote client runs its own code; modelled: NetworkManager.RPCKick makes the kicked client leave the room
-			if (to != null && !toSelf && room.players.Contains(to) && method == "RPCKick") RemoveRemotePlayer(to);
-		}
+		if (room != null && (target == PhotonTargets.AllBuffered || target == PhotonTargets.OthersBuffered)) room.buffered.Add(s);
 		if (toSelf) Execute(view, method, args, player);
 	}
 

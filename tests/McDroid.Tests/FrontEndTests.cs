@@ -249,6 +249,9 @@ public class FrontEndTests
 			Engine.Step(2);
 			Assert.Same(eve, Sent("RPCKick").targetPlayer);
 			Assert.Contains("|Eve|", (string)PhotonNetwork.room.customProperties["banned"]);
+			PhotonNetwork.RemoveRemotePlayer(eve);	// Eve's client runs RPCKick and leaves
+			Engine.Step(2);
+			Assert.Null(run.Find("Eve"));
 
 			run.Click("Co-op Siege");
 			Assert.Equal("Stage101", Sent("RPCMasterSelectLevel").args[0]);
