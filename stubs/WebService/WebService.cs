@@ -233,11 +233,11 @@ public class WebService
 		return JsonSerializer.Serialize(o);
 	}
 
-	// dotnet run --project stubs/WebService -- [port]   (or the setting MCDROID_WEBSERVICE_PORT; default 8090)
+	// dotnet run --project stubs/WebService -- [port [version]]   (port or the setting MCDROID_WEBSERVICE_PORT, default 8090; version default 1)
 	public static void Main(string[] args)
 	{
 		string setting = args.Length > 0 ? args[0] : Environment.GetEnvironmentVariable("MCDROID_WEBSERVICE_PORT");
-		WebService service = new WebService(string.IsNullOrEmpty(setting) ? 8090 : int.Parse(setting));
+		WebService service = new WebService(string.IsNullOrEmpty(setting) ? 8090 : int.Parse(setting), args.Length > 1 ? args[1] : "1");
 		service.Start();
 		Console.WriteLine("McDROID web service stand-in on " + service.address);
 		Thread.Sleep(Timeout.Infinite);
