@@ -88,6 +88,10 @@ public static class Game
 			map.coopLevels = new[] {
 				Level("Stage10", "Co-op Outpost", "Hold the outpost together."),
 				Level("Stage101", "Co-op Siege", "Survive every wave together.") };
+			//research names as the turrets' researchName
+			map.research = new[] {
+				new CampaignMap.ResearchOption { name = "laser mk1", title = "Laser", cost = 2, requires = "" },
+				new CampaignMap.ResearchOption { name = "laser mk2", title = "Laser Mk2", cost = 4, requires = "laser mk1" } };
 		});
 		Make<ObjectManager>(New("ObjectManager", Vector3.zero), o =>
 		{
@@ -111,6 +115,18 @@ public static class Game
 				ring.transform.parent = h.transform;
 				h.targetRenderer = ring.AddComponent<MeshRenderer>();
 			});
+			//a pickup that fails to land stays where it is; the seed that plants and monsters drop; a research chest's blueprint
+			o.pickupFailCurveX = o.pickupFailCurveY = o.pickupFailCurveZ = AnimationCurve.Linear(0, 0, 0.5f, 0);
+			o.seedObject = Asset<Pickup>("Seed", p =>
+			{
+				p.gameObject.layer = LayerMask.NameToLayer("SEED");
+				p.gameObject.AddComponent<Rigidbody>();
+				p.gameObject.AddComponent<SphereCollider>().radius = 0.25f;
+				p.gameObject.AddComponent<PhotonView>();
+				p.pickupType = Pickup.PickupType.SEED;
+				p.gfxPrefab = Asset<PickupGFX>("Seed look", g => g.type = Pickup.PickupType.SEED).gameObject;
+			}).gameObject;
+			o.researchBlueprintPickupPrefab = Asset<PickupResearchBlueprint>("Blueprint", null);
 		});
 		Make<Interaction>(New("Interaction", Vector3.zero), i =>
 		{

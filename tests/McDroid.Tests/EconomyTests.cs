@@ -40,15 +40,12 @@ public class EconomyTests
 	// pickups shown in a robot's sockets
 	static int Carried(Transform[] sockets) { return sockets.Count(t => t.childCount > 0); }
 
-	// besides Scene's level: the shop, the shuttle's beam origin, the object manager's pickup curves and seed, the robot's scoops
+	// besides Scene's level: the shop, the shuttle's beam origin, the robot's scoops
 	static void Economy(params Shop.Category[] categories)
 	{
 		Scene.Make<Shop>(Scene.New("Shop", Vector3.zero), s => s.categories = categories);
 		PickupCollectionPoint point = Shuttle.instance.fruitCollectionPoint;
 		point.beamOrigin = Scene.New("Beam origin", point.transform.position + Vector3.up * 3, point.transform).transform;
-		ObjectManager om = ObjectManager.instance;
-		om.pickupFailCurveX = om.pickupFailCurveY = om.pickupFailCurveZ = AnimationCurve.Linear(0, 0, 0.5f, 0);
-		om.seedObject = PickupPrefab("Seed", Pickup.PickupType.SEED, 0).gameObject;
 		Transform robot = Player.me.transform;
 		foreach (Type scoop in new[] { typeof(SeedScoop), typeof(PickupScoop) })
 		{
@@ -418,7 +415,6 @@ public class EconomyTests
 			Economy(Weapons(laser, 100));
 			Player.me.researchArmPrefab = Prefab("Research arm", 0, g => g.AddComponent<RepairArm>());
 			ObjectManager.instance.growBar = new Texture2D(8, 8);
-			ObjectManager.instance.researchBlueprintPickupPrefab = Prefab("Blueprint", 0, g => g.AddComponent<PickupResearchBlueprint>()).GetComponent<PickupResearchBlueprint>();
 			Scene.Make<ResearchItem>(Scene.New("Chest", new Vector3(0, 0, -6)), r => { r.research = laser; r.researchTime = 2; });
 		});
 		robot.transform.position = new Vector3(0, 0.05f, -5);

@@ -146,6 +146,27 @@ public class FrontEndTests
 		}
 	}
 
+	// the map's research screen lists what resources buy; research unlocks what requires it
+	[Fact]
+	public void ResearchOnTheMapSpendsResourcesAndUnlocksTheNext()
+	{
+		using (Run run = new Run())
+		{
+			PlayerPrefs.SetInt("level-completed-Stage00", 1);
+			ResearchResourceManager.instance.AddResource(3);
+			run.Click("STORY");
+			run.Click("RESEARCH");
+			run.WaitFor("Laser (2)");
+			Assert.NotNull(run.Find("LOCKED"));
+			run.Click("RESEARCH");
+			run.WaitFor("RESOURCES: 1");
+			Assert.NotNull(run.Find("DONE"));
+			Assert.NotNull(run.Find("NEED 3"));
+			Assert.True(ResearchResourceManager.instance.IsResearched("laser mk1"));
+			Assert.Empty(Engine.exceptions);
+		}
+	}
+
 	[Fact]
 	public void TheMapReportsTheBestScoreOfTheLevelPlayedAndRanksItsLeaderboard()
 	{
