@@ -34,7 +34,7 @@ namespace UnityEngine
 	// No height map in this port: a terrain is flat at its transform's height.
 	public class Terrain : Behaviour
 	{
-		public float SampleHeight(Vector3 worldPosition) { return 0f; }
+		public float SampleHeight(Vector3 worldPosition) { return transform.position.y; }	// a flat terrain at its transform's height
 	}
 
 	public static class Physics

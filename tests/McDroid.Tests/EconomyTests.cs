@@ -581,4 +581,23 @@ public class EconomyTests
 		Assert.True(cheap.purchasedGeom.enabled && !cheap.costMesh.renderer.enabled);
 		NoErrors();
 	}
+
+	// scenery: a power cable between two posts sags, but not into the terrain under it
+	[Fact]
+	public void PowerCableHangsAboveTheTerrain()
+	{
+		PowerCable cable = null;
+		Scene.Load(() => cable = Scene.Make<PowerCable>(Scene.New("Cable", Vector3.zero), c =>
+		{
+			c.start = c.transform;
+			c.end = Scene.New("Post", new Vector3(20, 0, 0)).transform;
+			c.terrain = Scene.Make<Terrain>(Scene.New("Terrain", new Vector3(0, 1, 0)));
+			c.lineRenderer = Scene.Make<LineRenderer>(c.gameObject);
+		}));
+		Engine.Step();
+		var points = (System.Collections.Generic.List<Vector3>)typeof(LineRenderer).GetField("points", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(cable.lineRenderer);
+		Assert.Equal(6, points.Count);
+		Assert.All(points, p => Assert.Equal(1.4f, p.y, 3));
+		NoErrors();
+	}
 }
