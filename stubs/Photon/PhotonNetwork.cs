@@ -305,7 +305,6 @@ public static class PhotonNetwork
 	// --- stand-in only (tests and the host): the rest of the in-process cloud ---
 
 	// the room's buffered RPCs (what a joining client would get)
-	public static List<SentRPC> bufferedRPCs { get { return room != null ? room.buffered : new List<SentRPC>(); } }
 
 	// a remote player (whose client runs no code here) joins the current room: OnPhotonPlayerConnected a frame later
 	public static PhotonPlayer AddRemotePlayer(string name, Hashtable props = null)

@@ -10,14 +10,12 @@ public class PhotonViewID
 	// as PUN: the owner is the player whose ID is ID / 1000; 0 (and the stand-in's local range) means a scene view
 	internal int ownerId { get { return id >= PhotonNetwork.LOCAL_IDS ? 0 : id / PhotonNetwork.MAX_VIEW_IDS; } }
 	public PhotonPlayer owner { get { return PhotonNetwork.FindPlayer(ownerId); } }
-	public bool isMine { get { return PhotonNetwork.IsMine(ownerId); } }
 	public override string ToString() { return "(" + id + ")"; }
 }
 
 public class PhotonView : MonoBehaviour
 {
 	public int group;
-	public Component observed;
 	PhotonViewID _viewID;
 
 	public PhotonViewID viewID

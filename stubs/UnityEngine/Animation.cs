@@ -136,8 +136,6 @@ namespace UnityEngine {
 		}
 		// fades are not drawn: the faded-out states stop at once
 		public void CrossFade(string name) { Play(name); }
-		public void CrossFade(string name, float fadeLength) { Play(name); }
-		public void CrossFade(string name, float fadeLength, PlayMode mode) { Play(name, mode); }
 		public void Blend(string name) { Blend(name, 1f); }
 		public void Blend(string name, float targetWeight) { Blend(name, targetWeight, 0.3f); }
 		public void Blend(string name, float targetWeight, float fadeLength) {
@@ -160,10 +158,8 @@ namespace UnityEngine {
 			return s;
 		}
 		public AnimationState CrossFadeQueued(string name) { return PlayQueued(name); }
-		public AnimationState CrossFadeQueued(string name, float fadeLength) { return PlayQueued(name); }
 		public void Stop() { foreach (AnimationState s in States()) s.Stop(); }
 		public void Stop(string name) { AnimationState s = this[name]; if (s != null) s.Stop(); }
-		public void Rewind() { foreach (AnimationState s in States()) s.time = 0f; }
 		public void Rewind(string name) { AnimationState s = this[name]; if (s != null) s.time = 0f; }
 		// applies the current pose in Unity; there is no pose here
 		public void Sample() { States(); }

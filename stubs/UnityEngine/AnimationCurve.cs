@@ -20,20 +20,9 @@ namespace UnityEngine {
 		public Keyframe[] keys { get { return k.ToArray(); } set { k = new List<Keyframe>(value ?? new Keyframe[0]); k.Sort((a, b) => a.time.CompareTo(b.time)); } }
 		public int length { get { return k.Count; } }
 		public Keyframe this[int i] { get { return k[i]; } }
-		public int AddKey(Keyframe key) {
-			if (k.Exists(e => e.time == key.time)) return -1;
-			int i = 0;
-			while (i < k.Count && k[i].time < key.time) i++;
-			k.Insert(i, key);
-			return i;
-		}
-		public int AddKey(float time, float value) { return AddKey(new Keyframe(time, value)); }
 		public static AnimationCurve Linear(float t0, float v0, float t1, float v1) {
 			float s = t1 != t0 ? (v1 - v0) / (t1 - t0) : 0f;
 			return new AnimationCurve(new Keyframe(t0, v0, 0, s), new Keyframe(t1, v1, s, 0));
-		}
-		public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) {
-			return new AnimationCurve(new Keyframe(t0, v0, 0, 0), new Keyframe(t1, v1, 0, 0));
 		}
 		static float Wrap(float t, float a, float b, WrapMode m) {
 			float len = b - a;

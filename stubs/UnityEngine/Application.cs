@@ -1,4 +1,4 @@
-// Stand-in for Unity 4's UnityEngine.Application, Screen and Resources (engine not available here).
+// Stand-in for Unity 4's UnityEngine.Application and Screen (engine not available here).
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -20,9 +20,7 @@ namespace UnityEngine {
 		public static AsyncOperation LoadLevelAsync(string name) { return Engine.RequestLevel(name); }
 		public static AsyncOperation LoadLevelAsync(int index) { return Engine.RequestLevel(Engine.LevelName(index)); }
 		public static bool CanStreamedLevelBeLoaded(string name) { return Engine.LevelIndex(name) >= 0; }
-		public static bool CanStreamedLevelBeLoaded(int index) { return Engine.LevelName(index) != null; }
 		public static float GetStreamProgressForLevel(string name) { return CanStreamedLevelBeLoaded(name) ? 1f : 0f; }
-		public static float GetStreamProgressForLevel(int index) { return CanStreamedLevelBeLoaded(index) ? 1f : 0f; }
 
 		public static void Quit() { Engine.quitRequested = true; Debug.Log("Application.Quit"); }
 		public static void OpenURL(string url) { Engine.openedURLs.Add(url); Debug.Log("Application.OpenURL: " + url); }
@@ -69,12 +67,5 @@ namespace UnityEngine {
 		public static int height { get; set; } = 768;
 		public static bool fullScreen { get; set; }
 		public static float dpi { get; set; } = 96f;
-	}
-
-	// assets by path: the host (or Photon's Instantiate) registers them with Engine.RegisterResource
-	public static class Resources {
-		public static Object Load(string path) { Object o; return Engine.resources.TryGetValue(path, out o) ? o : null; }
-		public static Object Load(string path, Type systemTypeInstance) { Object o = Load(path); return systemTypeInstance.IsInstanceOfType(o) ? o : null; }
-		public static AsyncOperation UnloadUnusedAssets() { return new AsyncOperation { done = true }; }
 	}
 }

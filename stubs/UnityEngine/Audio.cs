@@ -60,11 +60,6 @@ namespace UnityEngine {
 			playing = true; paused = false; stamp = Now;
 		}
 		public void Stop() { playing = paused = false; pos = 0f; oneShotEnd = -1f; }
-		public void Pause() { if (Live() && !paused) { pos = Raw(); paused = true; } }
-		public void PlayOneShot(AudioClip c) { PlayOneShot(c, 1f); }
-		public void PlayOneShot(AudioClip c, float volumeScale) {
-			if (c != null) oneShotEnd = Mathf.Max(oneShotEnd, Now + c.length / Mathf.Max(Mathf.Abs(pitch), 0.01f));
-		}
 		// a temporary object at the point plays the clip and goes when it ends
 		public static void PlayClipAtPoint(AudioClip c, Vector3 position) { PlayClipAtPoint(c, position, 1f); }
 		public static void PlayClipAtPoint(AudioClip c, Vector3 position, float volume) {

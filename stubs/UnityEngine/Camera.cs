@@ -7,8 +7,6 @@ namespace UnityEngine {
 	public class Camera : Behaviour {
 		public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, orthographicSize = 5f, depth;
 		public bool orthographic;
-		public int cullingMask = -1;
-		public Color backgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
 		public Rect rect = new Rect(0, 0, 1, 1);
 		float aspectSet = -1f;
 
@@ -52,7 +50,6 @@ namespace UnityEngine {
 		public Vector3 ViewportToScreenPoint(Vector3 v) { Rect r = pixelRect; return new Vector3(r.x + v.x * r.width, r.y + v.y * r.height, v.z); }
 		public Vector3 ScreenToViewportPoint(Vector3 s) { Rect r = pixelRect; return new Vector3((s.x - r.x) / r.width, (s.y - r.y) / r.height, s.z); }
 		public Vector3 WorldToScreenPoint(Vector3 p) { return ViewportToScreenPoint(WorldToViewportPoint(p)); }
-		public Vector3 ScreenToWorldPoint(Vector3 s) { return ViewportToWorldPoint(ScreenToViewportPoint(s)); }
 		// from the near plane through the point
 		public Ray ViewportPointToRay(Vector3 v) {
 			Vector3 near = ViewportToWorldPoint(new Vector3(v.x, v.y, nearClipPlane));
@@ -66,7 +63,5 @@ namespace UnityEngine {
 	}
 
 	public class Light : Behaviour {
-		public Color color = Color.white;
-		public float intensity = 1f, range = 10f;
 	}
 }

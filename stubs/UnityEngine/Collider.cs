@@ -100,11 +100,6 @@ namespace UnityEngine
 		}
 
 		// speed in m/s on the ground plane (y ignored), gravity added while not grounded
-		public bool SimpleMove(Vector3 speed) {
-			fallSpeed = isGrounded ? 0 : fallSpeed + Physics.gravity.y * Time.deltaTime;
-			Move(new Vector3(speed.x, fallSpeed, speed.z) * Time.deltaTime);
-			return isGrounded;
-		}
 	}
 
 	// World-space core of a collider, see the top of this file.

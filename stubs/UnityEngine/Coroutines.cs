@@ -29,8 +29,6 @@ namespace UnityEngine {
 		internal bool done;
 		public bool isDone { get { return done; } }
 		public float progress { get { return done ? 1f : 0f; } }
-		public int priority { get; set; }
-		public bool allowSceneActivation { get; set; } = true;
 		bool IYieldWait.keepWaiting { get { return !done; } }
 	}
 }

@@ -20,7 +20,6 @@ namespace UnityEngine {
 		internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
 		internal static readonly List<Timer> timers = new List<Timer>();
 		internal static readonly List<KeyValuePair<Object, double>> doomed = new List<KeyValuePair<Object, double>>();
-		internal static readonly Dictionary<string, Object> resources = new Dictionary<string, Object>();
 		static readonly Dictionary<string, Action> builds = new Dictionary<string, Action>();
 		static readonly List<string> extraLevels = new List<string>();
 		static string pendingLevel;
@@ -68,7 +67,6 @@ namespace UnityEngine {
 			builds[name] = build;
 			if (LevelIndex(name) < 0) extraLevels.Add(name);
 		}
-		public static void RegisterResource(string path, Object asset) { resources[path] = asset; }
 		// turns a GameObject hierarchy into a prefab asset: out of the scene, no lifecycle, Instantiate makes live copies.
 		// Make it a prefab before adding components (or build it inactive), so that their Awake does not run.
 		public static GameObject Prefab(GameObject g) {
@@ -88,7 +86,7 @@ namespace UnityEngine {
 		public static void Reset() {
 			foreach (GameObject g in objects.ToArray()) if ((object)g.transform.parentT == null) DestroyNow(g);
 			objects.Clear(); behaviours.Clear(); coroutines.Clear(); timers.Clear(); doomed.Clear();
-			builds.Clear(); extraLevels.Clear(); resources.Clear(); pendingLevel = null; pendingOps.Clear();
+			builds.Clear(); extraLevels.Clear(); pendingLevel = null; pendingOps.Clear();
 			Time.Reset(); Application.loadedLevel = 0; Application.loadedLevelName = LevelName(0) ?? "";
 			quitRequested = quitSent = false;
 			Screen.width = 1024; Screen.height = 768; Screen.fullScreen = false;

@@ -133,44 +133,9 @@ namespace UnityEngine {
 		public static bool Button(Rect r, GUIContent content, GUIStyle style) { TakeName(); return Hit(Record("Button", r, Text(content))); }
 
 		// held: true every frame the mouse button is down over it
-		public static bool RepeatButton(Rect r, string text) { return RepeatButton(r, new GUIContent(text), skin.button); }
-		public static bool RepeatButton(Rect r, GUIContent content, GUIStyle style) {
-			TakeName();
-			Rect s = Record("RepeatButton", r, Text(content));
-			if (Hit(s)) return true;
-			return enabled && Input.GetMouseButton(0) && s.Contains(Input.guiMouse);
-		}
-
-		public static bool Toggle(Rect r, bool value, string text) { return Toggle(r, value, new GUIContent(text), skin.toggle); }
-		public static bool Toggle(Rect r, bool value, Texture image) { return Toggle(r, value, new GUIContent(image), skin.toggle); }
-		public static bool Toggle(Rect r, bool value, GUIContent content) { return Toggle(r, value, content, skin.toggle); }
-		public static bool Toggle(Rect r, bool value, string text, GUIStyle style) { return Toggle(r, value, new GUIContent(text), style); }
-		public static bool Toggle(Rect r, bool value, GUIContent content, GUIStyle style) {
-			TakeName();
-			if (!Hit(Record("Toggle", r, (value ? "[x] " : "[ ] ") + Text(content)))) return value;
-			changed = true;
-			return !value;
-		}
-
-		public static float HorizontalSlider(Rect r, float value, float left, float right) { return HorizontalSlider(r, value, left, right, skin.horizontalSlider, skin.horizontalSliderThumb); }
-		public static float HorizontalSlider(Rect r, float value, float left, float right, GUIStyle slider, GUIStyle thumb) {
-			TakeName();
-			Vector2? p = click;
-			Rect s = Record("HorizontalSlider", r, value.ToString());
-			if (!Hit(s)) return value;
-			changed = true;
-			return Mathf.Lerp(left, right, (p.Value.x - s.x) / s.width);
-		}
 
 		public static string TextField(Rect r, string text) { return Field("TextField", r, text, -1, skin.textField, false, '\0'); }
-		public static string TextField(Rect r, string text, int maxLength) { return Field("TextField", r, text, maxLength, skin.textField, false, '\0'); }
-		public static string TextField(Rect r, string text, GUIStyle style) { return Field("TextField", r, text, -1, style, false, '\0'); }
-		public static string TextField(Rect r, string text, int maxLength, GUIStyle style) { return Field("TextField", r, text, maxLength, style, false, '\0'); }
 		public static string PasswordField(Rect r, string password, char mask) { return Field("PasswordField", r, password, -1, skin.textField, false, mask); }
-		public static string PasswordField(Rect r, string password, char mask, int maxLength) { return Field("PasswordField", r, password, maxLength, skin.textField, false, mask); }
-		public static string PasswordField(Rect r, string password, char mask, GUIStyle style) { return Field("PasswordField", r, password, -1, style, false, mask); }
-		public static string TextArea(Rect r, string text) { return Field("TextArea", r, text, -1, skin.textArea, true, '\0'); }
-		public static string TextArea(Rect r, string text, GUIStyle style) { return Field("TextArea", r, text, -1, style, true, '\0'); }
 
 		// unnamed fields are known by their order among the frame's fields (prefix \u0001)
 		static string Field(string kind, Rect r, string text, int maxLength, GUIStyle style, bool multiline, char mask) {
@@ -200,7 +165,6 @@ namespace UnityEngine {
 
 		public static void SetNextControlName(string name) { nextName = name; }
 		public static void FocusControl(string name) { focused = name; focusSeen = true; }
-		public static string GetNameOfFocusedControl() { return focused == null || focused.StartsWith("\u0001") ? "" : focused; }
 
 		public static void DrawTexture(Rect r, Texture image) { DrawTexture(r, image, ScaleMode.StretchToFill, true, 0f); }
 		public static void DrawTexture(Rect r, Texture image, ScaleMode scaleMode) { DrawTexture(r, image, scaleMode, true, 0f); }
@@ -213,13 +177,6 @@ namespace UnityEngine {
 			Record("Texture", r, image != null ? image.name : "");
 		}
 
-		public static void BeginGroup(Rect r) { BeginGroup(r, GUIContent.none, GUIStyle.none); }
-		public static void BeginGroup(Rect r, GUIStyle style) { BeginGroup(r, GUIContent.none, style); }
-		public static void BeginGroup(Rect r, GUIContent content, GUIStyle style) {
-			if (content != null && (!string.IsNullOrEmpty(content.text) || content.image != null)) Record("Group", r, Text(content));
-			groups.Add(new Vector2(r.x, r.y));
-		}
-		public static void EndGroup() { if (groups.Count > 0) groups.RemoveAt(groups.Count - 1); }
 	}
 
 	public static class GUIUtility {

@@ -15,8 +15,6 @@ namespace UnityEngine {
 		public Vector2 delta;
 		// in the GUI space of the control being drawn (GUI.matrix and groups undone)
 		public Vector2 mousePosition { get { return GUI.ToLocal(Input.guiMouse); } }
-		public bool isMouse { get { return type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseDrag || type == EventType.MouseMove; } }
-		public bool isKey { get { return type == EventType.KeyDown || type == EventType.KeyUp; } }
 
 		// a used event no longer reaches other controls: the frame's click is gone
 		public void Use() { type = EventType.Used; GUI.UseClick(); }

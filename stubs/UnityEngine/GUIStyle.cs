@@ -13,7 +13,6 @@ namespace UnityEngine {
 	public class GUIContent {
 		public string text = "", tooltip = "";
 		public Texture image;
-		public static GUIContent none { get { return new GUIContent(); } }
 		public GUIContent() { }
 		public GUIContent(string text) { this.text = text ?? ""; }
 		public GUIContent(Texture image) { this.image = image; }
@@ -53,32 +52,10 @@ namespace UnityEngine {
 		}
 		static GUIStyleState Copy(GUIStyleState s) { return new GUIStyleState { textColor = s.textColor, background = s.background }; }
 
-		public static GUIStyle none { get { return new GUIStyle(); } }
 		public static implicit operator GUIStyle(string name) { return GUI.skin.GetStyle(name); }
 
 		// estimate: a character is 0.6 of the font size wide, a line 1.2 of it high (font size 0 = 13)
 		int size { get { return fontSize > 0 ? fontSize : 13; } }
-		public float lineHeight { get { return Mathf.Round(size * 1.2f); } }
-
-		public Vector2 CalcSize(GUIContent content) {
-			string t = content != null ? content.text ?? "" : "";
-			float w = 0; int lines = 1, len = 0;
-			foreach (char c in t) {
-				if (c == '\n') { lines++; len = 0; continue; }
-				len++; w = Mathf.Max(w, len * size * 0.6f);
-			}
-			if (content != null && content.image != null) { w += content.image.width; return new Vector2(fixedWidth > 0 ? fixedWidth : w, fixedHeight > 0 ? fixedHeight : Mathf.Max(lines * lineHeight, content.image.height)); }
-			return new Vector2(fixedWidth > 0 ? fixedWidth : Mathf.Ceil(w), fixedHeight > 0 ? fixedHeight : lines * lineHeight);
-		}
-
-		public float CalcHeight(GUIContent content, float width) {
-			if (fixedHeight > 0) return fixedHeight;
-			string t = content != null ? content.text ?? "" : "";
-			int perLine = Math.Max(1, (int)(width / (size * 0.6f)));
-			int lines = 0;
-			foreach (string line in t.Split('\n')) lines += wordWrap ? Math.Max(1, (line.Length + perLine - 1) / perLine) : 1;
-			return lines * lineHeight;
-		}
 
 		public override string ToString() { return name; }
 	}
@@ -111,7 +88,5 @@ namespace UnityEngine {
 namespace UnityEngine {
 	public class RectOffset {
 		public int left, right, top, bottom;
-		public int horizontal { get { return left + right; } }
-		public int vertical { get { return top + bottom; } }
 	}
 }

@@ -38,7 +38,6 @@ namespace UnityEngine {
 			_active = value;
 			if (was != activeInHierarchy) Engine.ActivationChanged(this);
 		}
-		public bool CompareTag(string tag) { return this.tag == tag; }
 
 		public Component AddComponent(Type type) {
 			if (type == typeof(Transform)) return _transform;
@@ -69,15 +68,6 @@ namespace UnityEngine {
 		public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) { return Collect(type, true, includeInactive, false).ToArray(); }
 		public T[] GetComponentsInChildren<T>() where T : Component { return GetComponentsInChildren<T>(false); }
 		public T[] GetComponentsInChildren<T>(bool includeInactive) where T : Component { return Collect(typeof(T), true, includeInactive, false).ConvertAll(c => (T)c).ToArray(); }
-		public Component GetComponentInParent(Type type) {
-			for (Transform t = _transform; (object)t != null; t = t.parentT) {
-				if (!t.gameObject.activeSelf) continue;
-				Component c = t.gameObject.GetComponent(type);
-				if (c != null) return c;
-			}
-			return null;
-		}
-		public T GetComponentInParent<T>() where T : Component { return (T)GetComponentInParent(typeof(T)); }
 
 		// depth first; without includeInactive a GameObject that is not activeSelf is skipped with its children
 		List<Component> Collect(Type type, bool children, bool includeInactive, bool first) {
@@ -105,9 +95,6 @@ namespace UnityEngine {
 		public void BroadcastMessage(string methodName) { Engine.Send(this, methodName, null, SendMessageOptions.RequireReceiver, 1); }
 		public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options = SendMessageOptions.RequireReceiver) { Engine.Send(this, methodName, parameter, options, 1); }
 		public void BroadcastMessage(string methodName, SendMessageOptions options) { Engine.Send(this, methodName, null, options, 1); }
-		public void SendMessageUpwards(string methodName) { Engine.Send(this, methodName, null, SendMessageOptions.RequireReceiver, -1); }
-		public void SendMessageUpwards(string methodName, object value, SendMessageOptions options = SendMessageOptions.RequireReceiver) { Engine.Send(this, methodName, value, options, -1); }
-		public void SendMessageUpwards(string methodName, SendMessageOptions options) { Engine.Send(this, methodName, null, options, -1); }
 
 		public static GameObject Find(string name) {
 			string[] path = name.Trim('/').Split('/');
@@ -122,8 +109,6 @@ namespace UnityEngine {
 			}
 			return null;
 		}
-		public static GameObject FindWithTag(string tag) { return FindGameObjectWithTag(tag); }
-		public static GameObject FindGameObjectWithTag(string tag) { GameObject[] a = FindGameObjectsWithTag(tag); return a.Length > 0 ? a[0] : null; }
 		public static GameObject[] FindGameObjectsWithTag(string tag) {
 			return Engine.objects.FindAll(g => !g.destroyed && g.tag == tag && g.activeInHierarchy).ToArray();
 		}

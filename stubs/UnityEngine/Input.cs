@@ -109,8 +109,6 @@ namespace UnityEngine {
 		public static bool GetKey(KeyCode k) { return down.Contains(k) || held.ContainsKey(k); }
 		public static bool GetKeyDown(KeyCode k) { return down.Contains(k); }
 		public static bool GetKeyUp(KeyCode k) { return up.Contains(k); }
-		public static bool GetKey(string name) { return GetKey(KeyOf(name)); }
-		public static bool GetKeyDown(string name) { return GetKeyDown(KeyOf(name)); }
 		public static bool GetKeyUp(string name) { return GetKeyUp(KeyOf(name)); }
 
 		// virtual buttons from the project's input settings (button -> key name)
@@ -119,9 +117,7 @@ namespace UnityEngine {
 			if (!ProjectSettings.buttons.TryGetValue(button, out key)) throw new ArgumentException("Input Button " + button + " is not setup.");
 			return KeyOf(key);
 		}
-		public static bool GetButton(string button) { return GetKey(ButtonKey(button)); }
 		public static bool GetButtonDown(string button) { return GetKeyDown(ButtonKey(button)); }
-		public static bool GetButtonUp(string button) { return GetKeyUp(ButtonKey(button)); }
 
 		public static bool GetMouseButton(int b) { return GetKey(KeyCode.Mouse0 + b); }
 		public static bool GetMouseButtonDown(int b) { return GetKeyDown(KeyCode.Mouse0 + b); }
@@ -142,10 +138,6 @@ namespace UnityEngine {
 		}
 		public static float GetAxis(string axis) { return GetAxisRaw(axis); }
 		static float Dir(KeyCode a, KeyCode b) { return GetKey(a) || GetKey(b) ? 1f : 0f; }
-
-		public static bool anyKey { get { return down.Count > 0 || held.Count > 0; } }
-		public static bool anyKeyDown { get { return down.Count > 0; } }
-		public static string inputString { get { return typedThisFrame; } }
 
 		public static Touch[] touches { get { return (Touch[])touching.Clone(); } }
 		public static int touchCount { get { return touching.Length; } }

@@ -31,7 +31,6 @@ namespace UnityEngine {
 		public Vector4 GetColumn(int c) { return new Vector4(this[0, c], this[1, c], this[2, c], this[3, c]); }
 		public Vector4 GetRow(int r) { return new Vector4(this[r, 0], this[r, 1], this[r, 2], this[r, 3]); }
 		public void SetColumn(int c, Vector4 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; this[3, c] = v.w; }
-		public static Matrix4x4 Scale(Vector3 s) { Matrix4x4 m = identity; m.m00 = s.x; m.m11 = s.y; m.m22 = s.z; return m; }
 		public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) {
 			Matrix4x4 m = identity;
 			m.SetColumn(0, (Vector4)(q * new Vector3(s.x, 0, 0)));
@@ -59,12 +58,7 @@ namespace UnityEngine {
 				return m;
 			}
 		}
-		public Vector3 MultiplyPoint(Vector3 p) {
-			Vector4 v = this * new Vector4(p.x, p.y, p.z, 1f);
-			return v.w != 0f ? new Vector3(v.x / v.w, v.y / v.w, v.z / v.w) : (Vector3)v;
-		}
 		public Vector3 MultiplyPoint3x4(Vector3 p) { return this * new Vector4(p.x, p.y, p.z, 1f); }
-		public Vector3 MultiplyVector(Vector3 p) { return this * new Vector4(p.x, p.y, p.z, 0f); }
 		public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) {
 			Matrix4x4 m = new Matrix4x4();
 			for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) m[r, c] = a[r, 0] * b[0, c] + a[r, 1] * b[1, c] + a[r, 2] * b[2, c] + a[r, 3] * b[3, c];

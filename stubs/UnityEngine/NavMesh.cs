@@ -75,7 +75,6 @@ namespace UnityEngine
 		Vector3 nextPosition { get { return updatePosition || !simValid ? transform.position : simPos; } }	// the agent's own position when it does not move the transform
 		public Vector3 destination { get { return _hasPath ? dest : nextPosition; } set { SetDestination(value); } }
 		public bool SetDestination(Vector3 target) { dest = target; _hasPath = true; return true; }
-		public bool hasPath { get { return _hasPath; } }
 		public bool pathPending { get { return false; } }	// straight paths are ready at once
 		public NavMeshPathStatus pathStatus { get { return _hasPath ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathInvalid; } }
 		public Vector3 pathEndPosition { get { return destination; } }
@@ -87,7 +86,6 @@ namespace UnityEngine
 		public void Stop() { Stop(false); }
 		public void Stop(bool stopUpdates) { stopped = true; if (stopUpdates) vel = Vector3.zero; }
 		public void Resume() { stopped = false; }
-		public bool Warp(Vector3 position) { transform.position = position; simPos = position; _hasPath = false; vel = Vector3.zero; return true; }
 
 		static Vector3 Flat(Vector3 v) { v.y = 0; return v; }
 

@@ -23,7 +23,6 @@ namespace UnityEngine {
 			public Color32 color;
 		}
 		public float duration = 5f, startLifetime = 5f, startDelay, startSpeed = 5f, startSize = 1f;
-		public Color startColor = Color.white;
 		public bool loop = true, playOnAwake = true;
 		public int maxParticles = 1000;
 		float _rate = 10f;
@@ -69,11 +68,6 @@ namespace UnityEngine {
 			// a finished one-shot system starts over
 			if (!isPlaying) { playing = true; playStart = Now; if (_emission) flow.Begin(Now + startDelay, _rate); }
 			if (withChildren) foreach (ParticleSystem p in Children()) p.Play(false);
-		}
-		public void Stop() { Stop(true); }
-		public void Stop(bool withChildren) {
-			begun = true; playing = false; flow.End(Now);
-			if (withChildren) foreach (ParticleSystem p in Children()) p.Stop(false);
 		}
 		public void Clear() { Clear(true); }
 		public void Clear(bool withChildren) {

@@ -12,7 +12,6 @@ namespace UnityEngine
 		public float distance;
 		public Collider collider;
 		public Transform transform { get { return collider != null ? collider.transform : null; } }
-		public Rigidbody rigidbody { get { return collider != null ? collider.attachedRigidbody : null; } }
 	}
 
 	public struct ContactPoint
@@ -27,8 +26,6 @@ namespace UnityEngine
 		public Vector3 relativeVelocity;
 		public ContactPoint[] contacts;
 		public GameObject gameObject { get { return collider.gameObject; } }
-		public Transform transform { get { return collider.transform; } }
-		public Rigidbody rigidbody { get { return collider.attachedRigidbody; } }
 	}
 
 	// No height map in this port: a terrain is flat at its transform's height.
@@ -46,14 +43,7 @@ namespace UnityEngine
 		static HashSet<(Collider, Collider)> triggerPairs = new HashSet<(Collider, Collider)>(), collisionPairs = new HashSet<(Collider, Collider)>();
 		static Physics() { Engine.OnReset += () => { layerIgnores = new int[32]; pairIgnores.Clear(); triggerPairs.Clear(); collisionPairs.Clear(); gravity = new Vector3(0, -9.81f, 0); }; }
 
-		public static void IgnoreLayerCollision(int a, int b, bool ignore = true) {
-			if (ignore) { layerIgnores[a] |= 1 << b; layerIgnores[b] |= 1 << a; }
-			else { layerIgnores[a] &= ~(1 << b); layerIgnores[b] &= ~(1 << a); }
-		}
 		public static bool GetIgnoreLayerCollision(int a, int b) { return (layerIgnores[a] & (1 << b)) != 0; }
-		public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) {
-			if (ignore) pairIgnores.Add((a, b)); else { pairIgnores.Remove((a, b)); pairIgnores.Remove((b, a)); }
-		}
 		internal static bool Ignored(Collider a, Collider b) {
 			return GetIgnoreLayerCollision(a.gameObject.layer, b.gameObject.layer) || pairIgnores.Contains((a, b)) || pairIgnores.Contains((b, a));
 		}
@@ -67,8 +57,6 @@ namespace UnityEngine
 			hit = all.Count > 0 ? all[0] : new RaycastHit();
 			return all.Count > 0;
 		}
-		public static RaycastHit[] RaycastAll(Ray ray, float distance = Mathf.Infinity, int layerMask = DefaultRaycastLayers) { return Cast(ray.origin, ray.direction, distance, layerMask).ToArray(); }
-		public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers) { RaycastHit h; return Raycast(start, end - start, out h, (end - start).magnitude, layerMask); }
 
 		// every enabled collider (triggers too) on a layer in the mask that the ray enters within distance, nearest first
 		static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float distance, int layerMask) {

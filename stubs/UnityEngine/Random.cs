@@ -3,7 +3,6 @@ namespace UnityEngine {
 	public static class Random {
 		static System.Random rng = new System.Random();
 		static int s;
-		public static int seed { get { return s; } set { s = value; rng = new System.Random(value); } }
 		// [0, 1], both ends included
 		public static float value { get { return rng.Next(0x1000001) / (float)0x1000000; } }
 		public static float Range(float min, float max) { return min + (max - min) * value; }
@@ -17,14 +16,6 @@ namespace UnityEngine {
 		}
 		public static Vector3 onUnitSphere {
 			get { Vector3 v; do v = insideUnitSphere; while (v.sqrMagnitude < 1e-4f); return v.normalized; }
-		}
-		public static Quaternion rotation {
-			get {
-				Vector4 v;
-				do v = new Vector4(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (Vector4.Dot(v, v) > 1f || Vector4.Dot(v, v) < 1e-4f);
-				v = v / v.magnitude;
-				return new Quaternion(v.x, v.y, v.z, v.w);
-			}
 		}
 	}
 }

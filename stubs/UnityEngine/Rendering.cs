@@ -56,8 +56,6 @@ namespace UnityEngine {
 			if (index < 0 || index >= points.Count) throw new IndexOutOfRangeException("LineRenderer.SetPosition index out of bounds");
 			points[index] = position;
 		}
-		public Vector3 GetPosition(int index) { return points[index]; }
-		public int vertexCount { get { return points.Count; } }
 		public void SetWidth(float start, float end) { startWidth = start; endWidth = end; }
 	}
 
@@ -122,11 +120,7 @@ namespace UnityEngine {
 			pixels = new Color[w * h];
 			Array.Copy(colors, pixels, pixels.Length);
 		}
-		public Color[] GetPixels() { return (Color[])Pixels().Clone(); }
-		public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < w && y < h) Pixels()[y * w + x] = c; }
-		public Color GetPixel(int x, int y) { return Pixels()[Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1)]; }
 		// uploads to the graphics card in Unity; nothing to upload here
-		public void Apply() { Apply(true); }
 		public void Apply(bool updateMipmaps) { Pixels(); }
 	}
 
@@ -138,7 +132,6 @@ namespace UnityEngine {
 	public class TextMesh : Component {
 		public string text = "";
 		public Font font;
-		public Color color = Color.white;
 	}
 
 	// gizmos show only in Unity's editor; the colour is kept and shapes are only counted

@@ -26,8 +26,6 @@ namespace UnityEngine
 		public void Sleep() { sleeping = true; _velocity = _angularVelocity = Vector3.zero; }
 		public void WakeUp() { sleeping = false; }
 		public bool IsSleeping() { return sleeping; }
-		public void MovePosition(Vector3 p) { transform.position = p; }
-		public void MoveRotation(Quaternion q) { transform.rotation = q; }
 
 		public void AddForce(Vector3 f) { AddForce(f, ForceMode.Force); }
 		public void AddForce(Vector3 f, ForceMode mode) {
@@ -57,14 +55,6 @@ namespace UnityEngine
 			AddTorque(Vector3.Cross(p - transform.TransformPoint(centerOfMass), f), mode);
 		}
 		// force fades linearly to 0 at radius; upwardsModifier lowers the explosion point
-		public void AddExplosionForce(float f, Vector3 at, float radius) { AddExplosionForce(f, at, radius, 0, ForceMode.Force); }
-		public void AddExplosionForce(float f, Vector3 at, float radius, float upwardsModifier) { AddExplosionForce(f, at, radius, upwardsModifier, ForceMode.Force); }
-		public void AddExplosionForce(float f, Vector3 at, float radius, float upwardsModifier, ForceMode mode) {
-			Vector3 d = transform.position - (at - Vector3.up * upwardsModifier);
-			float dist = d.magnitude;
-			if (radius > 0 && dist > radius) return;
-			AddForce(d.normalized * f * (radius > 0 ? 1 - dist / radius : 1), mode);
-		}
 
 		// one fixed step of motion (Physics.Simulate)
 		internal void Integrate(float dt) {

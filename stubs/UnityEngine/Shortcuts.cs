@@ -6,20 +6,10 @@ namespace UnityEngine {
 		public Rigidbody rigidbody { get { return go.GetComponent<Rigidbody>(); } }
 		public AudioSource audio { get { return go.GetComponent<AudioSource>(); } }
 		public Animation animation { get { return go.GetComponent<Animation>(); } }
-		public Camera camera { get { return go.GetComponent<Camera>(); } }
-		public Light light { get { return go.GetComponent<Light>(); } }
 		public ParticleSystem particleSystem { get { return go.GetComponent<ParticleSystem>(); } }
 		public ParticleEmitter particleEmitter { get { return go.GetComponent<ParticleEmitter>(); } }
 	}
 	public sealed partial class GameObject {
-		public Renderer renderer { get { return GetComponent<Renderer>(); } }
-		public Collider collider { get { return GetComponent<Collider>(); } }
 		public Rigidbody rigidbody { get { return GetComponent<Rigidbody>(); } }
-		public AudioSource audio { get { return GetComponent<AudioSource>(); } }
-		public Animation animation { get { return GetComponent<Animation>(); } }
-		public Camera camera { get { return GetComponent<Camera>(); } }
-		public Light light { get { return GetComponent<Light>(); } }
-		public ParticleSystem particleSystem { get { return GetComponent<ParticleSystem>(); } }
-		public ParticleEmitter particleEmitter { get { return GetComponent<ParticleEmitter>(); } }
 	}
 }

@@ -8,7 +8,6 @@ namespace UnityEngine {
 		public static float time { get { return (float)(inFixed ? fixedT : t); } }
 		public static float deltaTime { get { return inFixed ? fixedDeltaTime : (float)dt; } }
 		public static float smoothDeltaTime { get { return deltaTime; } }
-		public static float fixedTime { get { return (float)fixedT; } }
 		public static float fixedDeltaTime { get; set; } = 0.02f;
 		public static float timeScale { get { return scale; } set { scale = value < 0f ? 0f : value; } }
 		public static float realtimeSinceStartup { get { return (float)realT; } }

@@ -38,7 +38,7 @@ public class EconomyTests
 	}
 
 	// pickups shown in a robot's sockets
-	static int Carried(Transform[] sockets) { return sockets.Count(t => t.childCount > 0); }
+	static int Carried(Transform[] sockets) { return sockets.Count(t => t.Cast<Transform>().Any()); }
 
 	// besides Scene's level: the shop, the shuttle's beam origin, the robot's scoops
 	static void Economy(params Shop.Category[] categories)

@@ -317,11 +317,11 @@ public class HudTests
 		prefab.GetComponent<AudioSource>().clip = AudioClip.Create("bang", 22050, 1, 44100, false, false);
 		prefab.GetComponent<AutoDestroy>().timeToLive = 1;
 		GameObject a = RecycleManager.instance.InstantiateGameObject(prefab, Vector3.zero, Quaternion.identity);
-		Assert.True(a.audio.isPlaying);
+		Assert.True(a.GetComponent<AudioSource>().isPlaying);
 		Engine.Step(70);
 		Assert.False(a.activeSelf);
 		Assert.Same(a, RecycleManager.instance.InstantiateGameObject(prefab, Vector3.zero, Quaternion.identity));
-		Assert.True(a.audio.isPlaying);
+		Assert.True(a.GetComponent<AudioSource>().isPlaying);
 		Assert.Empty(Engine.exceptions);
 	}
 
