@@ -1,7 +1,7 @@
 // Stand-in for Unity 4's UnityEngine.GUI and GUIUtility (engine not available here).
 // Immediate-mode controls are not drawn: each is recorded into Engine.drawn with its screen rect
 // (GUI.matrix and groups applied). Clicks: a fed click is taken by the first clickable control
-// (Button, RepeatButton, Toggle, TextField, slider) drawn that frame whose screen rect holds the point.
+// (Button, TextField, PasswordField) drawn that frame whose screen rect holds the point.
 // Focus: the text field last clicked or named by FocusControl; typed text goes to it, or to the
 // next text field drawn when none is focused.
 using System.Collections.Generic;
