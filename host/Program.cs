@@ -89,6 +89,10 @@ public static class Game
 			map.coopLevels = new[] {
 				Level("Stage10", "Co-op Outpost", "Hold the outpost together."),
 				Level("Stage101", "Co-op Siege", "Survive every wave together.") };
+			//research names as the turrets' researchName
+			map.research = new[] {
+				new CampaignMap.ResearchOption { name = "laser mk1", title = "Laser", cost = 2, requires = "" },
+				new CampaignMap.ResearchOption { name = "laser mk2", title = "Laser Mk2", cost = 4, requires = "laser mk1" } };
 		});
 		Make<ObjectManager>(New("ObjectManager", Vector3.zero), o =>
 		{
@@ -112,6 +116,18 @@ public static class Game
 				ring.transform.parent = h.transform;
 				h.targetRenderer = ring.AddComponent<MeshRenderer>();
 			});
+			//a pickup that fails to land stays where it is; the seed that plants and monsters drop; a research chest's blueprint
+			o.pickupFailCurveX = o.pickupFailCurveY = o.pickupFailCurveZ = AnimationCurve.Linear(0, 0, 0.5f, 0);
+			o.seedObject = Asset<Pickup>("Seed", p =>
+			{
+				p.gameObject.layer = LayerMask.NameToLayer("SEED");
+				p.gameObject.AddComponent<Rigidbody>();
+				p.gameObject.AddComponent<SphereCollider>().radius = 0.25f;
+				p.gameObject.AddComponent<PhotonView>();
+				p.pickupType = Pickup.PickupType.SEED;
+				p.gfxPrefab = Asset<PickupGFX>("Seed look", g => g.type = Pickup.PickupType.SEED).gameObject;
+			}).gameObject;
+			o.researchBlueprintPickupPrefab = Asset<PickupResearchBlueprint>("Blueprint", null);
 		});
 		Make<Interaction>(New("Interaction", Vector3.zero), i =>
 		{
@@ -120,6 +136,7 @@ public static class Game
 			i.touchMoveMask = ground;
 			i.touchInteractionMask = ~(ground | player | 1 << LayerMask.NameToLayer("Ignore Raycast"));
 			i.notPlayerMask = ~player;
+			i.touchOffsetPoints = new[] { Vector2.zero };	//a touch picks what is right under the finger
 		});
 		//3D buttons sit on the layer that the click on the world leaves out
 		Make<MechanicalGUIManager>(New("MechanicalGUIManager", Vector3.zero), m => { m.mechanicalGUIMask = 1 << LayerMask.NameToLayer("Ignore Raycast"); });
@@ -259,7 +276,7 @@ public static class Game
 		});
 	}
 
-	// one input line: click X Y, key NAME [FRAMES HELD], type TEXT, frames N, screen; false on quit
+	// one input line: click X Y, move X Y, touch X Y [FRAMES HELD], scroll N, key NAME [FRAMES HELD], type TEXT, frames N, screen; false on quit
 	public static bool Command(string line, System.IO.TextWriter output)
 	{
 		string[] part = line.Trim().Split(new[] { ' ' }, 2);
@@ -267,9 +284,15 @@ public static class Game
 		switch (part[0])
 		{
 			case "click":
+			case "move":
+			case "touch":
 				string[] xy = rest.Split(' ');
-				Engine.Click(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture));
+				float x = float.Parse(xy[0], CultureInfo.InvariantCulture), y = float.Parse(xy[1], CultureInfo.InvariantCulture);
+				if (part[0] == "click") Engine.Click(x, y);
+				else if (part[0] == "move") Engine.Move(x, y);
+				else Engine.Touch(x, y, xy.Length > 2 ? int.Parse(xy[2]) : 1);
 				break;
+			case "scroll": Engine.Scroll(float.Parse(rest, CultureInfo.InvariantCulture)); break;
 			case "key":
 				string[] key = rest.Split(' ');
 				if (key.Length > 1) Engine.Key(key[0], int.Parse(key[1])); else Engine.Key(rest);

@@ -249,12 +249,7 @@ public static class PhotonNetwork
 		sentRPCs.Add(s);
 		bool toSelf = to != null ? to == player
 			: target == PhotonTargets.All || target == PhotonTargets.AllBuffered || (target == PhotonTargets.MasterClient && isMasterClient);
-		if (room != null)
-		{
-			if (target == PhotonTargets.AllBuffered || target == PhotonTargets.OthersBuffered) room.buffered.Add(s);
-			// a remote client runs its own code; modelled: NetworkManager.RPCKick makes the kicked client leave the room
-			if (to != null && !toSelf && room.players.Contains(to) && method == "RPCKick") RemoveRemotePlayer(to);
-		}
+		if (room != null && (target == PhotonTargets.AllBuffered || target == PhotonTargets.OthersBuffered)) room.buffered.Add(s);
 		if (toSelf) Execute(view, method, args, player);
 	}
 
@@ -310,7 +305,6 @@ public static class PhotonNetwork
 	// --- stand-in only (tests and the host): the rest of the in-process cloud ---
 
 	// the room's buffered RPCs (what a joining client would get)
-	public static List<SentRPC> bufferedRPCs { get { return room != null ? room.buffered : new List<SentRPC>(); } }
 
 	// a remote player (whose client runs no code here) joins the current room: OnPhotonPlayerConnected a frame later
 	public static PhotonPlayer AddRemotePlayer(string name, Hashtable props = null)

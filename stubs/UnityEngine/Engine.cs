@@ -11,6 +11,7 @@ namespace UnityEngine {
 		public static event Action OnFrame;
 		public static bool quitRequested;
 		public static string dataFolder = Environment.GetEnvironmentVariable("MCDROID_DATA") ?? "mcdroid-data";
+		public static RuntimePlatform platform = Enum.Parse<RuntimePlatform>(Environment.GetEnvironmentVariable("MCDROID_PLATFORM") ?? "WindowsPlayer");	// Application.platform
 		public static readonly List<string> openedURLs = new List<string>();   // Application.OpenURL calls
 		public static readonly List<Exception> exceptions = new List<Exception>();   // exceptions thrown by game callbacks (logged, not rethrown)
 
@@ -19,12 +20,11 @@ namespace UnityEngine {
 		internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
 		internal static readonly List<Timer> timers = new List<Timer>();
 		internal static readonly List<KeyValuePair<Object, double>> doomed = new List<KeyValuePair<Object, double>>();
-		internal static readonly Dictionary<string, Object> resources = new Dictionary<string, Object>();
 		static readonly Dictionary<string, Action> builds = new Dictionary<string, Action>();
 		static readonly List<string> extraLevels = new List<string>();
 		static string pendingLevel;
 		static readonly List<AsyncOperation> pendingOps = new List<AsyncOperation>();
-		static bool quitSent;
+		static bool quitSent, building;	// building: a level's build is running, its objects wake after it
 
 		internal sealed class Timer { public MonoBehaviour owner; public string name; public double due; public float rate; public bool dead; }
 		internal sealed class Hooks { public MethodInfo Awake, OnEnable, OnDisable, Start, Update, FixedUpdate, LateUpdate, OnGUI, OnDestroy; }
@@ -67,7 +67,6 @@ namespace UnityEngine {
 			builds[name] = build;
 			if (LevelIndex(name) < 0) extraLevels.Add(name);
 		}
-		public static void RegisterResource(string path, Object asset) { resources[path] = asset; }
 		// turns a GameObject hierarchy into a prefab asset: out of the scene, no lifecycle, Instantiate makes live copies.
 		// Make it a prefab before adding components (or build it inactive), so that their Awake does not run.
 		public static GameObject Prefab(GameObject g) {
@@ -87,7 +86,7 @@ namespace UnityEngine {
 		public static void Reset() {
 			foreach (GameObject g in objects.ToArray()) if ((object)g.transform.parentT == null) DestroyNow(g);
 			objects.Clear(); behaviours.Clear(); coroutines.Clear(); timers.Clear(); doomed.Clear();
-			builds.Clear(); extraLevels.Clear(); resources.Clear(); pendingLevel = null; pendingOps.Clear();
+			builds.Clear(); extraLevels.Clear(); pendingLevel = null; pendingOps.Clear();
 			Time.Reset(); Application.loadedLevel = 0; Application.loadedLevelName = LevelName(0) ?? "";
 			quitRequested = quitSent = false;
 			Screen.width = 1024; Screen.height = 768; Screen.fullScreen = false;
@@ -126,7 +125,10 @@ namespace UnityEngine {
 			Application.loadedLevelName = name;
 			Time.levelT = Time.t;
 			Action build;
+			building = true;
 			if (builds.TryGetValue(name, out build)) Guard(build);
+			building = false;
+			foreach (MonoBehaviour b in behaviours.ToArray()) Sync(b);	// Awake, OnEnable of what the build made, in the order made
 			foreach (MonoBehaviour b in behaviours.ToArray())
 				if (!b.destroyed && b.go.activeInHierarchy) Call(b, "OnLevelWasLoaded", index);
 			foreach (AsyncOperation op in ops) op.done = true;
@@ -153,7 +155,7 @@ namespace UnityEngine {
 		internal static void Sync(MonoBehaviour b) {
 			if (b.destroyed || b.go.prefab) return;
 			if (!b.awoken) {
-				if (!b.go.activeInHierarchy) return;
+				if (!b.go.activeInHierarchy || building) return;
 				b.awoken = true;
 				Call(b, b.hooks.Awake);
 				if (b.destroyed) return;

@@ -38,17 +38,14 @@ public class EconomyTests
 	}
 
 	// pickups shown in a robot's sockets
-	static int Carried(Transform[] sockets) { return sockets.Count(t => t.childCount > 0); }
+	static int Carried(Transform[] sockets) { return sockets.Count(t => t.Cast<Transform>().Any()); }
 
-	// besides Scene's level: the shop, the shuttle's beam origin, the object manager's pickup curves and seed, the robot's scoops
+	// besides Scene's level: the shop, the shuttle's beam origin, the robot's scoops
 	static void Economy(params Shop.Category[] categories)
 	{
 		Scene.Make<Shop>(Scene.New("Shop", Vector3.zero), s => s.categories = categories);
 		PickupCollectionPoint point = Shuttle.instance.fruitCollectionPoint;
 		point.beamOrigin = Scene.New("Beam origin", point.transform.position + Vector3.up * 3, point.transform).transform;
-		ObjectManager om = ObjectManager.instance;
-		om.pickupFailCurveX = om.pickupFailCurveY = om.pickupFailCurveZ = AnimationCurve.Linear(0, 0, 0.5f, 0);
-		om.seedObject = PickupPrefab("Seed", Pickup.PickupType.SEED, 0).gameObject;
 		Transform robot = Player.me.transform;
 		foreach (Type scoop in new[] { typeof(SeedScoop), typeof(PickupScoop) })
 		{
@@ -420,7 +417,6 @@ public class EconomyTests
 			Economy(Weapons(laser, 100));
 			Player.me.researchArmPrefab = Prefab("Research arm", 0, g => g.AddComponent<RepairArm>());
 			ObjectManager.instance.growBar = new Texture2D(8, 8);
-			ObjectManager.instance.researchBlueprintPickupPrefab = Prefab("Blueprint", 0, g => g.AddComponent<PickupResearchBlueprint>()).GetComponent<PickupResearchBlueprint>();
 			Scene.Make<ResearchItem>(Scene.New("Chest", new Vector3(0, 0, -6)), r => { r.research = laser; r.researchTime = 2; });
 		});
 		robot.transform.position = new Vector3(0, 0.05f, -5);
@@ -605,6 +601,25 @@ public class EconomyTests
 		Assert.Equal(700, Level.instance.gold);
 		Assert.Equal(200, robot.maxHealth);
 		Assert.True(cheap.purchasedGeom.enabled && !cheap.costMesh.renderer.enabled);
+		NoErrors();
+	}
+
+	// scenery: a power cable between two posts sags, but not into the terrain under it
+	[Fact]
+	public void PowerCableHangsAboveTheTerrain()
+	{
+		PowerCable cable = null;
+		Scene.Load(() => cable = Scene.Make<PowerCable>(Scene.New("Cable", Vector3.zero), c =>
+		{
+			c.start = c.transform;
+			c.end = Scene.New("Post", new Vector3(20, 0, 0)).transform;
+			c.terrain = Scene.Make<Terrain>(Scene.New("Terrain", new Vector3(0, 1, 0)));
+			c.lineRenderer = Scene.Make<LineRenderer>(c.gameObject);
+		}));
+		Engine.Step();
+		var points = (System.Collections.Generic.List<Vector3>)typeof(LineRenderer).GetField("points", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(cable.lineRenderer);
+		Assert.Equal(6, points.Count);
+		Assert.All(points, p => Assert.Equal(1.4f, p.y, 3));
 		NoErrors();
 	}
 }

@@ -142,6 +142,45 @@ public class LevelTests
 		Assert.Empty(Engine.exceptions);
 	}
 
+	// job 9: the scroll wheel zooms the camera in on the robot and back out
+	[Fact]
+	public void ScrollWheelZoomsTheCamera()
+	{
+		Player p = Scene.Load();
+		Engine.Step(60);
+		float far = (Camera.main.transform.position - p.cameraTarget.position).magnitude;
+		Engine.Scroll(0.2f);
+		Engine.Step(60);
+		float near = (Camera.main.transform.position - p.cameraTarget.position).magnitude;
+		Assert.InRange(far - near, 3.5f, 4.5f);
+		Engine.Scroll(-0.2f);
+		Engine.Step(60);
+		Assert.InRange((Camera.main.transform.position - p.cameraTarget.position).magnitude, far - 0.5f, far + 0.5f);
+		Assert.Empty(Engine.exceptions);
+	}
+
+	// job 9 on a touch screen (the platform Android): a finger held on the ground walks the robot there, lifting it stops the robot
+	[Fact]
+	public void OnTheTouchPlatformATouchOnTheGroundWalksTheRobotThere()
+	{
+		Engine.platform = RuntimePlatform.Android;
+		try
+		{
+			Player p = Scene.Load();
+			Engine.Step(30);
+			Vector3 s = Camera.main.WorldToScreenPoint(new Vector3(0, 0, -4));
+			Engine.Touch(s.x, Screen.height - s.y, 40);
+			Engine.Step(60);
+			Vector3 at = p.transform.position;
+			Assert.InRange(at.z, -4.6f, -3.4f);
+			Assert.InRange(at.x, -0.1f, 0.1f);
+			Engine.Step(30);
+			Assert.True((p.transform.position - at).magnitude < 0.01f);
+			Assert.Empty(Engine.exceptions);
+		}
+		finally { Engine.platform = RuntimePlatform.WindowsPlayer; }
+	}
+
 	// job 9 rules: the robot keeps still during the level's start script and once the level has ended
 	[Fact]
 	public void RobotKeepsStillDuringStartScriptAndAfterTheEnd()
