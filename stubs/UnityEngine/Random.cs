@@ -2,7 +2,6 @@
 namespace UnityEngine {
 	public static class Random {
 		static System.Random rng = new System.Random();
-		static int s;
 		// [0, 1], both ends included
 		public static float value { get { return rng.Next(0x1000001) / (float)0x1000000; } }
 		public static float Range(float min, float max) { return min + (max - min) * value; }

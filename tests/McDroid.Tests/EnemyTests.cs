@@ -240,7 +240,7 @@ public class EnemyTests
 	[Fact]
 	public void ThreeWormlingsMergeIntoOneGreatWorm()
 	{
-		for (int seed = 1; seed <= 6; seed++)
+		for (int run = 0; run < 6; run++)
 		{
 			AIWormling worm = null;
 			Scene.Load(() =>
@@ -248,7 +248,6 @@ public class EnemyTests
 				AISoldier big = Monster<AISoldier>("Big worm", ENEMY, null, Claws(0));
 				worm = Monster<AIWormling>("Wormling", ENEMY, w => { w.wormlings = 1 << ENEMY; w.evolveInto = big.gameObject; });
 			});
-			UnityEngine.Random.seed = seed;
 			Spawn(worm, 0, -20); Spawn(worm, 0.6f, -20); Spawn(worm, 4, -20);
 			Engine.Step(60 * 10);
 			Assert.Equal(1, Count("Big worm"));
