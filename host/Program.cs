@@ -16,8 +16,9 @@ public static class Game
 		Engine.Reset();
 		Engine.RegisterLevel("_intro", Intro);
 		foreach (string level in ProjectSettings.levels)
-			if (level != "_intro" && level != "Credits")
+			if (level != "_intro")
 				Engine.RegisterLevel(level, () => { Managers(); LevelObjects(); });
+		//the credits: their own scene in place of the bare level
 		Engine.RegisterLevel("Credits", () => { Managers(); Make<CreditScene>(New("Credits", Vector3.zero), c => { c.skin = new GUISkin(); c.title = Art("credits title", 256, 64); }); });
 		Application.LoadLevel(0);
 		Engine.Step();

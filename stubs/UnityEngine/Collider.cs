@@ -80,7 +80,7 @@ namespace UnityEngine
 			for (int iter = 0; iter < 3; iter++) {
 				bool pushed = false;
 				foreach (Collider c in all) {
-					if (!c.enabled || c.isTrigger || Own(c) || Physics.Ignored(this, c)) continue;
+					if (!c.enabled || c.isTrigger || Own(c)) continue;
 					Vector3 p, n; float depth;
 					if (!Physics.Contact(shape, c.shape, Physics.ContactOffset, out p, out n, out depth)) continue;
 					collisionFlags |= n.y > 0.7f ? CollisionFlags.Below : n.y < -0.7f ? CollisionFlags.Above : CollisionFlags.Sides;

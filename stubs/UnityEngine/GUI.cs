@@ -1,6 +1,6 @@
 // Stand-in for Unity 4's UnityEngine.GUI and GUIUtility (engine not available here).
 // Immediate-mode controls are not drawn: each is recorded into Engine.drawn with its screen rect
-// (GUI.matrix and groups applied). Clicks: a fed click is taken by the first clickable control
+// (GUI.matrix applied). Clicks: a fed click is taken by the first clickable control
 // (Button, TextField, PasswordField) drawn that frame whose screen rect holds the point.
 // Focus: the text field last clicked or named by FocusControl; typed text goes to it, or to the
 // next text field drawn when none is focused.
@@ -9,7 +9,6 @@ using System.Collections.Generic;
 namespace UnityEngine {
 	public static class GUI {
 		static GUISkin _skin, defaultSkin;
-		static readonly List<Vector2> groups = new List<Vector2>();
 		static string nextName, focused;
 		static int fieldCount;
 		static bool focusSeen;
@@ -47,7 +46,6 @@ namespace UnityEngine {
 			color = backgroundColor = contentColor = Color.white;
 			enabled = true; changed = false;
 			_skin = null; nextName = null;
-			groups.Clear();
 		}
 
 		internal static void BeginFrame() {
@@ -68,17 +66,11 @@ namespace UnityEngine {
 
 		internal static void UseClick() { click = null; }
 
-		// GUI point in the current group to unclipped GUI space, and on to the screen (top-left origin)
-		internal static Vector2 Unclip(Vector2 p) {
-			for (int i = 0; i < groups.Count; i++) p += groups[i];
-			return p;
-		}
-		static Vector2 ToScreen(Vector2 p) { return matrix.MultiplyPoint3x4(Unclip(p)); }
+		// GUI point to the screen (top-left origin)
+		static Vector2 ToScreen(Vector2 p) { return matrix.MultiplyPoint3x4(p); }
 
 		internal static Vector2 ToLocal(Vector2 screen) {
-			Vector2 p = matrix.inverse.MultiplyPoint3x4(screen);
-			for (int i = 0; i < groups.Count; i++) p -= groups[i];
-			return p;
+			return matrix.inverse.MultiplyPoint3x4(screen);
 		}
 
 		static Rect ScreenRect(Rect r) {
@@ -180,13 +172,13 @@ namespace UnityEngine {
 	}
 
 	public static class GUIUtility {
-		// pivot in the current group's GUI space (groups added, GUI.matrix not applied)
+		// pivot in GUI space (GUI.matrix not applied)
 		public static void ScaleAroundPivot(Vector2 scale, Vector2 pivot) {
-			Vector3 p = GUI.Unclip(pivot);
+			Vector3 p = pivot;
 			GUI.matrix = Matrix4x4.TRS(p, Quaternion.identity, new Vector3(scale.x, scale.y, 1f)) * Matrix4x4.TRS(-p, Quaternion.identity, Vector3.one) * GUI.matrix;
 		}
 		public static void RotateAroundPivot(float angle, Vector2 pivot) {
-			Vector3 p = GUI.Unclip(pivot);
+			Vector3 p = pivot;
 			GUI.matrix = Matrix4x4.TRS(p, Quaternion.Euler(0f, 0f, angle), Vector3.one) * Matrix4x4.TRS(-p, Quaternion.identity, Vector3.one) * GUI.matrix;
 		}
 	}

@@ -13,7 +13,7 @@ namespace UnityEngine {
 		public KeyCode keyCode;
 		public char character;
 		public Vector2 delta;
-		// in the GUI space of the control being drawn (GUI.matrix and groups undone)
+		// in the GUI space of the control being drawn (GUI.matrix undone)
 		public Vector2 mousePosition { get { return GUI.ToLocal(Input.guiMouse); } }
 
 		// a used event no longer reaches other controls: the frame's click is gone

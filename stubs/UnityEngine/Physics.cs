@@ -38,15 +38,8 @@ namespace UnityEngine
 	{
 		public const int IgnoreRaycastLayer = 1 << 2, DefaultRaycastLayers = ~IgnoreRaycastLayer, AllLayers = -1;
 		public static Vector3 gravity = new Vector3(0, -9.81f, 0);
-		static int[] layerIgnores = new int[32];	// bit j of [i]: layers i and j do not interact
-		static HashSet<(Collider, Collider)> pairIgnores = new HashSet<(Collider, Collider)>();
 		static HashSet<(Collider, Collider)> triggerPairs = new HashSet<(Collider, Collider)>(), collisionPairs = new HashSet<(Collider, Collider)>();
-		static Physics() { Engine.OnReset += () => { layerIgnores = new int[32]; pairIgnores.Clear(); triggerPairs.Clear(); collisionPairs.Clear(); gravity = new Vector3(0, -9.81f, 0); }; }
-
-		public static bool GetIgnoreLayerCollision(int a, int b) { return (layerIgnores[a] & (1 << b)) != 0; }
-		internal static bool Ignored(Collider a, Collider b) {
-			return GetIgnoreLayerCollision(a.gameObject.layer, b.gameObject.layer) || pairIgnores.Contains((a, b)) || pairIgnores.Contains((b, a));
-		}
+		static Physics() { Engine.OnReset += () => { triggerPairs.Clear(); collisionPairs.Clear(); gravity = new Vector3(0, -9.81f, 0); }; }
 
 		// ---- queries ----
 		public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit) { return Raycast(origin, direction, out hit, Mathf.Infinity, DefaultRaycastLayers); }
@@ -156,7 +149,7 @@ namespace UnityEngine
 					Body ba = bodies[i], bb = bodies[j];
 					if (!ba.mover && !bb.mover) continue;
 					if (ba.rb != null && ba.rb == bb.rb) continue;	// parts of one body
-					if (!bounds[i].Intersects(bounds[j]) || Ignored(a, b)) continue;
+					if (!bounds[i].Intersects(bounds[j])) continue;
 					if ((ba.rb != null && !ba.rb.detectCollisions) || (bb.rb != null && !bb.rb.detectCollisions)) continue;
 					Vector3 p, nrm; float depth;
 					if (!Contact(a.shape, b.shape, ContactOffset, out p, out nrm, out depth)) continue;

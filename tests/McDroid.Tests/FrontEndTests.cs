@@ -302,9 +302,12 @@ public class FrontEndTests
 		}
 	}
 
-	// a room hosted elsewhere, as it shows in the lobby
-	static PhotonPlayer AdasRoom()
+	// Bob registers and joins a room hosted elsewhere, as it shows in the lobby; its host is Ada
+	static PhotonPlayer JoinAdasRoom(Run run)
 	{
+		Register(run, "Bob", "bob@example.org");
+		run.Click("CO-OP");
+		run.WaitFor("NO GAMES FOUND");
 		Hashtable props = new Hashtable();
 		props["selectLevel"] = "Stage10";
 		props["inviteOnly"] = "no";
@@ -312,7 +315,11 @@ public class FrontEndTests
 		props["progress"] = "";
 		props["banned"] = "";
 		props["playerNames"] = "|Ada|";
-		return PhotonNetwork.AddRemoteRoom("Ada's room", 4, props);
+		PhotonPlayer ada = PhotonNetwork.AddRemoteRoom("Ada's room", 4, props);
+		run.WaitFor("Ada - Co-op Outpost  1/4");
+		run.Click("JOIN");
+		run.WaitFor("WAITING FOR HOST");
+		return ada;
 	}
 
 	[Fact]
@@ -320,13 +327,7 @@ public class FrontEndTests
 	{
 		using (Run run = new Run())
 		{
-			Register(run, "Bob", "bob@example.org");
-			run.Click("CO-OP");
-			run.WaitFor("NO GAMES FOUND");
-			PhotonPlayer ada = AdasRoom();
-			run.WaitFor("Ada - Co-op Outpost  1/4");
-			run.Click("JOIN");
-			run.WaitFor("WAITING FOR HOST");
+			PhotonPlayer ada = JoinAdasRoom(run);
 			run.WaitFor("LEVEL: Co-op Outpost");
 			Remote(ada, "RPCMasterSelectLevel", "Stage101");
 			run.WaitFor("LEVEL: Co-op Siege");
@@ -344,12 +345,7 @@ public class FrontEndTests
 	{
 		using (Run run = new Run())
 		{
-			Register(run, "Bob", "bob@example.org");
-			run.Click("CO-OP");
-			run.WaitFor("NO GAMES FOUND");
-			PhotonPlayer ada = AdasRoom();
-			run.Click("JOIN");
-			run.WaitFor("WAITING FOR HOST");
+			PhotonPlayer ada = JoinAdasRoom(run);
 			PhotonNetwork.RemoveRemotePlayer(ada);
 			Engine.Step(2);
 			Assert.True(PhotonNetwork.isMasterClient);
@@ -363,12 +359,7 @@ public class FrontEndTests
 	{
 		using (Run run = new Run())
 		{
-			Register(run, "Bob", "bob@example.org");
-			run.Click("CO-OP");
-			run.WaitFor("NO GAMES FOUND");
-			PhotonPlayer ada = AdasRoom();
-			run.Click("JOIN");
-			run.WaitFor("WAITING FOR HOST");
+			PhotonPlayer ada = JoinAdasRoom(run);
 			Remote(ada, "RPCKick");
 			run.WaitFor("Ada kicked you from the game");
 			run.Click("OUCH!");

@@ -456,6 +456,16 @@ public class LevelTests
 		Assert.Empty(Engine.exceptions);
 	}
 
+	// a gun whose upgrade (hitting harder) costs 300 and takes 2 s
+	static TurretAI Upgradeable()
+	{
+		TurretAI prefab = Scene.Turret<RaycastAttack>(null, 1 << ENEMY);
+		prefab.upgrade = Scene.Turret<RaycastAttack>(w => w.hitDamage = 30, 1 << ENEMY);
+		prefab.upgrade.cost = 300;
+		prefab.timeToUpgrade = 2;
+		return prefab;
+	}
+
 	// job 13 rules: a damaged turret sells for less; an upgrade takes its cost, the arm works on it, and its base gets the upgrade
 	[Fact]
 	public void DamagedTurretsSellForLessAndAnUpgradeReplacesTheTurretOnItsBase()
@@ -464,10 +474,7 @@ public class LevelTests
 		TurretBase b = null;
 		ShopLevel(() =>
 		{
-			TurretAI prefab = Scene.Turret<RaycastAttack>(null, 1 << ENEMY);
-			prefab.upgrade = Scene.Turret<RaycastAttack>(w => w.hitDamage = 30, 1 << ENEMY);
-			prefab.upgrade.cost = 300;
-			prefab.timeToUpgrade = 2;
+			TurretAI prefab = Upgradeable();
 			Player.me.transform.position = new Vector3(0, 0, 3);
 			carried = (TurretAI)UnityEngine.Object.Instantiate(prefab, new Vector3(0, 0.5f, 4.5f), Quaternion.identity);
 			b = Scene.Base(new Vector3(3, 0, 3));
@@ -495,10 +502,7 @@ public class LevelTests
 	{
 		ShopLevel(() =>
 		{
-			TurretAI prefab = Scene.Turret<RaycastAttack>(null, 1 << ENEMY);
-			prefab.upgrade = Scene.Turret<RaycastAttack>(w => w.hitDamage = 30, 1 << ENEMY);
-			prefab.upgrade.cost = 300;
-			prefab.timeToUpgrade = 2;
+			TurretAI prefab = Upgradeable();
 			Player.me.transform.position = new Vector3(0, 0, 3);
 			UnityEngine.Object.Instantiate(prefab, new Vector3(0, 0.5f, 4.5f), Quaternion.identity);
 		});
