@@ -215,8 +215,8 @@ public class EnemyTests
 		Spawn(worm, -20, 20); Spawn(worm, -17, 20);
 		AIBoss boss1 = Spawn(boss, 40, -40).GetComponent<AIBoss>();
 		Engine.Step(60 * 10);
+		Assert.InRange(robot.health, 1, 99);	// before the wait below, while the monsters go on biting
 		for (int i = 0; i < 30 && !events.heard.Contains("spawn Thief"); i++) Engine.Step(60);	// the mother sometimes wanders first
-		Assert.InRange(robot.health, 1, 99);
 		Assert.False(fruit1.activeSelf);
 		Assert.Contains("eat Thief Strawberry(Clone)", events.heard);
 		Assert.Contains("mutate Thief > Mutant", events.heard);
