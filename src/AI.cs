@@ -217,6 +217,7 @@ public abstract class AI : Controllable
         }
 
         allAI.Remove(this);
+        pathPending.Remove(this);
     }
 
     public void PlayBirthAnimation()
@@ -554,7 +555,7 @@ public abstract class AI : Controllable
             }
         }
 
-        if (Level.instance.Ended ())
+        if (Level.instance && Level.instance.Ended ())
         {
             return;
         }

@@ -128,7 +128,7 @@ public class AICorruptor : AI
 		{	
 			Corrupted corruptedPlant = corruptions[corruption]; //create a plant of the corruption family
 			RecycleManager.instance.InstantiateGameObject(corruptedPlant.effects, target.position, target.rotation);
-			GameObject g = RecycleManager.instance.InstantiateGameObject(corruptedPlant.corruptedPrefab, transform.position, transform.rotation);
+			GameObject g = RecycleManager.instance.InstantiateGameObject(corruptedPlant.corruptedPrefab, target.position, target.rotation);
 			
 			if(activeCorruptionEffect != null)
 			{
@@ -171,7 +171,7 @@ public class AICorruptor : AI
 					RecycleManager.instance.InstantiateGameObject(corruptedPlant.effects, p.transform.position, p.transform.rotation);
 				}
 		
-				GameObject g = RecycleManager.instance.InstantiateGameObject(corruptedPlant.corruptedPrefab, transform.position, transform.rotation, obID);
+				GameObject g = RecycleManager.instance.InstantiateGameObject(corruptedPlant.corruptedPrefab, (p ? p.transform : transform).position, (p ? p.transform : transform).rotation, obID);
 				Plant newPlant = g.GetComponent<Plant>();
 				f.plant = newPlant;
 				GameEventManager.instance.OnPlantMutated(f, p, newPlant);

@@ -116,6 +116,8 @@ public class AIMother : AI
                         GiveBirth(UnityEngine.Random.value > 0.8f ? Child.SOLDIER : Child.SCOUT, shotBy);
                     else
                         GiveBirth(Child.THIEF, target);
+                    if (mode == Mode.TO_GIVE_BIRTH)
+                        mode = Mode.IDLE;  // not enough seeds to give birth
                     Transform pos2 = FindRandomTarget(targetWhenSafe);
                     if(pos2) {
 	                    target = pos2;

@@ -122,7 +122,7 @@ public class AISoldier : AI {
 	}
 
 	public void AttackOfOpportunity(Collider col) {
-		if (Level.instance.Ended()) return;
+		if (Level.instance && Level.instance.Ended()) return;
 		if (!dead && gameObject.activeInHierarchy && weapon && weapon.CanAttack() && (1 << col.gameObject.layer & ((int)attackMe | (int)attackIfNothingElse | (int)priorityTarget)) != 0) { 
 			Rigidbody r = col.rigidbody;
 			if (!r) r = col.attachedRigidbody;	
@@ -332,7 +332,7 @@ public class AISoldier : AI {
 			SetStoppingDistance(stopDist);
 			ResumeMovement();
 			MoveTo(lastKnown);
-			if (enemyRange <= weapon.attackRange * 2f) {
+			if (weapon && enemyRange <= weapon.attackRange * 2f) {
 				Think (1);
 			}
 			else {
@@ -777,7 +777,7 @@ public class AISoldier : AI {
 	public void FireMultiAttack() {
 		if (weapon.TimeToNextAttack() <= 0) {
 			bool targeted = false;
-			foreach (Collider targetCollider in new Collider[] {commandCollider, revengeCollider}) {
+			foreach (Collider targetCollider in new Collider[] {commandCollider, revengeCollider != commandCollider ? revengeCollider : null}) {
 				if (targetCollider && targetCollider.attachedRigidbody) {
 					Vector3 eyePosition = transform.position;
 					Vector3 targetPosition = targetCollider.bounds.center;
@@ -836,7 +836,7 @@ public class AISoldier : AI {
 					int numGuys = 0;
 					for (int i = 0; i < weapon.shotsPerAttack; i++) {
 						if (c1.Count > 0) {
-							cs[i] = c1[Mathf.FloorToInt(c1.Count * UnityEngine.Random.value)];
+							cs[i] = c1[UnityEngine.Random.Range(0, c1.Count)];
 							c1.Remove(cs[i]);
 							numGuys = i + 1;
 						}
@@ -892,7 +892,7 @@ public class AISoldier : AI {
 			lastGoodPos = transform.position;
 		}
 
-		if (weapon.multiAttack) {
+		if (weapon && weapon.multiAttack) {
 			FireMultiAttack();
 		}
 
@@ -969,7 +969,7 @@ public class AISoldier : AI {
 			}
 			break;
 		case Mode.SIEGE_OFF:
-			mode = Mode.IDLE;
+			mode = lastMode == Mode.GOTO_ORDER ? Mode.GOTO_ORDER : Mode.IDLE;	// a move order outlasts the siege
 			siegeOn = false;
 			emerging = false;
 			ResumeMovement();
@@ -1442,6 +1442,7 @@ public class AISoldier : AI {
 		if (siegeOn) {
 			if (mode != Mode.SIEGE_OFF) {
 				animQueue.Play("siege off");
+				lastMode = mode;
 				mode = Mode.SIEGE_OFF;
 				if (booster) {
 					booster.range = normalBoosterRange;

@@ -269,7 +269,10 @@ public class AIThief : AI
 		
 		Debug.Log(name+" ("+photonView.viewID+") evolved into "+ newAI.name+" ("+viewID+")");
 		
-		GameEventManager.instance.OnMutate(this, newAI.GetComponent<Item>());
+		if(dieOnMutate)
+			GameEventManager.instance.OnMutate(this, newAI.GetComponent<Item>());
+		else
+			GameEventManager.instance.OnSpawn(newAI.GetComponent<Item>());
 	}
 	
 	public override void AIUpdate()
@@ -670,7 +673,7 @@ public class AIThief : AI
 				break;
 				
 			case Mode.GRABBING_SEED:
-				if(seedToGrab)
+				if(seedToGrab && seedToGrab.gameObject.activeInHierarchy)
 				{
 					GrabSeed(seedToGrab);
 				}
@@ -754,6 +757,13 @@ public class AIThief : AI
 				
 				EvolvingAction();
 			}
+		}
+		else
+		{
+			//nothing to evolve into: leave the seed be
+			ExcludeTarget(_seed.transform);
+			mode = Mode.IDLE;
+			ResumeMovement();
 		}
 	}
 	

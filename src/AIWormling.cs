@@ -47,7 +47,7 @@ public class AIWormling : AI
 	void EvolvingAction()
 	{
 		// Dont evolve on end screen
-		if(Level.instance.Ended())
+		if(Level.instance && Level.instance.Ended())
 			return;
 		
 		evolving = true;
@@ -130,6 +130,7 @@ public class AIWormling : AI
 	void RPCEvolvingStage()
 	{
 		bloatScale *= bloatScalePerWorm;
+		mergeTime = NetworkManager.time;
 		evolveCount++;
 		GameEventManager.instance.OnMutate(this, this);
 	}
@@ -150,7 +151,7 @@ public class AIWormling : AI
 	{
 		base.AIAlwaysUpdate();
 		if(bloatScale > 1)
-			this.transform.localScale = Vector3.Lerp(baseScale, baseScale * bloatScale, NetworkManager.time - mergeTime);
+			this.transform.localScale = Vector3.Lerp(baseScale * bloatScale / bloatScalePerWorm, baseScale * bloatScale, NetworkManager.time - mergeTime);
 	}
 	
 	public void WormlingTriggerHit(Collider col)
@@ -208,7 +209,7 @@ public class AIWormling : AI
 			return;
 		
 		// Don't do anything from here on in if the level has ended
-		if(Level.instance.Ended())
+		if(Level.instance && Level.instance.Ended())
 			return;
 		
 		if(mode == Mode.EVOLVING)

@@ -97,9 +97,9 @@ public class Cocoon : Item {
 		if (NetworkManager.isMaster) {
 			if (burst) {
 				if (NetworkManager.time > timeToHatch) {
-					if (NetworkManager.time > timeToExplode) {
+					if (timeToExplode > timeToHatch && NetworkManager.time > timeToExplode) {
 						BurstOpen();
-					} else {
+					} else if (timeToExplode <= timeToHatch) {	// the ground animation starts once
 						timeToExplode = NetworkManager.time + anim["hit the ground"].length;
 						if (anim) anim.Play("hit the ground");
 					}

@@ -203,7 +203,7 @@ public abstract class Controllable : Stats {
 					offset.y = 0.0f;
 					float magOffset = offset.magnitude;
 
-					Quaternion rot = Quaternion.LookRotation(transform.position-testCollider.transform.position);
+					Quaternion rot = Quaternion.LookRotation(testCollider.transform.position-transform.position);
 					float angle = Quaternion.Angle(rot, transform.rotation);
 					
 					if (magOffset >= minRange && magnitude < maxRange) {
@@ -343,7 +343,7 @@ public abstract class Controllable : Stats {
 					if (CheckExclude(testCollider.attachedRigidbody.transform)) continue;
 
 					
-					float magnitude = (transform.position - testCollider.transform.position).sqrMagnitude;
+					float magnitude = (transform.position - testCollider.transform.position).magnitude;
 					
 					Pickup pickup = testCollider.attachedRigidbody.GetComponent<Pickup>();
 					
@@ -380,7 +380,7 @@ public abstract class Controllable : Stats {
 					
 					if (testCollider.attachedRigidbody.GetComponent<PlantSeedMaker>().locked) continue;
 					
-					float magnitude = (transform.position - testCollider.transform.position).sqrMagnitude;
+					float magnitude = (transform.position - testCollider.transform.position).magnitude;
 					
 					
 					if (magnitude < maxDistance && testCollider.attachedRigidbody) {
@@ -442,7 +442,7 @@ public abstract class Controllable : Stats {
 			}
 		}
 		if (colliders.Count > 0) {
-			return colliders[(int)(colliders.Count*UnityEngine.Random.value)].attachedRigidbody.transform;
+			return colliders[UnityEngine.Random.Range(0, colliders.Count)].attachedRigidbody.transform;
 		} else {
 			return null;
 		}

@@ -41,7 +41,7 @@ public class Roam : MonoBehaviour
 			
 			Vector3 pp = Vector3.MoveTowards(transform.position, targetPos, 0.1f);
 			transform.LookAt(pp);
-			transform.Translate((targetPos - transform.position).normalized * speed * Time.deltaTime);
+			transform.Translate((targetPos - transform.position).normalized * speed * Time.deltaTime, Space.World);
 		}
 		else
 		{

@@ -158,7 +158,7 @@ public class Spawner : MonoBehaviour
 		if (!Application.isPlaying)
 			return;	
 		
-		if (Level.instance.Ended())
+		if (Level.instance && Level.instance.Ended())
 			return;
 		
 		
@@ -196,7 +196,7 @@ public class Spawner : MonoBehaviour
 					}
 					else
 					{
-						spawnNum = Mathf.FloorToInt(spawns.Length * Random.value);
+						spawnNum = Random.Range(0, spawns.Length);
 						spawnMe = spawns[spawnNum];
 					}
 					
@@ -206,7 +206,7 @@ public class Spawner : MonoBehaviour
 						{
 							NavMeshAgent nav = spawnMe.GetComponent<NavMeshAgent>();
 							if (!nav)
-								pos = spawnPoint.position;
+								pos = (spawnPoint ? spawnPoint.position : transform.position);
 							else
 							{
 								NavMeshHit hit;

@@ -159,7 +159,7 @@ public class Stats : Damageable
 				// increased bonus
 				if (voicePack != null && voiceAudio != null && voiceAudio.enabled && voicePack.boostSounds.Length > 0)
 				{
-					AudioClip voice = voicePack.boostSounds[Mathf.FloorToInt(Random.value * voicePack.boostSounds.Length)];
+					AudioClip voice = voicePack.boostSounds[Random.Range(0, voicePack.boostSounds.Length)];
 					voiceAudio.clip = voice;
 					voiceAudio.Play();
 				}
@@ -211,7 +211,7 @@ public class Stats : Damageable
 				if (sortedDamageComplaints[i].lastTriggered == 0 || NetworkManager.time > sortedDamageComplaints[i].lastTriggered + voicePack.minimumComplainDelay)
 				{
 					sortedDamageComplaints[i].lastTriggered = NetworkManager.time;
-					AudioClip voice = sortedDamageComplaints[i].sounds[Mathf.FloorToInt(Random.value * sortedDamageComplaints[i].sounds.Length)];
+					AudioClip voice = sortedDamageComplaints[i].sounds[Random.Range(0, sortedDamageComplaints[i].sounds.Length)];
 					voiceAudio.clip = voice;
 					voiceAudio.Play();
 					speakingTime = 4;
@@ -1075,7 +1075,7 @@ public class Stats : Damageable
 
 	public void Explode()
 	{
-		if(NetworkManager.isMaster && NetworkManager.connected)
+		if(NetworkManager.isMaster && NetworkManager.connected && !dead)
 			photonView.RPC("RPCExplode", PhotonTargets.OthersBuffered); 
 
 		if (dead)
@@ -1140,8 +1140,8 @@ public class Stats : Damageable
 		if (residualGoop)
 		{
 			GameObject obg = RecycleManager.instance.InstantiateGameObject(residualGoop, transform.position, transform.rotation);
+			ModifyExplosionEffect(obg);
 		}
-		ModifyExplosionEffect(ob);
 
 		yield return new WaitForSeconds(0.1f);
 
@@ -1513,7 +1513,7 @@ public class Stats : Damageable
 			{
 				// draw the damage chunk bar
 				// between 1.0 and 0.0
-				float ca = (1.0f - (NetworkManager.time - d - damageChunkDuration)) / damageChunkDuration;
+				float ca = 1.0f - (NetworkManager.time - d) / damageChunkDuration;
 
 				if (isEnemy)
 				{
@@ -1636,7 +1636,7 @@ public class Stats : Damageable
 				{
 					// draw the damage chunk bar
 					// between 1.0 and 0.0
-					float ca = (1.0f - (NetworkManager.time - d - damageChunkDuration)) / damageChunkDuration;
+					float ca = 1.0f - (NetworkManager.time - d) / damageChunkDuration;
 					
 					if (isEnemy)
 					{
