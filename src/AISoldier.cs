@@ -225,7 +225,7 @@ public class AISoldier : AI {
 		
 		enemyRange = vectorToTarget.magnitude;
 		
-		detectionRange = 900;
+		float detection = useDetectionRange ? detectionRange : 900; // unlimited unless told to use the detection range
 		
 		// if this is a player revenge target and it has been 20 seconds since it hit us, go back to detecting other targets
 		if (revengeTarget && revengeTarget.GetComponent<Player>() && weapon && weapon is MeleeAttack && NetworkManager.time - lastDamageTime > 20) {
@@ -313,7 +313,7 @@ public class AISoldier : AI {
 			
 			lastSeen = NetworkManager.time;
 		}
-		else if (enemyRange < detectionRange) { // move closer
+		else if (enemyRange < detection) { // move closer
 			if (mode == Mode.TO_GOTO_TARGET) {
 				mode = Mode.GOTO_TARGET;
 			}

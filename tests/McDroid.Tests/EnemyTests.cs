@@ -81,6 +81,34 @@ public class EnemyTests
 
 	static T[] All<T>() where T : UnityEngine.Object { return UnityEngine.Object.FindObjectsOfType(typeof(T)).Cast<T>().ToArray(); }
 
+	static Pickup Strawberry()
+	{
+		return Prefab("Strawberry", LayerMask.NameToLayer("PICKUP"), g =>
+		{
+			g.AddComponent<Rigidbody>();
+			g.AddComponent<SphereCollider>().radius = 0.25f;
+			g.AddComponent<Pickup>().pickupType = Pickup.PickupType.STRAWBERRY;
+		}).GetComponent<Pickup>();
+	}
+
+	// a mature strawberry plant prefab that grows this fruit
+	static GameObject Plant(int layer, Pickup fruit)
+	{
+		return Prefab("Strawberry plant", layer, g =>
+		{
+			g.AddComponent<Rigidbody>().isKinematic = true;
+			g.AddComponent<BoxCollider>();
+			g.AddComponent<AudioSource>();
+			Scene.Sound(g.transform);
+			PlantSeedMaker p = g.AddComponent<PlantSeedMaker>();
+			p.mature = true; p.seedGrowTime = 1000; p.fruitPrefab = fruit.gameObject;
+			p.growing = Scene.New("Growing", Vector3.zero, g.transform); p.grown = Scene.New("Grown", Vector3.zero, g.transform);
+			p.matureGeometry = Scene.New("Mature", Vector3.zero, g.transform); p.badBlissGeometry = Scene.New("Bad", Vector3.zero, g.transform);
+			p.grownColliders = Scene.New("Grown colliders", Vector3.zero, g.transform).AddComponent<BoxCollider>();
+			p.frozenGeom = Scene.New("Frozen", Vector3.zero, g.transform).AddComponent<MeshRenderer>();
+		});
+	}
+
 	// what the game reports: the events a level script would hear
 	class Events : GameEventListener
 	{
@@ -122,12 +150,7 @@ public class EnemyTests
 			om.pickupFailCurveX = om.pickupFailCurveY = om.pickupFailCurveZ = AnimationCurve.Linear(0, 0, 0.5f, 0);
 			soldier = Monster<AISoldier>("Soldier", ENEMY, s => s.attackMe = player, Claws(player, 1));
 			mutant = Monster<AISoldier>("Mutant", ENEMY, s => s.attackMe = player, Claws(player));
-			fruit = Prefab("Strawberry", LayerMask.NameToLayer("PICKUP"), g =>
-			{
-				g.AddComponent<Rigidbody>();
-				g.AddComponent<SphereCollider>().radius = 0.25f;
-				g.AddComponent<Pickup>().pickupType = Pickup.PickupType.STRAWBERRY;
-			}).GetComponent<Pickup>();
+			fruit = Strawberry();
 			thief = Monster<AIThief>("Thief", ENEMY, t =>
 			{
 				t.seed = Mask("PICKUP");
@@ -152,19 +175,7 @@ public class EnemyTests
 				m.launcher = launcher.AddComponent<TurretAI>();
 			});
 			GameObject good = Prefab("Corrupted strawberry", PLANT, g => { g.AddComponent<Plant>().mature = true; });
-			plant = Prefab("Strawberry plant", PLANT, g =>
-			{
-				g.AddComponent<Rigidbody>().isKinematic = true;
-				g.AddComponent<BoxCollider>();
-				g.AddComponent<AudioSource>();
-				Scene.Sound(g.transform);
-				PlantSeedMaker p = g.AddComponent<PlantSeedMaker>();
-				p.mature = true; p.seedGrowTime = 1000; p.fruitPrefab = fruit.gameObject;
-				p.growing = Scene.New("Growing", Vector3.zero, g.transform); p.grown = Scene.New("Grown", Vector3.zero, g.transform);
-				p.matureGeometry = Scene.New("Mature", Vector3.zero, g.transform); p.badBlissGeometry = Scene.New("Bad", Vector3.zero, g.transform);
-				p.grownColliders = Scene.New("Grown colliders", Vector3.zero, g.transform).AddComponent<BoxCollider>();
-				p.frozenGeom = Scene.New("Frozen", Vector3.zero, g.transform).AddComponent<MeshRenderer>();
-			});
+			plant = Plant(PLANT, fruit);
 			GameObject f = Scene.New("Field", new Vector3(24, 0, 20));
 			f.AddComponent<PhotonView>();
 			field = Scene.Make<Field>(f, x => { x.goodBlissGeom = Scene.New("Good", f.transform.position, f.transform); x.badBlissGeom = Scene.New("Bad", f.transform.position, f.transform); });
@@ -257,7 +268,8 @@ public class EnemyTests
 	}
 
 	// 16: the waves come out of their spawn point one after another, and a wave is over only when its monsters are dead;
-	// a spawner blows spawn bubbles that pop into monsters tethered to it, never more than its limit; a monster tube breaks open and spawns
+	// a spawner blows spawn bubbles that pop into monsters tethered to it, never more than its limit; a monster tube breaks open and spawns;
+	// a nest with no spawn point lays what has no legs where it stands
 	[Fact]
 	public void SpawnersAndWavesBringMonsters()
 	{
@@ -301,6 +313,8 @@ public class EnemyTests
 				x.glass = Scene.New("Glass", t.transform.position, t.transform); x.brokenGlass = Scene.New("Broken glass", t.transform.position, t.transform);
 			});
 			Scene.Make<MonsterGenerator>(Scene.New("Monster generator", new Vector3(0, 0, 15)), x => { x.monsters = new[] { imp.gameObject }; x.timeBetweenBirth = 1; x.waitForAnimationTilSpawn = 0.5f; });
+			GameObject egg = Prefab("Egg", ENEMY, g => { g.AddComponent<SphereCollider>(); g.AddComponent<Stats>().maxHealth = 10; });
+			Scene.Make<Spawner>(Scene.New("Nest", new Vector3(15, 0, -15)), x => { x.spawns = new[] { egg }; x.spawnLimit = 1; x.spawnDelay = 1; });
 		});
 		Engine.Step(60 * 5);
 		Assert.Equal(new[] { "wave 1/2", "spawn Grunt", "spawn Grunt" }, events.heard);
@@ -308,6 +322,7 @@ public class EnemyTests
 		Assert.Equal(2, All<AI>().Count(a => a.tethered && a.tether == spawner.transform));	// popped from bubbles, up to the spawner's limit
 		Assert.Equal(0, Count("(Monster tube)"));
 		Assert.InRange(Count("(Monster generator)"), 1, 4);
+		Assert.Equal(new Vector3(15, 0, -15), All<Stats>().Single(x => x.name.StartsWith("Egg")).transform.position);
 		Engine.Step(60 * 5);
 		Assert.DoesNotContain("wave done 1/2", events.heard);
 		foreach (AI a in All<AI>().Where(a => a.name.StartsWith("Grunt"))) a.Damage(robot.transform, 1000, Damageable.DamageType.PHYSICAL);
@@ -428,7 +443,8 @@ public class EnemyTests
 	}
 
 	// 20: a hit of the kind a thing resists does half, of the kind it is weak to double, an invulnerable thing takes none, and
-	// repair stops at full health; a thing with a last chance holds at no health for a while: repaired in time it lives, else it blows up
+	// repair stops at full health; a thing with a last chance holds at no health for a while: repaired in time it lives, else it blows up,
+	// and in co-op the master tells the others so once
 	[Fact]
 	public void DamageAndRepairRules()
 	{
@@ -460,6 +476,19 @@ public class EnemyTests
 		Assert.True(b.gameObject.activeSelf);
 		Assert.Equal(30, b.health);
 		Assert.False(c.gameObject.activeSelf);
+
+		PhotonNetwork.ConnectUsingSettings("v1.0");
+		Engine.Step(5);
+		PhotonNetwork.CreateRoom("co-op", true, true, 4, new System.Collections.Hashtable { { "playerNames", "|" } }, null);
+		Engine.Step(5);
+		GameObject dg = Scene.New("D", new Vector3(0, 0, -5));
+		dg.AddComponent<PhotonView>();
+		Stats d = Scene.Make<Stats>(dg, x => { x.maxHealth = 100; x.lastChanceRepair = true; });
+		Engine.Step();
+		d.Damage(null, 200, Damageable.DamageType.PHYSICAL);
+		Engine.Step(60 * 7);
+		Assert.False(d.gameObject.activeSelf);
+		Assert.Single(PhotonNetwork.sentRPCs, r => r.method == "RPCExplode");	// not once a frame while it dies
 		NoErrors();
 	}
 
@@ -508,6 +537,18 @@ public class EnemyTests
 		NoErrors();
 	}
 
+	// joins the room of Ada, who plays this level and is its master
+	static PhotonPlayer JoinAdasGame()
+	{
+		PhotonNetwork.ConnectUsingSettings("v1.0");
+		Engine.Step(5);
+		PhotonPlayer ada = PhotonNetwork.AddRemoteRoom("Ada's game", 4, new System.Collections.Hashtable { { "level", Application.loadedLevelName }, { "playerNames", "|Ada|" } }, "Ada");
+		PhotonNetwork.JoinRoom("Ada's game");
+		Engine.Step(5);
+		Assert.False(NetworkManager.isMaster);
+		return ada;
+	}
+
 	// 16, 20 in co-op on a client: the master's wave, its monster, the hits it takes and its death show here too
 	[Fact]
 	public void ClientSeesTheMastersWaveHitsAndKill()
@@ -522,12 +563,7 @@ public class EnemyTests
 			w.AddComponent<PhotonView>();
 			waves = Scene.Make<WaveGenerator>(w, x => { x.spawnPoints = new WaveSpawnPointMonster[0]; x.waves = new[] { new WaveGenerator.Wave { monsters = new[] { grunt.gameObject } } }; });
 		});
-		PhotonNetwork.ConnectUsingSettings("v1.0");
-		Engine.Step(5);
-		PhotonPlayer ada = PhotonNetwork.AddRemoteRoom("Ada's game", 4, new System.Collections.Hashtable { { "level", Application.loadedLevelName }, { "playerNames", "|Ada|" } }, "Ada");
-		PhotonNetwork.JoinRoom("Ada's game");
-		Engine.Step(5);
-		Assert.False(NetworkManager.isMaster);
+		PhotonPlayer ada = JoinAdasGame();
 		int view = waves.GetComponent<PhotonView>().viewID.ID, grunt1 = ada.ID * 1000 + 5;
 		PhotonNetwork.ReceiveRPC(ada, view, "RPCWaveStarted", 1);
 		PhotonNetwork.ReceiveRPC(ada, view, "RPCWaveSpawn", 1, 0, -1, new Vector3(5, 0, 5), new PhotonViewID(grunt1, ada));
@@ -547,6 +583,152 @@ public class EnemyTests
 		PhotonNetwork.ReceiveRPC(ada, view, "RPCWaveCompleted", 1);
 		Engine.Step(2);
 		Assert.Contains("wave done 1/1", events.heard);
+		NoErrors();
+	}
+
+	// 14 in co-op on a client: a thief that outlives its mutation spawns a mutant, as on the master, and lives on
+	[Fact]
+	public void ClientSeesAThiefThatLivesOnSpawnAMutant()
+	{
+		Events events = null;
+		WaveGenerator waves = null;
+		Scene.Load(() =>
+		{
+			events = Scene.New("Events", Vector3.zero).AddComponent<Events>();
+			AISoldier mutant = Monster<AISoldier>("Mutant", ENEMY, null, Claws(0));
+			AIThief thief = Monster<AIThief>("Thief", ENEMY, t =>
+			{
+				t.dieOnMutate = false;
+				t.evolutions = new List<AIThief.Evolved> { new AIThief.Evolved { type = Pickup.PickupType.STRAWBERRY, evolvedPrefab = mutant.gameObject } };
+			}, g => g.AddComponent<PickupCollector>().fruitSockets = new Transform[10]);
+			GameObject w = Scene.New("Waves", Vector3.zero);
+			w.AddComponent<PhotonView>();
+			waves = Scene.Make<WaveGenerator>(w, x => { x.spawnPoints = new WaveSpawnPointMonster[0]; x.waves = new[] { new WaveGenerator.Wave { monsters = new[] { thief.gameObject } } }; });
+		});
+		PhotonPlayer ada = JoinAdasGame();
+		int thief1 = ada.ID * 1000 + 5;
+		PhotonNetwork.ReceiveRPC(ada, waves.GetComponent<PhotonView>().viewID.ID, "RPCWaveSpawn", 1, 0, -1, new Vector3(5, 0, 5), new PhotonViewID(thief1, ada));
+		Engine.Step(60);
+		PhotonNetwork.ReceiveRPC(ada, thief1, "RPCEvolvingComplete", new PhotonViewID(thief1 + 1, ada));
+		Engine.Step(2);
+		Assert.Contains("spawn Mutant", events.heard);
+		Assert.DoesNotContain(events.heard, e => e.StartsWith("mutate"));
+		Assert.True(PhotonView.Find(thief1).gameObject.activeSelf);
+		NoErrors();
+	}
+
+	// 14: a soldier spots what is in front of it, not what is behind; one that keeps to its detection range keeps to it after a
+	// chase; an unarmed soldier wanders about
+	[Fact]
+	public void SoldiersSpotWhatIsInFrontWithinTheirRange()
+	{
+		AISoldier soldier = null, dummy = null, unarmed = null;
+		Scene.Load(() =>
+		{
+			soldier = Monster<AISoldier>("Soldier", ENEMY, s => { s.attackMe = 1 << FRIEND; s.patrol = false; s.useDetectionRange = true; }, Claws(1 << FRIEND, 50));
+			dummy = Monster<AISoldier>("Dummy", FRIEND, s => s.patrol = false, Claws(0));
+			unarmed = Monster<AISoldier>("Unarmed", ENEMY);
+		});
+		Spawn(soldier, 0, -20);	// facing +z, it sees 10 m (its detection range)
+		Stats behind = Spawn(dummy, 0, -25).GetComponent<Stats>(), ahead = Spawn(dummy, 0, -12).GetComponent<Stats>(), far = Spawn(dummy, 3, 2).GetComponent<Stats>();
+		Spawn(unarmed, -40, -40);
+		Engine.Step(60 * 20);
+		Assert.False(ahead.gameObject.activeSelf);
+		Assert.Equal(100, behind.health);
+		Assert.Equal(100, far.health);	// 15 m on once the one ahead is dead
+		NoErrors();
+	}
+
+	// 14: a mother under attack without the seeds to lay a soldier or scout goes on wandering; a corruptor sets out for a plant
+	// far off (over 95 m)
+	[Fact]
+	public void ThreatenedMotherWithoutSeedsWandersAndACorruptorSeeksAFarPlant()
+	{
+		const int PLANT = 15;
+		AIMother mother = null;
+		AICorruptor corruptor = null;
+		GameObject plant = null;
+		Player robot = Scene.Load(() =>
+		{
+			mother = Monster<AIMother>("Mother", ENEMY, m =>
+			{
+				m.birthOrigin = m.transform;
+				GameObject launcher = Scene.New("Launcher", Vector3.zero, m.transform);
+				launcher.SetActive(false);
+				m.launcher = launcher.AddComponent<TurretAI>();
+			}, g => g.AddComponent<SeedCollector>().seedSockets = new Transform[9]);
+			plant = Plant(PLANT, Strawberry());
+			corruptor = Monster<AICorruptor>("Corruptor", ENEMY, c =>
+			{
+				c.corruptable = 1 << PLANT;
+				c.corruptions = new List<AICorruptor.Corrupted> { new AICorruptor.Corrupted { type = Pickup.PickupType.STRAWBERRY } };
+			});
+		});
+		AIMother mother1 = Spawn(mother, 30, -30).GetComponent<AIMother>();
+		GameObject plant1 = Spawn(plant.GetComponent<Plant>(), -90, -90);
+		GameObject corruptor1 = Spawn(corruptor, -10, 0);	// by the shuttle, 120 m from the plant
+		HashSet<AIMother.Mode> modes = new HashSet<AIMother.Mode>();
+		for (int i = 0; i < 60 * 40; i++)
+		{
+			if (i % 180 == 0) mother1.Damage(robot.transform, 1, Damageable.DamageType.PHYSICAL);	// keeps it threatened
+			Engine.Step();
+			if (i >= 60 * 35) modes.Add(mother1.mode);
+		}
+		Assert.Contains(modes, m => m != AIMother.Mode.TO_GIVE_BIRTH);
+		Assert.InRange((corruptor1.transform.position - plant1.transform.position).magnitude, 0, 90);
+		NoErrors();
+	}
+
+	// 27: a monster thinks in a scene without a Level, as the debug scenes are
+	[Fact]
+	public void MonsterThinksInASceneWithoutALevel()
+	{
+		AISoldier soldier = null;
+		Scene.Load();
+		global::Level.instance = null;	// as a new program has it
+		Engine.RegisterLevel("AI test", () => { Game.Managers(); soldier = Monster<AISoldier>("Soldier", ENEMY, null, Claws(0)); });
+		Application.LoadLevel("AI test");
+		Engine.Step(2);
+		Spawn(soldier, 0, 0);
+		Engine.Step(60 * 3);
+		NoErrors();
+	}
+
+	class Volleys : Weapon
+	{
+		public int fired;
+		public override System.Collections.IEnumerator DoMultiAttack(Vector3[] points, Collider[] targets) { fired++; yield break; }
+	}
+
+	// 15: a robot in siege mode ordered to move leaves the siege and goes there; one whose weapon hits many at once, sent at a
+	// monster, fires one volley at it
+	[Fact]
+	public void CommandedRobotsLeaveTheirSiegeAndFireOneVolley()
+	{
+		AISoldier siege = null, volleys = null, monster = null;
+		Scene.Load(() =>
+		{
+			siege = Monster<AISoldier>("Siege robot", FRIEND, s =>
+			{
+				s.isEnemy = false; s.patrol = false; s.siegeMode = true; s.attackMe = 1 << ENEMY; s.useDetectionRange = true; s.detectionRange = 6;
+			}, Claws(1 << ENEMY, 1));
+			volleys = Monster<AISoldier>("Volley robot", FRIEND, s => { s.isEnemy = false; s.patrol = false; }, g =>
+			{
+				Volleys v = g.AddComponent<Volleys>();
+				v.multiAttack = true; v.affect = 1 << ENEMY; v.attackRange = 5; v.attackDelay = 100;
+			});
+			monster = Monster<AISoldier>("Dummy", ENEMY, s => { s.patrol = false; s.maxHealth = 10000; }, Claws(0));
+		});
+		AISoldier dummy = Spawn(monster, 0, -17).GetComponent<AISoldier>();
+		AISoldier siege1 = Spawn(siege, 0, -20).GetComponent<AISoldier>(), volleys1 = Spawn(volleys, -3, -17).GetComponent<AISoldier>();
+		Engine.Step(60 * 3);
+		Assert.True(dummy.health < 10000);	// under siege
+		Vector3 there = new Vector3(10, 0, -20);
+		siege1.GotoPosition(there);
+		volleys1.CommandAttack(dummy.transform);
+		Engine.Step(60 * 8);
+		Assert.InRange((siege1.transform.position - there).magnitude, 0, 2);
+		Assert.Equal(1, volleys1.GetComponent<Volleys>().fired);
 		NoErrors();
 	}
 }
