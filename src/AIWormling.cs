@@ -72,6 +72,7 @@ public class AIWormling : AI
 	
 	public override void Startup ()
 	{
+		base.Startup ();
 		baseScale = transform.localScale;
 	}
 
@@ -94,6 +95,7 @@ public class AIWormling : AI
 				if(ai)
 				{
 					ai.PlayBirthAnimation();
+					ai.waveSpawn = waveSpawn;
 				}
 				this.noKillDeath = true;
 				dead = true;

@@ -267,6 +267,31 @@ public class EnemyTests
 		}
 	}
 
+	// 16: a wave of wormlings is over only once the worm they merge into is dead
+	[Fact]
+	public void AWaveOfWormlingsEndsWithTheWormTheyBecome()
+	{
+		Events events = null;
+		Player robot = Scene.Load(() =>
+		{
+			events = Scene.New("Events", Vector3.zero).AddComponent<Events>();
+			AISoldier big = Monster<AISoldier>("Big worm", ENEMY, null, Claws(0));
+			AIWormling worm = Monster<AIWormling>("Wormling", ENEMY, w => { w.wormlings = 1 << ENEMY; w.evolveInto = big.gameObject; w.wormlingsNeeded = 2; });
+			Scene.Make<WaveGenerator>(Scene.New("Waves", new Vector3(0, 0, -20)), x =>
+			{
+				x.spawnPoints = new WaveSpawnPointMonster[0];
+				x.waves = new[] { new WaveGenerator.Wave { monsters = new[] { worm.gameObject, worm.gameObject }, delay = 1 } };
+			});
+		});
+		Engine.Step(60 * 10);
+		Assert.Equal(1, Count("Big worm"));
+		Assert.DoesNotContain("wave done 1/1", events.heard);
+		All<AI>().Single(a => a.name.StartsWith("Big worm")).Damage(robot.transform, 1000, Damageable.DamageType.PHYSICAL);
+		Engine.Step(90);
+		Assert.Contains("wave done 1/1", events.heard);
+		NoErrors();
+	}
+
 	// 16: the waves come out of their spawn point one after another, and a wave is over only when its monsters are dead;
 	// a spawner blows spawn bubbles that pop into monsters tethered to it, never more than its limit; a monster tube breaks open and spawns;
 	// a nest with no spawn point lays what has no legs where it stands
