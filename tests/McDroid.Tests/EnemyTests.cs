@@ -81,6 +81,7 @@ public class EnemyTests
 
 	static T[] All<T>() where T : UnityEngine.Object { return UnityEngine.Object.FindObjectsOfType(typeof(T)).Cast<T>().ToArray(); }
 
+	// a strawberry prefab, a fruit to pick up
 	static Pickup Strawberry()
 	{
 		return Prefab("Strawberry", LayerMask.NameToLayer("PICKUP"), g =>
