@@ -47,7 +47,7 @@ public class AIWormling : AI
 	void EvolvingAction()
 	{
 		// Dont evolve on end screen
-		if(Level.instance.Ended())
+		if(Level.instance && Level.instance.Ended())
 			return;
 		
 		evolving = true;
@@ -72,6 +72,7 @@ public class AIWormling : AI
 	
 	public override void Startup ()
 	{
+		base.Startup ();
 		baseScale = transform.localScale;
 	}
 
@@ -94,6 +95,7 @@ public class AIWormling : AI
 				if(ai)
 				{
 					ai.PlayBirthAnimation();
+					ai.waveSpawn = waveSpawn;
 				}
 				this.noKillDeath = true;
 				dead = true;
@@ -130,6 +132,7 @@ public class AIWormling : AI
 	void RPCEvolvingStage()
 	{
 		bloatScale *= bloatScalePerWorm;
+		mergeTime = NetworkManager.time;
 		evolveCount++;
 		GameEventManager.instance.OnMutate(this, this);
 	}
@@ -150,7 +153,7 @@ public class AIWormling : AI
 	{
 		base.AIAlwaysUpdate();
 		if(bloatScale > 1)
-			this.transform.localScale = Vector3.Lerp(baseScale, baseScale * bloatScale, NetworkManager.time - mergeTime);
+			this.transform.localScale = Vector3.Lerp(baseScale * bloatScale / bloatScalePerWorm, baseScale * bloatScale, NetworkManager.time - mergeTime);
 	}
 	
 	public void WormlingTriggerHit(Collider col)
@@ -208,7 +211,7 @@ public class AIWormling : AI
 			return;
 		
 		// Don't do anything from here on in if the level has ended
-		if(Level.instance.Ended())
+		if(Level.instance && Level.instance.Ended())
 			return;
 		
 		if(mode == Mode.EVOLVING)
