@@ -94,7 +94,7 @@ public class AnimationQueue : MonoBehaviour
 				{
 					lookup[q.name] = q;
 					
-					if(q.randomStartOffset)
+					if(q.randomStartOffset && q.animations.Length > 0 && anim[q.animations[0]])
 					{
 						anim[q.animations[0]].normalizedTime = UnityEngine.Random.value;
 						anim[q.animations[0]].normalizedSpeed = 0.99f + (UnityEngine.Random.value * 0.02f);
@@ -204,7 +204,7 @@ public class AnimationQueue : MonoBehaviour
 				float toset = speed * globalAnimationSpeedModifier;
 				if(toset < 0)
 					anim[q.animations[0]].time = anim[q.animations[0]].length;
-				stopTime += anim[q.animations[0]].length / toset;
+				if(toset != 0) stopTime += anim[q.animations[0]].length / Mathf.Abs(toset);
 				anim[q.animations[0]].speed = toset;
 				if(q.blend)
 				{
@@ -244,6 +244,7 @@ public class AnimationQueue : MonoBehaviour
 	{
 		if(!this.anim)
 			return;
+		if(nom == lastAnim) lastFinish = 0; // a stopped animation plays again
 		if(lookup.ContainsKey(nom))
 		{
 			Queue q = lookup[nom];
@@ -270,11 +271,13 @@ public class AnimationQueue : MonoBehaviour
 		{
 			anim[this.anim.clip.name].speed = 0;
 		}
+		lastFinish = 0;
 	}
 	
 	public void Interrupt()
 	{
 		anim.Stop();
+		lastFinish = 0;
 	}
 	
 	public float GetLength(string nom)
@@ -290,7 +293,7 @@ public class AnimationQueue : MonoBehaviour
 				{
 					if(anim[q.animations[i]])
 					{
-						total += anim[q.animations[i]].length * this.globalAnimationSpeedModifier;
+						total += anim[q.animations[i]].length / this.globalAnimationSpeedModifier;
 					}
 				}
 				return total;

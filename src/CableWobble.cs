@@ -53,9 +53,9 @@ public class CableWobble : MonoBehaviour {
 		
 		for (int i=0;i<segments;i++) {
 			float lerp = (1.0f*i) / (segments - 1);
-			float taut = segments*0.5f - Mathf.Abs(i-segments*0.5f);
+			float taut = (segments-1)*0.5f - Mathf.Abs(i-(segments-1)*0.5f);
 			float height = amplitude*Mathf.Sin (density*lerp + NetworkManager.time * speed + timeOffset)*taut;
-			height = amplitude - height;
+			height = amplitude*Mathf.Min(taut, 1) - height; // the ends stay on their transforms
 			arcBeam.SetPosition(i, beamStart.position + difference*lerp + height * up);
 		}
 	}

@@ -80,6 +80,9 @@ public class CustomCursor : MonoBehaviour {
 			case CustomCursorMode.INTERACT:
 				cur = interact;
 				break;
+			case CustomCursorMode.INTERACT_INACTIVE:
+				cur = interactInactive;
+				break;
 			}
 			Cursor.SetCursor(cur, hotspot, CursorMode.Auto);
 		}

@@ -66,8 +66,8 @@ public class DeafenController : MonoBehaviour
 
 	void OnDestroy()
 	{
-		//never leave the next level deaf
-		if (deafened)
+		//never leave the next level deaf, nor part way through fading back
+		if (deafened || AudioListener.volume != PlayerPrefs.GetFloat("masterVolume", 1f))
 		{
 			AudioListener.volume = PlayerPrefs.GetFloat("masterVolume", 1f);
 		}

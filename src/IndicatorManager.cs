@@ -84,7 +84,7 @@ public class IndicatorManager : MonoBehaviour {
 				particles.Add(p);
 			}
 		}
-		particleSystem.SetParticles(particles.ToArray(), particles.Count+1);
+		particleSystem.SetParticles(particles.ToArray(), particles.Count);
 		indications.Clear();
 		
 		// Decals
@@ -103,7 +103,7 @@ public class IndicatorManager : MonoBehaviour {
 				particles.Add(p);
 			}
 		}
-		burnParticleSystem.SetParticles(particles.ToArray(), particles.Count+1);
+		burnParticleSystem.SetParticles(particles.ToArray(), particles.Count);
 		decals = newdecals;
 		
 	}

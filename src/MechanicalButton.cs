@@ -94,9 +94,9 @@ public class MechanicalButton : MonoBehaviour {
 	{
 		if (!_on)
 		{
-			if (!mute && deactivateSound)
+			if (!mute && activateSound)
 			{
-				audio.clip = deactivateSound;
+				audio.clip = activateSound;
 				audio.Play();
 			}
 			if ( onEffect ) 
@@ -115,9 +115,9 @@ public class MechanicalButton : MonoBehaviour {
 	{
 		if (_on)
 		{
-			if (!mute && activateSound)
+			if (!mute && deactivateSound)
 			{
-				audio.clip = activateSound;
+				audio.clip = deactivateSound;
 				audio.Play();
 			}
 			if ( onEffect ) 

@@ -83,6 +83,12 @@ public class MechanicalGUIManager : MonoBehaviour {
 			}
 			
 		}
+		else if ( targetRigidbody )
+		{
+			// the pointer left the button for empty space
+			targetRigidbody.SendMessage("XOnMouseExit", SendMessageOptions.DontRequireReceiver);
+			targetRigidbody = null;
+		}
 
 	}
 }

@@ -165,6 +165,7 @@ public class OverlayButton : MechanicalButton {
 	public void SetIcon(Texture2D icon)
 	{
 		this.icon = icon;
+		foreground.renderer.material.mainTexture = icon;
 	}
 	
 	public void Update() 

@@ -11,7 +11,7 @@ public class ParticleController : MonoBehaviour {
 		}
 	
 		RaycastHit hit;
-		if (collisionPlane && Physics.Raycast (transform.position, -Vector3.up, out hit, (float) (1 << LayerMask.NameToLayer ("GROUND"))) ) {
+		if (collisionPlane && Physics.Raycast (transform.position, -Vector3.up, out hit, Mathf.Infinity, 1 << LayerMask.NameToLayer ("GROUND")) ) {
 			collisionPlane.position = hit.point;
 		}
 	}
@@ -37,7 +37,7 @@ public class ParticleController : MonoBehaviour {
 		}
 	
 		RaycastHit hit;
-		if (collisionPlane && Physics.Raycast (transform.position, -Vector3.up, out hit, (float) (1 << LayerMask.NameToLayer ("GROUND"))) ) {
+		if (collisionPlane && Physics.Raycast (transform.position, -Vector3.up, out hit, Mathf.Infinity, 1 << LayerMask.NameToLayer ("GROUND")) ) {
 			collisionPlane.position = hit.point;
 		}
 

@@ -20,7 +20,7 @@ public class ParticleRecycler : MonoBehaviour {
 
 	void OnReviveRecycled() {
 		StopAllCoroutines ();
-		foreach (ParticleSystem s in GetComponentsInChildren<ParticleSystem>()) {
+		foreach (ParticleSystem s in GetComponentsInChildren<ParticleSystem>(true)) {
 			s.enableEmission = true;
 			s.gameObject.SetActive(true);
 		}

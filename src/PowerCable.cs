@@ -28,7 +28,7 @@ public class PowerCable : MonoBehaviour {
 		
 		float lerp = 0; 
 		for (float i = 0;i<numPts;i++){
-			lerp = (i)/(numPts-1);
+			lerp = numPts > 1 ? (i)/(numPts-1) : 0;
 			pos = (1-lerp)*a + lerp*(b ) + (Catenary((lerp-0.5f)*dist)-Catenary(dist*0.5f))*Vector3.up;
 			float height = terrain.SampleHeight(pos);
 			pos.y = Mathf.Max( pos.y, height + minDistanceFromTerrain);

@@ -13,7 +13,7 @@ public class SetCameraFX : MonoBehaviour {
 		
 		DepthOfFieldScatter dof = GetComponent<DepthOfFieldScatter>();
 		if(dof) {
-			dof.focalTransform = Player.me.transform;
+			if(Player.me) dof.focalTransform = Player.me.transform;
 			dof.enabled = true;
 		}
 		

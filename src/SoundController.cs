@@ -88,6 +88,9 @@ public class SoundController : MonoBehaviour
     
     public float Play(string nom, float playRate)
     {
+        if(!initialised)
+            Initialise();
+
         if(lookup.ContainsKey(nom))
         {
             ControlledClip cl = lookup[nom];
@@ -99,6 +102,9 @@ public class SoundController : MonoBehaviour
     
     public float Play(string nom, float playRate, bool looping)
     {
+        if(!initialised)
+            Initialise();
+
         if(lookup.ContainsKey(nom))
         {
             ControlledClip cl = lookup[nom];
@@ -178,7 +184,7 @@ public class SoundController : MonoBehaviour
             count++;
             if(c.sounds.Length > 0)
             {
-                AudioClip cl = c.sounds[Mathf.FloorToInt(QuickRandom() * c.sounds.Length)];
+                AudioClip cl = c.sounds[Mathf.FloorToInt(QuickRandom() * c.sounds.Length) % c.sounds.Length];
 
                 float pm = c.pitchModifier;
                 

@@ -33,8 +33,8 @@ public class WobblyPlanet : MonoBehaviour {
 		
 			Vector2 delta = MechanicalGUIManager.instance.lastTouchPoint - clickPoint;
 			
-			lerpY = Mathf.Lerp(lerpY, -(maxAngle) * delta.x * 2.0f / Screen.width, Time.deltaTime);
-			lerpX = Mathf.Lerp(lerpX, -(maxAngle) * delta.y * 2.0f / Screen.height, Time.deltaTime);
+			lerpY = Mathf.Lerp(lerpY, baseYRot - (maxAngle) * delta.x * 2.0f / Screen.width, Time.deltaTime);
+			lerpX = Mathf.Lerp(lerpX, baseXRot - (maxAngle) * delta.y * 2.0f / Screen.height, Time.deltaTime);
 		}
 		else
 		{
