@@ -188,6 +188,23 @@ public class HudTests
 		Assert.Empty(Engine.exceptions);
 	}
 
+	[Fact]
+	public void CameraEffectsStartWithoutARobot()
+	{
+		Scene.Load();
+		// the robot gone, as a level without one finds it
+		UnityEngine.Object.Destroy(global::Player.me.gameObject);
+		Engine.Step();
+		global::Player.FindScenePlayer();
+		GameObject cam = Scene.New("FX camera", Vector3.zero);
+		DepthOfFieldScatter dof = Scene.Make<DepthOfFieldScatter>(cam, d => d.enabled = false);
+		SSAOEffect ssao = Scene.Make<SSAOEffect>(cam, e => e.enabled = false);
+		Scene.Make<SetCameraFX>(cam);
+		Engine.Step();
+		Assert.True(dof.enabled && ssao.enabled);
+		Assert.Empty(Engine.exceptions);
+	}
+
 	// ---- job 25: mechanical 3D buttons ----
 
 	// a 3D button on the layer that only the mechanical GUI manager's ray sees; clicking its centre presses it
@@ -255,7 +272,7 @@ public class HudTests
 		Engine.Step(60);
 		Presses target = Scene.Make<Presses>(Scene.New("Receiver", Vector3.zero));
 		Transform cam = Camera.main.transform;
-		MechanicalButton b = Button3D<MechanicalButton>(cam.position + cam.forward * 5, m => { m.onEffect = m.geometry[1]; m.pressSound = AudioClip.Create("clunk", 22050, 1, 44100, false, false); m.callback = "Pressed"; m.target = target.gameObject; });
+		MechanicalButton b = Button3D<MechanicalButton>(cam.position + cam.forward * 5, m => { m.onEffect = m.geometry[1]; m.overEffect = m.geometry[2]; m.overEffect.enabled = false; m.pressSound = AudioClip.Create("clunk", 22050, 1, 44100, false, false); m.callback = "Pressed"; m.target = target.gameObject; });
 		Engine.Step();
 		Assert.False(b.onEffect.enabled);
 		Press(b);
@@ -273,6 +290,15 @@ public class HudTests
 		b.Show();
 		Press(b);
 		Assert.Equal(new[] { true, false, true }, target.got);
+		Assert.True(b.overEffect.enabled);
+		Engine.Move(5, 5);
+		Engine.Step(2);
+		Assert.False(b.overEffect.enabled);
+		// an icon set in play shows on the button
+		OverlayButton o = Button3D<OverlayButton>(cam.position + cam.forward * 5 + cam.right * 2, m => m.foreground = m.geometry[0]);
+		Texture2D icon = new Texture2D(8, 8);
+		o.SetIcon(icon);
+		Assert.Same(icon, o.foreground.material.mainTexture);
 		Assert.Empty(Engine.exceptions);
 	}
 
@@ -282,23 +308,29 @@ public class HudTests
 	public void EffectsAreRecycledAfterTheirLifetimeAndTheSameObjectServesTheNext()
 	{
 		Scene.Load();
+		// a crate under the effects: their collision planes lie on the ground below it
+		Scene.Make<BoxCollider>(Scene.New("Crate", new Vector3(2, 0.5f, 2)), c => c.size = new Vector3(4, 1, 4));
 		foreach (Type kind in new[] { typeof(ParticleAutoRecyclerShuriken), typeof(ParticleControllerShuriken), typeof(ParticleController) })
 		{
 			GameObject prefab = Engine.NewPrefab("Explosion", kind);
-			if (prefab.GetComponent<ParticleControllerShuriken>()) prefab.GetComponent<ParticleControllerShuriken>().destroyIn = 1.5f;
-			if (prefab.GetComponent<ParticleController>()) prefab.GetComponent<ParticleController>().destroyIn = 1.5f;
+			Transform plane = Engine.NewPrefab("Plane").transform;
+			plane.parent = prefab.transform;
+			if (prefab.GetComponent<ParticleControllerShuriken>()) { prefab.GetComponent<ParticleControllerShuriken>().destroyIn = 1.5f; prefab.GetComponent<ParticleControllerShuriken>().collisionPlane = plane; }
+			if (prefab.GetComponent<ParticleController>()) { prefab.GetComponent<ParticleController>().destroyIn = 1.5f; prefab.GetComponent<ParticleController>().collisionPlane = plane; }
 			GameObject sparks = Engine.NewPrefab("Sparks", typeof(ParticleSystem));
 			sparks.transform.parent = prefab.transform;
 			ParticleSystem ps = sparks.GetComponent<ParticleSystem>();
 			ps.duration = 1; ps.startLifetime = 0.5f; ps.loop = false;
-			GameObject a = RecycleManager.instance.InstantiateGameObject(prefab, new Vector3(1, 0, 1), Quaternion.identity);
+			GameObject a = RecycleManager.instance.InstantiateGameObject(prefab, new Vector3(1, 2, 1), Quaternion.identity);
 			Engine.Step(60);
 			Assert.True(a.activeSelf && a.GetComponentInChildren<ParticleSystem>().particleCount > 0, kind.Name);
+			if (kind != typeof(ParticleAutoRecyclerShuriken)) Assert.Equal(0f, a.transform.Find("Plane").position.y, 3);
 			Engine.Step(40);
 			Assert.False(a.activeSelf, kind.Name);
-			GameObject b = RecycleManager.instance.InstantiateGameObject(prefab, new Vector3(3, 0, 3), Quaternion.identity);
+			GameObject b = RecycleManager.instance.InstantiateGameObject(prefab, new Vector3(3, 2, 3), Quaternion.identity);
 			Assert.Same(a, b);
-			Assert.Equal(new Vector3(3, 0, 3), b.transform.position);
+			Assert.Equal(new Vector3(3, 2, 3), b.transform.position);
+			if (kind != typeof(ParticleAutoRecyclerShuriken)) Assert.Equal(0f, b.transform.Find("Plane").position.y, 3);
 			Engine.Step(10);
 			ParticleSystem s = b.GetComponentInChildren<ParticleSystem>();
 			Assert.True(s && s.particleCount > 0, kind.Name);
@@ -306,6 +338,20 @@ public class HudTests
 			Engine.Step(100);
 			Assert.False(b.activeSelf, kind.Name);
 		}
+		Assert.Empty(Engine.exceptions);
+	}
+
+	[Fact]
+	public void WobblingCableStaysOnItsEnds()
+	{
+		Scene.Load();
+		LineRenderer line = Scene.Make<LineRenderer>(Scene.New("Cable", Vector3.zero));
+		Scene.Make<CableWobble>(line.gameObject, w => { w.beamStart = Scene.New("Start", new Vector3(0, 1, 0)).transform; w.beamEnd = Scene.New("End", new Vector3(6, 1, 0)).transform; });
+		Engine.Step(3);
+		System.Collections.Generic.List<Vector3> points = (System.Collections.Generic.List<Vector3>)typeof(LineRenderer).GetField("points", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(line);
+		Assert.Equal(8, points.Count);
+		Assert.Equal(0f, Vector3.Distance(new Vector3(0, 1, 0), points[0]), 3);
+		Assert.Equal(0f, Vector3.Distance(new Vector3(6, 1, 0), points[7]), 3);
 		Assert.Empty(Engine.exceptions);
 	}
 
