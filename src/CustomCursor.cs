@@ -18,6 +18,8 @@ public class CustomCursor : MonoBehaviour {
 	}
 	[DllImport("user32.dll")]
 	private static extern bool ClipCursor(ref RECT lpRect);
+	[DllImport("user32.dll")]
+	private static extern bool ClipCursor(System.IntPtr lpRect);
 
 
 	public static CustomCursor _instance;
@@ -33,6 +35,7 @@ public class CustomCursor : MonoBehaviour {
 	public CustomCursorMode mode;
 	
 	private bool hiding;
+	private bool trapped;
 	
 	public static CustomCursor
 	instance {
@@ -53,8 +56,13 @@ public class CustomCursor : MonoBehaviour {
 			windowRect.Top = 0;
 			windowRect.Right = Screen.width - 1;
 			windowRect.Bottom = Screen.height - 1;
-			ClipCursor(ref windowRect);
+			trapped = ClipCursor(ref windowRect);
 		}
+	}
+
+	void OnDestroy () {
+		// let the cursor go again
+		if (trapped) ClipCursor(System.IntPtr.Zero);
 	}
 
 	public void Interact (bool inRange) {
