@@ -100,6 +100,11 @@ public class Gate : MonoBehaviour {
                 go.SetActive(false);
            
         }
+        foreach (GameObject go in deactivate)
+        {
+            if (go != null)
+                go.SetActive(true);
+        }
 
         foreach (GameObject go in listeners)
         {

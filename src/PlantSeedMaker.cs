@@ -38,7 +38,7 @@ public class PlantSeedMaker : Plant {
 	
 	private void CheckBliss() {
 		if (boostAmount < 0) {
-			harvestTimer = NetworkManager.time;
+			harvestTimer = 0f;
 			if (!badBliss) {
 				badBliss = true;
 				if (seedsAvailable) {

@@ -232,7 +232,9 @@ public class EconomyTests
 		Assert.True(near.badBlissGeom.activeSelf && far.badBlissGeom.activeSelf);
 		Assert.Empty(Lying(Pickup.PickupType.STRAWBERRY));
 		generator.GetComponent<Booster>().Enable();
-		Engine.Step(60 * 8);
+		Engine.Step(60 * 2);
+		Assert.Empty(Lying(Pickup.PickupType.STRAWBERRY));	// the fruit grows from nothing once the corruption is lifted
+		Engine.Step(60 * 6);
 		Assert.True(near.goodBlissGeom.activeSelf && !near.badBlissGeom.activeSelf);
 		Assert.True(far.badBlissGeom.activeSelf);
 		Assert.NotEmpty(Lying(Pickup.PickupType.STRAWBERRY));
@@ -342,7 +344,7 @@ public class EconomyTests
 	}
 
 	// 22: the robot walks into a trigger: a moment later its gate opens (the wall goes, the way is walkable for monsters)
-	// and a bridge appears; standing in lava (a deadly ground trigger) burns it every second
+	// and a bridge appears; standing in lava (a deadly ground trigger) burns it every second; the gate closed again brings the wall back
 	[Fact]
 	public void TriggerOpensAGateAndLavaBurnsTheRobot()
 	{
@@ -380,6 +382,9 @@ public class EconomyTests
 		robot.transform.position = new Vector3(10, 0.05f, -10);
 		Engine.Step(60 * 3 + 30);
 		Assert.Equal(health - 4 * 5, robot.health);	// at once, then every second
+		gate.Close();
+		Assert.True(wall.activeSelf);
+		Assert.Equal(0, monster.walkableMask & gateLayer);
 		NoErrors();
 	}
 
