@@ -91,7 +91,7 @@ public class Stage00 : GameEventListener
 	
 		void OnGUI ()
 		{
-				Texture2D tex = WASD;
+				Texture2D tex = XInput.inputType == XInput.InputType.TOUCH ? tapMove : WASD;
 				float scale = 1f;
 			
 				if (Screen.dpi > 90) {

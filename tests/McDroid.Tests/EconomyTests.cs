@@ -256,7 +256,8 @@ public class EconomyTests
 		});
 		Scene.Make<Stage00>(Scene.New("Stage script", Vector3.zero), st =>
 		{
-			st.waveGenerator = waves; st.monsterGrawlSource = st.gameObject.AddComponent<AudioSource>(); st.WASD = new Texture2D(256, 128);
+			st.waveGenerator = waves; st.monsterGrawlSource = st.gameObject.AddComponent<AudioSource>(); st.WASD = new Texture2D(256, 128) { name = "WASD" };
+			st.tapMove = new Texture2D(256, 128) { name = "Tap to move" };
 			st.emptyMount = st.brokenLaser = st.OKlaser = st.mutantBurrowInfo = st.transform;
 		});
 		return stats;
@@ -291,6 +292,25 @@ public class EconomyTests
 			Assert.NotNull(run.Find("Tutorial *"));
 			Assert.True(LevelManager.IsLevelCompleted("Stage00"));
 			NoErrors();
+		}
+	}
+
+	// the tutorial shows a robot that keeps still how to move it: the keys on a keyboard, a tap on a touch screen
+	[Fact]
+	public void TutorialShowsTheControlsOfThePlatform()
+	{
+		foreach (RuntimePlatform platform in new[] { RuntimePlatform.WindowsPlayer, RuntimePlatform.Android })
+		{
+			Engine.platform = platform;
+			try
+			{
+				Scene.Load(() => Tutorial(), "Stage00");
+				GameEventManager.instance.OnLevelStartScriptFinished();
+				Engine.Step(2);
+				Assert.True(Engine.drawn.Any(d => d.kind == "Texture" && d.text == (platform == RuntimePlatform.Android ? "Tap to move" : "WASD")), platform + ": " + string.Join(" | ", Engine.drawn.Select(x => x.kind + ":" + x.text)));
+				NoErrors();
+			}
+			finally { Engine.platform = RuntimePlatform.WindowsPlayer; }
 		}
 	}
 
