@@ -87,6 +87,7 @@ public class Stage01 : GameEventListener
 		{
 				if (current == total) {						
 						allWavesComplete = true;
+						OnKill (null);	// the last kill may have come before this
 				}
 		}
 

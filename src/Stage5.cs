@@ -17,6 +17,7 @@ public class Stage5 : GameEventListener {
 	public Item winWhenKillThis;
 	public AudioClip goBreakMachine;
 	private bool wavesFinished = false;
+	private bool allWavesComplete = false;
 	
 	#region implemented abstract members of GameEventListener
 
@@ -51,6 +52,11 @@ public class Stage5 : GameEventListener {
 			Level.instance.WinConditionAchieved();
 			Shuttle.instance.SaySomething (missionAccomplished);
 		}
+		
+		if(!wavesFinished && allWavesComplete && Level.instance.GetWaveEnemyCount () == 0){
+			wavesFinished = true;
+			Shuttle.instance.SaySomething(goBreakMachine);
+		}
 	}
 	public override void OnSpawn (Item item)
 	{
@@ -78,7 +84,8 @@ public class Stage5 : GameEventListener {
 	}
 	public override void OnWaveCompleted (int current, int total)
 	{
-		if(!wavesFinished && current == total && Level.instance.GetWaveEnemyCount () == 0){
+		allWavesComplete |= current == total;
+		if(!wavesFinished && allWavesComplete && Level.instance.GetWaveEnemyCount () == 0){
 			wavesFinished = true;
 			Shuttle.instance.SaySomething(goBreakMachine);
 		}

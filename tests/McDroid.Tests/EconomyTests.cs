@@ -314,7 +314,8 @@ public class EconomyTests
 		}
 	}
 
-	// an escort level: the golem brought to the shuttle wins, the golem dead loses; a research level is won once every chest is open
+	// an escort level: the golem brought to the shuttle wins, the golem dead loses; a research level is won once every chest is open;
+	// Stage01 is won once its last wave is cleared
 	[Fact]
 	public void GolemAndResearchWinConditions()
 	{
@@ -351,6 +352,20 @@ public class EconomyTests
 		Assert.False(Level.instance.Ended());
 		chests[1].ContinueResearch(10);
 		Engine.Step(90);
+		Assert.True(Level.instance.Ended());
+
+		Scene.Load(() =>
+		{
+			Scene.Make<WaveGenerator>(Scene.New("Waves", Vector3.zero), w =>
+			{
+				w.waves = new[] { new WaveGenerator.Wave { monsters = new[] { EnemyTests.Monster<AISoldier>("Grunt", 13, null, EnemyTests.Claws(0)).gameObject }, delay = 1 } };
+				w.spawnPoints = new WaveSpawnPointMonster[0];
+			});
+			Scene.Make<Stage01>(Scene.New("Stage script", Vector3.zero), st => st.blissfulGround = st.plantWithBliss = st.transform);
+		}, "Stage01");
+		Engine.Step(60 * 6);
+		UnityEngine.Object.FindObjectsOfType(typeof(AISoldier)).Cast<AISoldier>().Single().Damage(Player.me.transform, 1000, Damageable.DamageType.PHYSICAL);
+		Engine.Step(60 * 2);
 		Assert.True(Level.instance.Ended());
 		NoErrors();
 	}
