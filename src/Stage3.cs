@@ -50,7 +50,7 @@ public class Stage3 : GameEventListener {
 			}
 		}
 		if(shuttleHighlight){
-			if((Player.me.transform.position - Shuttle.instance.transform.position).sqrMagnitude < distanceToShuttleWhereHighlightOFF){
+			if((Player.me.transform.position - Shuttle.instance.transform.position).sqrMagnitude < distanceToShuttleWhereHighlightOFF * distanceToShuttleWhereHighlightOFF){
 				shuttleHighlight = false;
 				GameGUIManager.instance.Highlight(null);
 			}

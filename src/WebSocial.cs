@@ -27,6 +27,9 @@ public class WebSocial : ISocialPlatform{
 
 		internal int serverBuildNumber;
 
+		// the token of this session, kept in PlayerPrefs only when remembered
+		private string sessionToken = string.Empty;
+
 		// coroutine host
 		private static WebSocialCoroutineContainer container;
 
@@ -293,6 +296,7 @@ public class WebSocial : ISocialPlatform{
 			if(response.ContainsKey("success")){
 				ClearUserData();
 				string token = response["token"] as string;
+				sessionToken = token;
 				IDictionary<string,object> userData = response["user"] as IDictionary<string,object>;
 				UpdateLoggedinUser(userData);
 				if(remember){
@@ -332,6 +336,7 @@ public class WebSocial : ISocialPlatform{
             // got a good response
             // store the login token
             string token = response["token"] as string;
+            sessionToken = token;
             if (remember)
             {
                 PlayerPrefs.SetString("loginToken", token);
@@ -587,7 +592,7 @@ ClearUserData();
 		/* SAVE A USER'S logged changes to the server - unless they are not logged in */
 		private IEnumerator DoSaveUpdatesToServer(Action<bool,string> callback){
 
-			string token = PlayerPrefs.GetString("loginToken");
+			string token = PlayerPrefs.GetString("loginToken", sessionToken);
 			// recode all of the changes and send them up
 			string researchChange = PlayerPrefs.GetString("research-change", string.Empty);
 			string consumableChange = PlayerPrefs.GetString("consumable-change", string.Empty);

@@ -51,9 +51,10 @@ public class FrontEndTests
 		run.WaitFor(("Logged in as " + name).ToUpper());
 	}
 
-	static void Login(Run run, string email, string password)
+	static void Login(Run run, string email, string password, bool remember = true)
 	{
 		run.Click("LOGIN");
+		if (!remember) run.Click("REMEMBER ME: YES");
 		run.Fill("EMAIL", email);
 		run.Fill("PASSWORD", password);
 		run.Click("LOGIN");
@@ -141,9 +142,11 @@ public class FrontEndTests
 			run.WaitFor("Tutorial *");
 			Assert.False(WebSocial.instance.UnsavedChanges());
 			OtherMachine(run);
-			Login(run, "ada@example.org", "secret");
+			Login(run, "ada@example.org", "secret", false);	// a login not remembered saves all the same
+			Won("Stage00a", 300);
 			run.Click("STORY");
 			run.WaitFor("First Contact");
+			Assert.False(WebSocial.instance.UnsavedChanges());
 			run.Click("Tutorial *");
 			run.WaitFor("COMPLETED - BEST SCORE: 500");
 			Assert.Empty(Engine.exceptions);
