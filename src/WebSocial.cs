@@ -638,14 +638,14 @@ ClearUserData();
 			IDictionary<string,object> response = JSON.ParseJSON(www.text);
 			if(response.ContainsKey("success")){
 
-				PlayerPrefs.DeleteKey("research-change");
-				PlayerPrefs.DeleteKey("consumable-change");
-				PlayerPrefs.DeleteKey("resource-change");
-				PlayerPrefs.DeleteKey("score-change");
-				PlayerPrefs.DeleteKey("level-change");
-				PlayerPrefs.DeleteKey("persistence-change");
-				PlayerPrefs.DeleteKey("spidercolour-change");
-				PlayerPrefs.DeleteKey("spiderdecal-change");
+				DeleteSaved("research-change", researchChange);
+				DeleteSaved("consumable-change", consumableChange);
+				DeleteSaved("resource-change", resourceChange);
+				DeleteSaved("score-change", scoreChange);
+				DeleteSaved("level-change", levelChange);
+				DeleteSaved("persistence-change", persistenceChange);
+				DeleteSaved("spidercolour-change", colourChange);
+				DeleteSaved("spiderdecal-change", decalChange);
 				PlayerPrefs.Save();
 
 				// got a good response
@@ -660,6 +660,16 @@ ClearUserData();
 				callback(false, error);
 			}
 		}		
+
+		// deletes a saved change log; what was logged while the save was under way stays for the next save
+		private void DeleteSaved(string key, string saved){
+			string now = PlayerPrefs.GetString(key, string.Empty);
+			if(now == saved){
+				PlayerPrefs.DeleteKey(key);
+			}else if(saved != string.Empty && now.StartsWith(saved + "\n")){
+				PlayerPrefs.SetString(key, now.Substring(saved.Length + 1));
+			}
+		}
 
 		public bool UnsavedChanges(){			
 			return PlayerPrefs.HasKey("research-change") || PlayerPrefs.HasKey("consumable-change") || PlayerPrefs.HasKey("resource-change") || PlayerPrefs.HasKey("score-change") || PlayerPrefs.HasKey("level-change") || PlayerPrefs.HasKey("persistence-change") || PlayerPrefs.HasKey("spidercolour-change") || PlayerPrefs.HasKey("spiderdecal-change");

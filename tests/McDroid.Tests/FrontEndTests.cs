@@ -138,14 +138,19 @@ public class FrontEndTests
 		{
 			Register(run, "Ada", "ada@example.org");
 			Won("Stage00", 500);
+			bool saved = false;
+			WebSocial.instance.SaveUpdatesToServer((ok, error) => saved = ok);
+			Won("Stage00a", 300);	// won while the save is under way: kept for the next
+			for (int i = 0; i < 600 && !saved; i++) Engine.Step();
+			Assert.True(saved && WebSocial.instance.UnsavedChanges());
 			run.Click("STORY");
 			run.WaitFor("Tutorial *");
 			Assert.False(WebSocial.instance.UnsavedChanges());
 			OtherMachine(run);
 			Login(run, "ada@example.org", "secret", false);	// a login not remembered saves all the same
-			Won("Stage00a", 300);
+			Won("Stage00b", 200);
 			run.Click("STORY");
-			run.WaitFor("First Contact");
+			run.WaitFor("First Contact *");
 			Assert.False(WebSocial.instance.UnsavedChanges());
 			run.Click("Tutorial *");
 			run.WaitFor("COMPLETED - BEST SCORE: 500");
