@@ -539,7 +539,7 @@ ClearUserData();
 				{
 						if(split[i] != string.Empty){
 								string[] subsplit = split[i].Split(":"[0]);
-								SetLevelScore(subsplit[0], Int32.Parse(subsplit[2]));
+								SetLevelScore(subsplit[0], Mathf.Max(GetLevelScore(subsplit[0]), Int32.Parse(subsplit[2])));
 						}
 				}
 
@@ -707,12 +707,12 @@ ClearUserData();
 
     private void SetLevelScore(string level, int score)
     {
-        PlayerPrefs.SetInt("level-score-" + level, score);
+        PlayerPrefs.SetInt("level-score-" + level.Replace(" ", string.Empty), score);
     }
 
     private void SetLevelCompleted(string level)
     {
-        PlayerPrefs.SetInt("level-completed-" + level, 1);
+        PlayerPrefs.SetInt("level-completed-" + level.Replace(" ", string.Empty), 1);
     }
 
     public int GetLevelScore(string level)
