@@ -246,7 +246,7 @@ public class NetworkManager : MonoBehaviour {
 	private void RPCScatterResource(Vector3 pos, PhotonViewID viewID)
 	{
 		GameObject ob;
-		ob = RecycleManager.instance.InstantiateGameObject(ObjectManager.instance.resourcePickup.gameObject, transform.position, Quaternion.identity, viewID);
+		ob = RecycleManager.instance.InstantiateGameObject(ObjectManager.instance.resourcePickup.gameObject, pos, Quaternion.identity, viewID);
 		Pickup p = ob.GetComponent<Pickup>();
 		GameEventManager.instance.OnSpawnResource(p);
 	}
@@ -932,7 +932,7 @@ public class NetworkManager : MonoBehaviour {
 	public void ReconnectPlayer(PhotonPlayer p, DisconnectedPlayer d, Player player) {
 		Debug.Log("Player reconnected: " + d.name + " with turret: " + d.turret);
 		disconnectedPlayers.Remove(d);
-		transform.position = d.position;
+		player.transform.position = d.position;
 		Shop.instance.CollectSpiderArmour(d.armour, player);
 		PhotonViewID newTurretView = null;
 		if(d.turret != String.Empty)
@@ -1086,6 +1086,7 @@ public class NetworkManager : MonoBehaviour {
 			masterChanged = true;
 			Hashtable h = PhotonNetwork.room.customProperties;
 			h["owner"] = WebSocial.instance.localUser.userName;
+			PhotonNetwork.room.SetCustomProperties(h);
 			
 			if(oldMasterID != 0)
 			{

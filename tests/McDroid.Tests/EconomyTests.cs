@@ -143,6 +143,22 @@ public class EconomyTests
 		NoErrors();
 	}
 
+	// in Ada's game, a diamond that her side scatters lies here where she says
+	[Fact]
+	public void ResourceScatteredByTheMasterLiesWhereItSays()
+	{
+		Scene.Load(() => ObjectManager.instance.resourcePickup = PickupPrefab("Diamond", Pickup.PickupType.RESOURCE, 0));
+		PhotonNetwork.ConnectUsingSettings("v1.0");
+		Engine.Step(5);
+		PhotonPlayer ada = PhotonNetwork.AddRemoteRoom("Ada's game", 4, new System.Collections.Hashtable { { "level", Application.loadedLevelName }, { "playerNames", "|Ada|" } }, "Ada");
+		PhotonNetwork.JoinRoom("Ada's game");
+		Engine.Step(5);
+		PhotonNetwork.ReceiveRPC(ada, NetworkManager.instance.GetComponent<PhotonView>().viewID.ID, "RPCScatterResource", new Vector3(8, 0.3f, -8), new PhotonViewID(ada.ID * 1000 + 5, ada));
+		Engine.Step(2);
+		Assert.InRange(Lying(Pickup.PickupType.RESOURCE).Single().transform.position.x, 7, 9);
+		NoErrors();
+	}
+
 	// a cocoon's SeedStorage releases health / 100 seeds when it dies; the robot carries 9 and the rest stay lying;
 	// a bag of 10 fruit leaves the 11th lying, and a sale at the shuttle takes one fruit per fruitSellDelay
 	[Fact]
