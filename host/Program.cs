@@ -316,6 +316,11 @@ public static class Game
 	{
 		Start();
 		string line;
-		while ((line = Console.ReadLine()) != null && Command(line, Console.Out)) { }
+		while ((line = Console.ReadLine()) != null)
+		{
+			//a mistyped line is reported, and the session goes on
+			try { if (!Command(line, Console.Out)) break; }
+			catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is OverflowException) { Console.WriteLine("bad line: " + line); }
+		}
 	}
 }

@@ -173,6 +173,9 @@ public class Booster : MonoBehaviour {
 	void OnDestroy () {
 		if (!quitting) {
 			Disable (true);
+			if (BlissManager.instance) {
+				BlissManager.instance.RemoveBooster (this);
+			}
 		}
 	}
 	
@@ -181,7 +184,7 @@ public class Booster : MonoBehaviour {
 	}
 	
 	void OnReviveRecycled () {
-		if (boostAmount > 0 ){
+		if (boostAmount != 0 ){
 			Enable();
 		}
 	}

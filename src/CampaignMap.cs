@@ -684,7 +684,7 @@ public class CampaignMap : MonoBehaviour
 		{
 			FloatingText f = Instantiate(resourceFloatPrefab, Vector3.zero, Quaternion.identity) as FloatingText;
 			f.researchFloat = true;
-			f.val = collected / count;
+			f.val = collected / count + (i < collected % count ? 1 : 0);	//the remainder rides on the first floats
 			f.text = "+" + f.val;
 			f.moveSpeed = resourceFloatPrefab.moveSpeed * (1 - 0.5f * i / count);
 			f.Float(new Vector2(Screen.width * (0.3f + 0.4f * Random.value), Screen.height * 0.8f), target.center);

@@ -221,7 +221,7 @@ public class Field : Damageable {
   [RPC]
   public void RPCStartPlant(PhotonViewID playerID) {
     PhotonView player = PhotonView.Find(playerID.ID);
-    if (player) {
+    if (player && plantTransform == null && !waitForSeed) {	//a second request for this field plants nothing
       DoPlant(player.GetComponent<Player>());
     }
   }

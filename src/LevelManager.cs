@@ -252,7 +252,7 @@ public class LevelManager : MonoBehaviour {
 			}
 			else
 			{
-				loadProgress = 0.5f + levelReady.progress;
+				loadProgress = 0.5f + levelReady.progress / 2f;
 				
 				//restart activities
 				if ((levelReady.isDone) && !waitForReady){
@@ -577,7 +577,7 @@ public class LevelManager : MonoBehaviour {
 	{
 		if (Random.value < 0.5f)
 		{
-			string text = hints[Mathf.FloorToInt(hints.Length * Random.value)];
+			string text = hints[Random.Range(0, hints.Length)];
 			introProfile = new IntroProfile();
 			introProfile.description = text;
 			introProfile.name = "HINT";
@@ -585,7 +585,7 @@ public class LevelManager : MonoBehaviour {
 		}
 		else
 		{
-			IntroProfile f = introProfiles[Mathf.FloorToInt(introProfiles.Length * Random.value)];
+			IntroProfile f = introProfiles[Random.Range(0, introProfiles.Length)];
 			introProfile = new IntroProfile();
 			introProfile.icon = f.icon;
 			introProfile.name = f.name;

@@ -120,7 +120,7 @@ public class PlantSeedMaker : Plant {
 		GameObject n = RecycleManager.instance.InstantiateGameObject(fruitPrefab, transform.position + Vector3.up, Quaternion.identity, id);
 		n.rigidbody.isKinematic = false;
 		n.rigidbody.useGravity = true;
-		n.rigidbody.AddForce(2 * force);
+		n.rigidbody.AddForce(2 * force, ForceMode.VelocityChange);
 		tracking.Add(n);
 		Pickup ps = n.GetComponent<Pickup>();
 		ps.spawnedBy = gameObject;

@@ -93,7 +93,7 @@ public class SeedCollector : MonoBehaviour
 	[RPC]
 	void RPCAddSeed(PhotonViewID viewID) {
 		if(!isSeedStoreFull) {
-			PhotonView pv = PhotonView.Find(viewID.ID);
+			PhotonView pv = viewID != null ? PhotonView.Find(viewID.ID) : null;	//a seed with no view is sent as null
 			if(pv) {
 				Pickup p = pv.GetComponent<Pickup>();
 				AddGFXSeed(seedStored, p);
