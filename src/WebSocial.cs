@@ -27,6 +27,9 @@ public class WebSocial : ISocialPlatform{
 
 		internal int serverBuildNumber;
 
+		// the token of this session, kept in PlayerPrefs only when remembered
+		private string sessionToken = string.Empty;
+
 		// coroutine host
 		private static WebSocialCoroutineContainer container;
 
@@ -293,6 +296,7 @@ public class WebSocial : ISocialPlatform{
 			if(response.ContainsKey("success")){
 				ClearUserData();
 				string token = response["token"] as string;
+				sessionToken = token;
 				IDictionary<string,object> userData = response["user"] as IDictionary<string,object>;
 				UpdateLoggedinUser(userData);
 				if(remember){
@@ -332,6 +336,7 @@ public class WebSocial : ISocialPlatform{
             // got a good response
             // store the login token
             string token = response["token"] as string;
+            sessionToken = token;
             if (remember)
             {
                 PlayerPrefs.SetString("loginToken", token);
@@ -534,7 +539,7 @@ ClearUserData();
 				{
 						if(split[i] != string.Empty){
 								string[] subsplit = split[i].Split(":"[0]);
-								SetLevelScore(subsplit[0], Int32.Parse(subsplit[2]));
+								SetLevelScore(subsplit[0], Mathf.Max(GetLevelScore(subsplit[0]), Int32.Parse(subsplit[2])));
 						}
 				}
 
@@ -587,7 +592,7 @@ ClearUserData();
 		/* SAVE A USER'S logged changes to the server - unless they are not logged in */
 		private IEnumerator DoSaveUpdatesToServer(Action<bool,string> callback){
 
-			string token = PlayerPrefs.GetString("loginToken");
+			string token = PlayerPrefs.GetString("loginToken", sessionToken);
 			// recode all of the changes and send them up
 			string researchChange = PlayerPrefs.GetString("research-change", string.Empty);
 			string consumableChange = PlayerPrefs.GetString("consumable-change", string.Empty);
@@ -633,14 +638,14 @@ ClearUserData();
 			IDictionary<string,object> response = JSON.ParseJSON(www.text);
 			if(response.ContainsKey("success")){
 
-				PlayerPrefs.DeleteKey("research-change");
-				PlayerPrefs.DeleteKey("consumable-change");
-				PlayerPrefs.DeleteKey("resource-change");
-				PlayerPrefs.DeleteKey("score-change");
-				PlayerPrefs.DeleteKey("level-change");
-				PlayerPrefs.DeleteKey("persistence-change");
-				PlayerPrefs.DeleteKey("spidercolour-change");
-				PlayerPrefs.DeleteKey("spiderdecal-change");
+				DeleteSaved("research-change", researchChange);
+				DeleteSaved("consumable-change", consumableChange);
+				DeleteSaved("resource-change", resourceChange);
+				DeleteSaved("score-change", scoreChange);
+				DeleteSaved("level-change", levelChange);
+				DeleteSaved("persistence-change", persistenceChange);
+				DeleteSaved("spidercolour-change", colourChange);
+				DeleteSaved("spiderdecal-change", decalChange);
 				PlayerPrefs.Save();
 
 				// got a good response
@@ -655,6 +660,16 @@ ClearUserData();
 				callback(false, error);
 			}
 		}		
+
+		// deletes a saved change log; what was logged while the save was under way stays for the next save
+		private void DeleteSaved(string key, string saved){
+			string now = PlayerPrefs.GetString(key, string.Empty);
+			if(now == saved){
+				PlayerPrefs.DeleteKey(key);
+			}else if(saved != string.Empty && now.StartsWith(saved + "\n")){
+				PlayerPrefs.SetString(key, now.Substring(saved.Length + 1));
+			}
+		}
 
 		public bool UnsavedChanges(){			
 			return PlayerPrefs.HasKey("research-change") || PlayerPrefs.HasKey("consumable-change") || PlayerPrefs.HasKey("resource-change") || PlayerPrefs.HasKey("score-change") || PlayerPrefs.HasKey("level-change") || PlayerPrefs.HasKey("persistence-change") || PlayerPrefs.HasKey("spidercolour-change") || PlayerPrefs.HasKey("spiderdecal-change");
@@ -692,12 +707,12 @@ ClearUserData();
 
     private void SetLevelScore(string level, int score)
     {
-        PlayerPrefs.SetInt("level-score-" + level, score);
+        PlayerPrefs.SetInt("level-score-" + level.Replace(" ", string.Empty), score);
     }
 
     private void SetLevelCompleted(string level)
     {
-        PlayerPrefs.SetInt("level-completed-" + level, 1);
+        PlayerPrefs.SetInt("level-completed-" + level.Replace(" ", string.Empty), 1);
     }
 
     public int GetLevelScore(string level)

@@ -143,6 +143,56 @@ public class EconomyTests
 		NoErrors();
 	}
 
+	// this robot joins Ada's game of the loaded level: she is the master
+	static PhotonPlayer AdasGame()
+	{
+		PhotonNetwork.ConnectUsingSettings("v1.0");
+		Engine.Step(5);
+		PhotonPlayer ada = PhotonNetwork.AddRemoteRoom("Ada's game", 4, new System.Collections.Hashtable { { "level", Application.loadedLevelName }, { "playerNames", "|Ada|" } }, "Ada");
+		PhotonNetwork.JoinRoom("Ada's game");
+		Engine.Step(5);
+		return ada;
+	}
+
+	// in Ada's game, a diamond that her side scatters lies here where she says
+	[Fact]
+	public void ResourceScatteredByTheMasterLiesWhereItSays()
+	{
+		Scene.Load(() => ObjectManager.instance.resourcePickup = PickupPrefab("Diamond", Pickup.PickupType.RESOURCE, 0));
+		PhotonPlayer ada = AdasGame();
+		PhotonNetwork.ReceiveRPC(ada, NetworkManager.instance.GetComponent<PhotonView>().viewID.ID, "RPCScatterResource", new Vector3(8, 0.3f, -8), new PhotonViewID(ada.ID * 1000 + 5, ada));
+		Engine.Step(2);
+		Assert.InRange(Lying(Pickup.PickupType.RESOURCE).Single().transform.position.x, 7, 9);
+		NoErrors();
+	}
+
+	// in Ada's game of Stage5, her last wave completes while its last monster still lives here: its death here brings the hint
+	[Fact]
+	public void Stage5HintsToBreakTheMachineWhenTheLastWavesLastMonsterDies()
+	{
+		WaveGenerator waves = null;
+		AudioClip hint = AudioClip.Create("go break the machine", 44100, 1, 44100, false, false);
+		Scene.Load(() =>
+		{
+			AISoldier grunt = EnemyTests.Monster<AISoldier>("Grunt", 13, null, EnemyTests.Claws(0));
+			GameObject w = Scene.New("Waves", Vector3.zero);
+			w.AddComponent<PhotonView>();
+			waves = Scene.Make<WaveGenerator>(w, x => { x.spawnPoints = new WaveSpawnPointMonster[0]; x.waves = new[] { new WaveGenerator.Wave { monsters = new[] { grunt.gameObject } } }; });
+			Scene.Make<Stage5>(Scene.New("Stage script", Vector3.zero), st => st.goBreakMachine = hint);
+		}, "Stage5");
+		PhotonPlayer ada = AdasGame();
+		int view = waves.GetComponent<PhotonView>().viewID.ID, grunt1 = ada.ID * 1000 + 5;
+		PhotonNetwork.ReceiveRPC(ada, view, "RPCWaveStarted", 1);
+		PhotonNetwork.ReceiveRPC(ada, view, "RPCWaveSpawn", 1, 0, -1, new Vector3(5, 0, 5), new PhotonViewID(grunt1, ada));
+		Engine.Step(60 * 3);
+		PhotonNetwork.ReceiveRPC(ada, view, "RPCWaveCompleted", 1);
+		Engine.Step(2);
+		PhotonNetwork.ReceiveRPC(ada, grunt1, "RPCExplode");
+		Engine.Step(120);
+		Assert.Contains(UnityEngine.Object.FindObjectsOfType(typeof(AudioSource)).Cast<AudioSource>(), a => a.clip == hint);
+		NoErrors();
+	}
+
 	// a cocoon's SeedStorage releases health / 100 seeds when it dies; the robot carries 9 and the rest stay lying;
 	// a bag of 10 fruit leaves the 11th lying, and a sale at the shuttle takes one fruit per fruitSellDelay
 	[Fact]
@@ -232,7 +282,9 @@ public class EconomyTests
 		Assert.True(near.badBlissGeom.activeSelf && far.badBlissGeom.activeSelf);
 		Assert.Empty(Lying(Pickup.PickupType.STRAWBERRY));
 		generator.GetComponent<Booster>().Enable();
-		Engine.Step(60 * 8);
+		Engine.Step(60 * 2);
+		Assert.Empty(Lying(Pickup.PickupType.STRAWBERRY));	// the fruit grows from nothing once the corruption is lifted
+		Engine.Step(60 * 6);
 		Assert.True(near.goodBlissGeom.activeSelf && !near.badBlissGeom.activeSelf);
 		Assert.True(far.badBlissGeom.activeSelf);
 		Assert.NotEmpty(Lying(Pickup.PickupType.STRAWBERRY));
@@ -254,7 +306,8 @@ public class EconomyTests
 		});
 		Scene.Make<Stage00>(Scene.New("Stage script", Vector3.zero), st =>
 		{
-			st.waveGenerator = waves; st.monsterGrawlSource = st.gameObject.AddComponent<AudioSource>(); st.WASD = new Texture2D(256, 128);
+			st.waveGenerator = waves; st.monsterGrawlSource = st.gameObject.AddComponent<AudioSource>(); st.WASD = new Texture2D(256, 128) { name = "WASD" };
+			st.tapMove = new Texture2D(256, 128) { name = "Tap to move" };
 			st.emptyMount = st.brokenLaser = st.OKlaser = st.mutantBurrowInfo = st.transform;
 		});
 		return stats;
@@ -292,7 +345,27 @@ public class EconomyTests
 		}
 	}
 
-	// an escort level: the golem brought to the shuttle wins, the golem dead loses; a research level is won once every chest is open
+	// the tutorial shows a robot that keeps still how to move it: the keys on a keyboard, a tap on a touch screen
+	[Fact]
+	public void TutorialShowsTheControlsOfThePlatform()
+	{
+		foreach (RuntimePlatform platform in new[] { RuntimePlatform.WindowsPlayer, RuntimePlatform.Android })
+		{
+			Engine.platform = platform;
+			try
+			{
+				Scene.Load(() => Tutorial(), "Stage00");
+				GameEventManager.instance.OnLevelStartScriptFinished();
+				Engine.Step(2);
+				Assert.True(Engine.drawn.Any(d => d.kind == "Texture" && d.text == (platform == RuntimePlatform.Android ? "Tap to move" : "WASD")), platform + ": " + string.Join(" | ", Engine.drawn.Select(x => x.kind + ":" + x.text)));
+				NoErrors();
+			}
+			finally { Engine.platform = RuntimePlatform.WindowsPlayer; }
+		}
+	}
+
+	// an escort level: the golem brought to the shuttle wins, the golem dead loses; a research level is won once every chest is open;
+	// Stage01 is won once its last wave is cleared
 	[Fact]
 	public void GolemAndResearchWinConditions()
 	{
@@ -330,6 +403,20 @@ public class EconomyTests
 		chests[1].ContinueResearch(10);
 		Engine.Step(90);
 		Assert.True(Level.instance.Ended());
+
+		Scene.Load(() =>
+		{
+			Scene.Make<WaveGenerator>(Scene.New("Waves", Vector3.zero), w =>
+			{
+				w.waves = new[] { new WaveGenerator.Wave { monsters = new[] { EnemyTests.Monster<AISoldier>("Grunt", 13, null, EnemyTests.Claws(0)).gameObject }, delay = 1 } };
+				w.spawnPoints = new WaveSpawnPointMonster[0];
+			});
+			Scene.Make<Stage01>(Scene.New("Stage script", Vector3.zero), st => st.blissfulGround = st.plantWithBliss = st.transform);
+		}, "Stage01");
+		Engine.Step(60 * 6);
+		UnityEngine.Object.FindObjectsOfType(typeof(AISoldier)).Cast<AISoldier>().Single().Damage(Player.me.transform, 1000, Damageable.DamageType.PHYSICAL);
+		Engine.Step(60 * 2);
+		Assert.True(Level.instance.Ended());
 		NoErrors();
 	}
 
@@ -342,7 +429,7 @@ public class EconomyTests
 	}
 
 	// 22: the robot walks into a trigger: a moment later its gate opens (the wall goes, the way is walkable for monsters)
-	// and a bridge appears; standing in lava (a deadly ground trigger) burns it every second
+	// and a bridge appears; standing in lava (a deadly ground trigger) burns it every second; the gate closed again brings the wall back
 	[Fact]
 	public void TriggerOpensAGateAndLavaBurnsTheRobot()
 	{
@@ -380,6 +467,9 @@ public class EconomyTests
 		robot.transform.position = new Vector3(10, 0.05f, -10);
 		Engine.Step(60 * 3 + 30);
 		Assert.Equal(health - 4 * 5, robot.health);	// at once, then every second
+		gate.Close();
+		Assert.True(wall.activeSelf);
+		Assert.Equal(0, monster.walkableMask & gateLayer);
 		NoErrors();
 	}
 
