@@ -131,7 +131,7 @@ public class Amplifier : MonoBehaviour
 			t = weapon.endOfBarrel;
 		}
 		List<Amplifier> list = new List<Amplifier>();
-		if (weapon.canBeAmplified) {
+		if (weapon && weapon.canBeAmplified) {
 			Collider[] colliders = Physics.OverlapSphere(transform.position, weapon.attackRange, 1 << gameObject.layer);
 			HashSet<Amplifier> set = new HashSet<Amplifier>();
 			for (int i = 0; i < colliders.Length; i++) {

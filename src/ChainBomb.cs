@@ -55,6 +55,7 @@ public class ChainBomb : Projectile
 			StopAllCoroutines();
 			Recycle();
 		}
+		if (vcount == 0) return;	//nothing hit yet
 		int segment = intermediatePoints + 1;
 		for (int i = 1; i < vcount; i += segment) {
 			Vector3 start = positions[i - 1];

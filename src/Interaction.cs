@@ -237,6 +237,9 @@ public class Interaction : MonoBehaviour
 		{
 			attackGroundDown = false;
 			attackGround = false;
+			interactableTransforms.Clear();	//only the mouse reads what registered this frame
+			interactableFields.Clear();
+			interactableEnemies.Clear();
 			return;
 		}
 		
@@ -247,6 +250,9 @@ public class Interaction : MonoBehaviour
 		else
 		{
 			TouchLateUpdate();
+			interactableTransforms.Clear();	//only the mouse reads what registered this frame
+			interactableFields.Clear();
+			interactableEnemies.Clear();
 		}
 	}
 	

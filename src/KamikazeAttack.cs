@@ -95,9 +95,9 @@ public class KamikazeAttack : Weapon
 
 			// draw the effects
 			RaycastHit garbage;
-			Physics.Raycast(transform.position, -Vector3.up, out garbage, 1, LayerMask.NameToLayer("GROUND"));
+			bool grounded = Physics.Raycast(transform.position, -Vector3.up, out garbage, 1, 1 << LayerMask.NameToLayer("GROUND"));
 			Vector3 pos = transform.position;
-			Quaternion rot = Quaternion.AngleAxis(0, garbage.normal);
+			Quaternion rot = grounded ? Quaternion.FromToRotation(Vector3.up, garbage.normal) : Quaternion.identity;	//aligned to the ground below
 			RecycleManager.instance.InstantiateGameObject(explosionEffects, pos, rot);
 
 			if (scorchEffects)

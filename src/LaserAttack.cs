@@ -391,7 +391,7 @@ public class LaserAttack : Weapon
             int myHitDamage = hitDamage;
             if (myHitDamage > 0)
             {
-                myHitDamage = Mathf.FloorToInt(hitDamage * stats.boostMultiplier);
+                myHitDamage = Mathf.FloorToInt(hitDamage * (stats ? stats.boostMultiplier : 1));
                 if (myHitDamage < 1)
                 {
                     myHitDamage = 1;

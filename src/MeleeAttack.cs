@@ -68,6 +68,7 @@ public class MeleeAttack : Weapon
         sound.Stop();
         animQueue.Stop("attack");
         isAttacking = false;
+        CancelInvoke();	//the slam of a stopped attack
         if (multiStageAttacks.Length > 0)
         {
 
@@ -192,13 +193,13 @@ public class MeleeAttack : Weapon
             if (!r)
             {
                 r = c.attachedRigidbody;
-                if (r)
+            }
+            if (r)
+            {
+                targetStats = r.GetComponent<Stats>();
+                if (targetStats)
                 {
-                    targetStats = r.GetComponent<Stats>();
-                    if (targetStats)
-                    {
-                        haveTarget = true;
-                    }
+                    haveTarget = true;
                 }
             }
         }

@@ -16,6 +16,7 @@ public class Mine : Projectile {
     public LayerMask layerGround;
     public GameObject groundEffect;
     private bool exploding;
+    private string baseName;
 
     public void Awake()
     {
@@ -26,7 +27,8 @@ public class Mine : Projectile {
 	public void Start () 
     {
         collider.enabled = false;
-        transform.name = transform.name + "-" + Mathf.FloorToInt(Random.value * 999f);
+        if (baseName == null) baseName = transform.name;	//a reset mine starts again: one suffix
+        transform.name = baseName + "-" + Mathf.FloorToInt(Random.value * 999f);
         for (int i = 0; i < groundedRenderers.Length; i++)
         {
             groundedRenderers[i].enabled = false;

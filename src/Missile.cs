@@ -24,10 +24,12 @@ public class Missile : Projectile {
     private bool seeking;
     private Transform trailParent;
     private Vector3 eulers;
+    private float startAccuracyMod;
 
     public void Start() {
 
         photonView = GetComponent<PhotonView>();
+        startAccuracyMod = accuracyMod;
 
         if (sound) Invoke("CruisingSound", sound.Play("launch"));
         name = name + "-" + (Mathf.FloorToInt((Random.value * 999)));
@@ -58,6 +60,7 @@ public class Missile : Projectile {
         seeking = false;
         boom = false;
         hadTarget = false;
+        accuracyMod = startAccuracyMod;	//the wiggle decays in flight
 
         if (sound) Invoke("CruisingSound", sound.Play("launch"));
 
@@ -90,16 +93,16 @@ public class Missile : Projectile {
 
     public override void Recycle() {
 
-        trailParent = trail.transform.parent;
-        trail.transform.parent = null;
-        StartCoroutine(DoRecycle());
+        if (trail) trailParent = trail.transform.parent;
+        if (trail) trail.transform.parent = null;
+        RecycleManager.instance.StartCoroutine(DoRecycle());	//the pool runs it: switching off stops our own
         gameObject.SetActive(false);
 
     }
 
     IEnumerator DoRecycle() {
         yield return new WaitForSeconds(1);        
-        trail.transform.parent = trailParent;
+        if (trail) trail.transform.parent = trailParent;
         base.Recycle();
     }
 

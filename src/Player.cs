@@ -836,7 +836,7 @@ public class Player : Stats
 		{
 			if (i != _targettingComputer-1)
 				targettingComputerGeom[i].enabled = false;
-			else if (!targettingComputerGeom[i].gameObject.activeInHierarchy)
+			else
 				targettingComputerGeom[i].enabled = true;
 		}
 		
@@ -1511,7 +1511,7 @@ public class Player : Stats
 				
 				if ((NetworkManager.time-refTime)<damageChunkDuration)
 				{
-					float chunkAlpha = (1-(NetworkManager.time-refTime-damageChunkDuration))/damageChunkDuration;
+					float chunkAlpha = 1-(NetworkManager.time-refTime)/damageChunkDuration;
 					
 					Color damageChunkColour;
 					

@@ -63,7 +63,7 @@ public class RaycastAttack : Weapon
 					int damage = hitDamage;
 					if (!attackSpeedBoosted && damage > 0)
 					{
-						damage = Mathf.FloorToInt(damage * stats.boostMultiplier);
+						damage = Mathf.FloorToInt(damage * this.stats.boostMultiplier);
 						if (damage < 1)
 							damage = 1;
 					}

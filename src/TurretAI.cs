@@ -1345,7 +1345,7 @@ public class TurretAI : AI
 		
 			if(mode == Mode.ATTACK_TARGET && !playerControlled)
 			{
-				if(ts.invulnerable || NetworkManager.time - Mathf.Max(lastMoveTime, weapon.lastHitTime) > Mathf.Max(weapon.attackDelay * 2, 3))
+				if((ts != null && ts.invulnerable) || NetworkManager.time - Mathf.Max(lastMoveTime, weapon.lastHitTime) > Mathf.Max(weapon.attackDelay * 2, 3))
 				{
 					ExcludeTarget(target);
 					Collider closestVisibleTarget;
@@ -1589,6 +1589,9 @@ public class TurretAI : AI
 		clientUpgrade = false;
 		upgrading = false;
 		upgradeTimer = 0;
+		if(booster) booster.Enable();	//what StartUpgrade switched off
+		if(spawner) spawner.Enable();
+		if(fruitCollectionPoint) fruitCollectionPoint.enabled = true;
 	}
 	
 	
