@@ -380,6 +380,69 @@ public class LevelTests
 		Assert.True(amplified > plain, "amplified " + amplified + " plain " + plain);
 	}
 
+	// job 11 rules: a chain bomb before its first hit, a target without stats and an amplifier without lightning break nothing;
+	// bliss around the target does not change what a raycast does to it (the shooter's bliss does)
+	[Fact]
+	public void WeaponsCopeWithOddTargetsAndParts()
+	{
+		int e = 1 << ENEMY;
+		Scene.Load();
+		UnityEngine.Object.Instantiate(Chain(), Vector3.zero, Quaternion.identity);
+		Engine.Step(10);
+		Assert.Empty(Engine.exceptions);
+
+		Scene.Load(() =>
+		{
+			Mount(Scene.Base(new Vector3(0, 0, 3)), Scene.Turret<RaycastAttack>(null, e));
+			GameObject crate = Scene.New("Crate", new Vector3(0, 0.5f, 8));
+			crate.layer = ENEMY;
+			Scene.Make<Rigidbody>(crate, r => r.isKinematic = true);
+			Scene.Make<BoxCollider>(crate);
+		});
+		Engine.Step(300);
+		Assert.Empty(Engine.exceptions);
+
+		Shoot(() => Scene.Turret<LightningAttack>(Lightning, e), 5, null, () =>
+			Mount(Scene.Base(new Vector3(3, 0, 3)), Scene.Turret<RaycastAttack>(w =>
+				Scene.Make<Amplifier>(w.gameObject, a => a.amplifyLine = Part<LineRenderer>(w, "Amplify line", Vector3.zero)), 0)));
+
+		Func<TurretAI> gun = () => Scene.Turret<RaycastAttack>(w => w.attackSpeedBoosted = false, e);	//bliss scales its hits
+		float plain = Shoot(gun, 5);
+		float blissed = Shoot(gun, 5, null, () => Scene.Make<Booster>(Scene.New("Bliss generator", new Vector3(0, 0, 9)), b => b.range = 2));
+		Assert.Equal(plain, blissed);
+		Assert.Equal(plain, blissed);
+	}
+
+	// job 11 and 26: an exploded missile goes back to the pool with its trail, and comes out of it again
+	[Fact]
+	public void AnExplodedMissileGoesBackToThePoolWithItsTrail()
+	{
+		Scene.Load();
+		Missile prefab = Projectile<Missile>(m =>
+		{
+			m.fuseTime = 0.2f; m.explosionEffects = Game.Effect("boom");
+			m.model = Scene.New("Model", Vector3.zero, m.transform); m.trail = Part<TrailRenderer>(m, "Trail", Vector3.zero);
+		}, false);
+		Missile missile = (Missile)RecycleManager.instance.InstantiateProjectile(prefab, new Vector3(0, 3, 0), Quaternion.identity, null);
+		Engine.Step(120);
+		Assert.Equal(missile.transform, missile.trail.transform.parent);
+		Assert.Same(missile, RecycleManager.instance.InstantiateProjectile(prefab, new Vector3(0, 3, 0), Quaternion.identity, null));
+		Assert.Empty(Engine.exceptions);
+	}
+
+	// job 23: a targetting computer level shows its geometry on the robot and hides the others
+	[Fact]
+	public void TheTargettingComputerShowsItsLevelsGeometry()
+	{
+		Player p = Scene.Load();
+		p.targettingComputerGeom = new Renderer[] { Part<MeshRenderer>(p, "Computer 1", Vector3.zero), Part<MeshRenderer>(p, "Computer 2", Vector3.zero) };
+		p.DisableTargettingComputer();
+		p.EnableTargettingComputer(1);
+		Assert.True(p.targettingComputerGeom[0].enabled);
+		Assert.False(p.targettingComputerGeom[1].enabled);
+		Assert.Empty(Engine.exceptions);
+	}
+
 	// job 12: holding the mouse on an enemy takes the turrets within 5 m under direct control: they fire where the pointer is,
 	// even a turret that would not pick that enemy itself; letting go gives them back to their own AI; farther turrets stay out
 	[Fact]
