@@ -216,7 +216,7 @@ public class EnemyTests
 			});
 		});
 		robot.transform.position = new Vector3(0, 0.05f, -30);
-		Spawn(soldier, 6, -30);
+		Spawn(soldier, 0, -36);	// the robot in front of it: a soldier spots what is ahead
 		GameObject fruit1 = Spawn(fruit, -24, -20);
 		Spawn(thief, -20, -20);
 		Spawn(mother, 20, -20);
