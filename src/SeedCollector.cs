@@ -97,8 +97,8 @@ public class SeedCollector : MonoBehaviour
 			if(pv) {
 				Pickup p = pv.GetComponent<Pickup>();
 				AddGFXSeed(seedStored, p);
-				seedStored++;
 			}
+			seedStored++;	//counted as the sender counts it, shown or not
 		}
 	}
 	
@@ -119,7 +119,7 @@ public class SeedCollector : MonoBehaviour
 			while(seedStored >0 && count > 0) {
 				seedStored--;
 				PickupGFX gfx = RemoveGFXSeed(seedStored);
-				gfx.Consume();
+				if(gfx) gfx.Consume();
 				count --;
 			}
 			return true;
