@@ -143,23 +143,12 @@ public class EconomyTests
 		NoErrors();
 	}
 
-	// this robot joins Ada's game of the loaded level: she is the master
-	static PhotonPlayer AdasGame()
-	{
-		PhotonNetwork.ConnectUsingSettings("v1.0");
-		Engine.Step(5);
-		PhotonPlayer ada = PhotonNetwork.AddRemoteRoom("Ada's game", 4, new System.Collections.Hashtable { { "level", Application.loadedLevelName }, { "playerNames", "|Ada|" } }, "Ada");
-		PhotonNetwork.JoinRoom("Ada's game");
-		Engine.Step(5);
-		return ada;
-	}
-
 	// in Ada's game, a diamond that her side scatters lies here where she says
 	[Fact]
 	public void ResourceScatteredByTheMasterLiesWhereItSays()
 	{
 		Scene.Load(() => ObjectManager.instance.resourcePickup = PickupPrefab("Diamond", Pickup.PickupType.RESOURCE, 0));
-		PhotonPlayer ada = AdasGame();
+		PhotonPlayer ada = EnemyTests.JoinAdasGame();
 		PhotonNetwork.ReceiveRPC(ada, NetworkManager.instance.GetComponent<PhotonView>().viewID.ID, "RPCScatterResource", new Vector3(8, 0.3f, -8), new PhotonViewID(ada.ID * 1000 + 5, ada));
 		Engine.Step(2);
 		Assert.InRange(Lying(Pickup.PickupType.RESOURCE).Single().transform.position.x, 7, 9);
@@ -175,12 +164,10 @@ public class EconomyTests
 		Scene.Load(() =>
 		{
 			AISoldier grunt = EnemyTests.Monster<AISoldier>("Grunt", 13, null, EnemyTests.Claws(0));
-			GameObject w = Scene.New("Waves", Vector3.zero);
-			w.AddComponent<PhotonView>();
-			waves = Scene.Make<WaveGenerator>(w, x => { x.spawnPoints = new WaveSpawnPointMonster[0]; x.waves = new[] { new WaveGenerator.Wave { monsters = new[] { grunt.gameObject } } }; });
+			waves = EnemyTests.Waves(grunt.gameObject);
 			Scene.Make<Stage5>(Scene.New("Stage script", Vector3.zero), st => st.goBreakMachine = hint);
 		}, "Stage5");
-		PhotonPlayer ada = AdasGame();
+		PhotonPlayer ada = EnemyTests.JoinAdasGame();
 		int view = waves.GetComponent<PhotonView>().viewID.ID, grunt1 = ada.ID * 1000 + 5;
 		PhotonNetwork.ReceiveRPC(ada, view, "RPCWaveStarted", 1);
 		PhotonNetwork.ReceiveRPC(ada, view, "RPCWaveSpawn", 1, 0, -1, new Vector3(5, 0, 5), new PhotonViewID(grunt1, ada));

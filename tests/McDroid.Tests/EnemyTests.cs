@@ -563,8 +563,16 @@ public class EnemyTests
 		NoErrors();
 	}
 
+	// a wave generator whose one wave brings this monster
+	public static WaveGenerator Waves(GameObject monster)
+	{
+		GameObject w = Scene.New("Waves", Vector3.zero);
+		w.AddComponent<PhotonView>();
+		return Scene.Make<WaveGenerator>(w, x => { x.spawnPoints = new WaveSpawnPointMonster[0]; x.waves = new[] { new WaveGenerator.Wave { monsters = new[] { monster } } }; });
+	}
+
 	// joins the room of Ada, who plays this level and is its master
-	static PhotonPlayer JoinAdasGame()
+	public static PhotonPlayer JoinAdasGame()
 	{
 		PhotonNetwork.ConnectUsingSettings("v1.0");
 		Engine.Step(5);
@@ -585,9 +593,7 @@ public class EnemyTests
 		{
 			events = Scene.New("Events", Vector3.zero).AddComponent<Events>();
 			AISoldier grunt = Monster<AISoldier>("Grunt", ENEMY, null, Claws(0));
-			GameObject w = Scene.New("Waves", Vector3.zero);
-			w.AddComponent<PhotonView>();
-			waves = Scene.Make<WaveGenerator>(w, x => { x.spawnPoints = new WaveSpawnPointMonster[0]; x.waves = new[] { new WaveGenerator.Wave { monsters = new[] { grunt.gameObject } } }; });
+			waves = Waves(grunt.gameObject);
 		});
 		PhotonPlayer ada = JoinAdasGame();
 		int view = waves.GetComponent<PhotonView>().viewID.ID, grunt1 = ada.ID * 1000 + 5;
@@ -627,9 +633,7 @@ public class EnemyTests
 				t.dieOnMutate = false;
 				t.evolutions = new List<AIThief.Evolved> { new AIThief.Evolved { type = Pickup.PickupType.STRAWBERRY, evolvedPrefab = mutant.gameObject } };
 			}, g => g.AddComponent<PickupCollector>().fruitSockets = new Transform[10]);
-			GameObject w = Scene.New("Waves", Vector3.zero);
-			w.AddComponent<PhotonView>();
-			waves = Scene.Make<WaveGenerator>(w, x => { x.spawnPoints = new WaveSpawnPointMonster[0]; x.waves = new[] { new WaveGenerator.Wave { monsters = new[] { thief.gameObject } } }; });
+			waves = Waves(thief.gameObject);
 		});
 		PhotonPlayer ada = JoinAdasGame();
 		int thief1 = ada.ID * 1000 + 5;
