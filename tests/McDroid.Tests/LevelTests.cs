@@ -410,7 +410,6 @@ public class LevelTests
 		float plain = Shoot(gun, 5);
 		float blissed = Shoot(gun, 5, null, () => Scene.Make<Booster>(Scene.New("Bliss generator", new Vector3(0, 0, 9)), b => b.range = 2));
 		Assert.Equal(plain, blissed);
-		Assert.Equal(plain, blissed);
 	}
 
 	// job 11 and 26: an exploded missile goes back to the pool with its trail, and comes out of it again
