@@ -65,7 +65,7 @@ public class Stage0a1 : GameEventListener {
 			completedBefore = true;
 		}
 
-		(WaveGenerator.instance as WaveGenerator).isSpawning = false;
+		WaveGenerator.instance.isSpawning = false;
 		if(!completedBefore){
 			this.seedInfo = GameGUIManager.instance.AddInfoButton(this.seed, "A seed, plant this to grow strawberries.", 2f);
 			this.fieldInfo = GameGUIManager.instance.AddInfoButton(this.firstField, "If you carry a seed, you can "+this.clickVerbField+" to plant strawberries.", 2f);
@@ -73,7 +73,7 @@ public class Stage0a1 : GameEventListener {
 	}
 	public override void OnLevelStartScriptFinished ()
 	{
-		(WaveGenerator.instance as WaveGenerator).isSpawning = true;
+		WaveGenerator.instance.isSpawning = true;
 
 		GameGUIManager.instance.PressInfoButton(GameGUIManager.instance.AddInfoButton(Player.me.transform, this.plantingHelp));
 	}

@@ -22,7 +22,7 @@ public class Stage9 : GameEventListener {
 	}
 	public override void AwakeListener ()
 	{
-		(WaveGenerator.instance as WaveGenerator).isSpawning = false;
+		WaveGenerator.instance.isSpawning = false;
 		this.shitHittingTheFanOnGolemRelease.SetActive(false);
 	}
 	#endregion
@@ -84,8 +84,8 @@ public class Stage9 : GameEventListener {
 	{
 		if(!this.fecalMatterFanCollision && turret == this.golemChain){
 			this.fecalMatterFanCollision = true;
-			(WaveGenerator.instance as WaveGenerator).isSpawning = true;
-			(WaveGenerator.instance as WaveGenerator).KickstartWave();
+			WaveGenerator.instance.isSpawning = true;
+			WaveGenerator.instance.KickstartWave();
 			this.shitHittingTheFanOnGolemRelease.SetActive(true);
 		}
 	}
