@@ -289,8 +289,8 @@ public class BlissManager : MonoBehaviour {
 
 	public void Awake () {
 		int diam = gridSize*2;
-		newMap = new Color[(int)(diam*diam*(4))];
-		lastMap = new float[(int)(diam*diam*4)];
+		newMap = new Color[diam*diam*4];
+		lastMap = new float[diam*diam*4];
 		for (int i=0;i<lastMap.Length;i++) {
 			lastMap[i] = 0.5f;
 		}
