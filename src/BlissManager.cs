@@ -96,24 +96,24 @@ public class BlissManager : MonoBehaviour {
 			Vector3 boostPos = b.GetIntPosition();
 			int x0 = (int)boostPos.x;
 			
-			int minx = x0 + b.range + 2;
-			int minx2 = x0 - b.range - 1;
+			int maxx = x0 + b.range + 2;
+			int minx = x0 - b.range - 1;
 			
 			int z0 = (int)boostPos.z;
 			
-			int minz = z0 + b.range + 2;
-			int minz2 = z0 - b.range - 1;
+			int maxz = z0 + b.range + 2;
+			int minz = z0 - b.range - 1;
 
-			if (minx < xmin || minz < ymin || minx2 > xmax || minz2 > ymax) continue;
+			if (maxx < xmin || maxz < ymin || minx > xmax || minz > ymax) continue;
 
-			if (minz2 < ymin) minz2 = ymin;
-			if (minx2 < xmin) minx2 = xmin;
-			if (minz > ymax) minz = ymax;
-			if (minx > xmax) minx = xmax;
+			if (minz < ymin) minz = ymin;
+			if (minx < xmin) minx = xmin;
+			if (maxz > ymax) maxz = ymax;
+			if (maxx > xmax) maxx = xmax;
 
 
-			for (int z=minz2; z<minz; z++) {
-				for (int x=minx2; x<minx; x++) {
+			for (int z=minz; z<maxz; z++) {
+				for (int x=minx; x<maxx; x++) {
 
 					int diff = (x - x0)*(x - x0) + (z - z0)*(z - z0);
 
