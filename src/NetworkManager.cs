@@ -586,9 +586,9 @@ public class NetworkManager : MonoBehaviour {
 	private IEnumerator CallForBackup()
 	{
 		joining = true;
-		float foo = Time.realtimeSinceStartup;
+		float waitStart = Time.realtimeSinceStartup;
 		
-		while(Time.realtimeSinceStartup - foo < 0.5f) //wait 0.5 seconds
+		while(Time.realtimeSinceStartup - waitStart < 0.5f) //wait 0.5 seconds
 		{
 			yield return null;
 		}
