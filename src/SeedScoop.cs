@@ -33,12 +33,12 @@ public class SeedScoop : MonoBehaviour {
 
 		if(!NetworkManager.isMaster) return;
 				
-		GameObject h = null;
+		GameObject go = null;
 		if(coll.attachedRigidbody) {
-			h = coll.attachedRigidbody.gameObject;
-			if(h.layer == seedLayer) {
+			go = coll.attachedRigidbody.gameObject;
+			if(go.layer == seedLayer) {
 				
-				Pickup s = h.GetComponent<Pickup>();
+				Pickup s = go.GetComponent<Pickup>();
 				
 				if(s && s.isSeed) {
 					if(!seeds.isSeedStoreFull) {
