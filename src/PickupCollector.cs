@@ -78,10 +78,10 @@ public class PickupCollector : MonoBehaviour {
 	
 	private void AddFruitGFX(int i, Pickup s) {
 		Transform trans = fruitSockets [i];
-		PickupGFX seed = s.CreateGFX ();
-		seed.transform.parent = trans;
-		seed.destroyOnCollect = false;
-		seed.Collect (trans);
+		PickupGFX fruit = s.CreateGFX ();
+		fruit.transform.parent = trans;
+		fruit.destroyOnCollect = false;
+		fruit.Collect (trans);
 		if (sound) {
 			sound.Play ("grabfruit");
 		}
