@@ -36,7 +36,7 @@ public class MechanicalGUIManager : MonoBehaviour {
 			
 		if ( !useCamera ) return;
 			
-		if ( XInput.inputType == 0 )
+		if ( XInput.inputType == XInput.InputType.MOUSE )
 		{
 			lastTouchPoint = Input.mousePosition;
 		}
@@ -51,7 +51,7 @@ public class MechanicalGUIManager : MonoBehaviour {
 		
 		Rigidbody lastRigidbody = targetRigidbody;
 		
-		if ( Physics.Raycast(ray, out hit, 10, (int)mechanicalGUIMask) )
+		if ( Physics.Raycast(ray, out hit, 10, mechanicalGUIMask) )
 		{
 			targetRigidbody = hit.collider.attachedRigidbody;
 			
