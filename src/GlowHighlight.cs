@@ -118,11 +118,9 @@ public class GlowHighlight : MonoBehaviour
                 if (renderers[i])
                     for (int j = 0; j < renderers[i].materials.Length; j++)
                     {
-                        float g = f;
-
                         if (f != lastGlow || nearest != lastNearest)
                         {
-                            renderers[i].materials[j].SetFloat("_InteractHighlight", g);
+                            renderers[i].materials[j].SetFloat("_InteractHighlight", f);
                             if (nearest && f > 0)
                                 renderers[i].materials[j].SetColor("_OutlineColor", glowColour);
                             else
