@@ -13,7 +13,7 @@ public class DeadTurretWarning : MonoBehaviour {
 		p.x -= Screen.width / 2;
 		p.y -= Screen.height / 2;
 
-		bool facing = true;
+		bool visible = true;
 		if (Mathf.Abs(p.x) > Screen.width / 2 - s / 2.0f) {
 			p = (Screen.width / 2 - s / 2.0f) * p / Mathf.Abs (p.x);
 		}
@@ -21,9 +21,9 @@ public class DeadTurretWarning : MonoBehaviour {
 			p = (Screen.height / 2 - h / 2.0f) * p / Mathf.Abs (p.y);
 		}
 		if (Mathf.Sin(NetworkManager.time * Mathf.PI * 2.0f) > 0.0f) {
-			facing = false;
+			visible = false;
 		}
-		if (facing) {
+		if (visible) {
 			GUI.color = new Color (0.0f, 0.0f, 0.0f, 0.5f);
 			Rect r = new Rect (p.x + Screen.width / 2 - s / 2.0f, p.y + Screen.height / 2 - h / 2.0f, s, h);
 			Texture tex = turretTexture;
