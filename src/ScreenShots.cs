@@ -58,20 +58,20 @@ public class ScreenShots : MonoBehaviour {
 			CustomCursor.instance.ShowCursor();
 		}
 		
-		bool copyToClipBoard = false;
-		bool clipboardPressed = Input.GetButtonDown("Screenshot");
-		if(clipboardPressed) {
+		bool highResolution = false;
+		bool screenshotPressed = Input.GetButtonDown("Screenshot");
+		if(screenshotPressed) {
 			if(Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)) {
-				copyToClipBoard = true;
+				highResolution = true;
 			}
 		}
 		
 		
-		if(clipboardPressed || Input.GetKeyDown(KeyCode.Print)) {	
+		if(screenshotPressed || Input.GetKeyDown(KeyCode.Print)) {	
 			CustomCursor.instance.HideCursor();	
 			hidingCursor = true;
 			
-			if(copyToClipBoard) {
+			if(highResolution) {
 				
 				float scale = 1080f/Screen.height;
 				
