@@ -9,19 +9,19 @@ public class DebugNetworkIntro : MonoBehaviour {
 
 	void OnGUI () {
         GUI.skin = ObjectManager.instance.skin;        
-        string test = "CONNECTING";
+        string status = "CONNECTING";
         if (NetworkManager.connected)
         {
             if (NetworkManager.isMaster && PhotonNetwork.playerList.Length < 2)
             {
-                test = "WAITING FOR PLAYERS";
+                status = "WAITING FOR PLAYERS";
             }
             else
             {
-                test = "LOADING...";
+                status = "LOADING...";
             }
         }
-        GUI.Label(new Rect(Screen.width / 2 - 200, Screen.height / 2 - 15, 400, 30), test);
+        GUI.Label(new Rect(Screen.width / 2 - 200, Screen.height / 2 - 15, 400, 30), status);
 	}
 
     void Start()
