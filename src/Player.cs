@@ -1266,7 +1266,7 @@ public class Player : Stats
 	{
 		networkTargetPoint = pos;
 		
-		List<Collider> all = Controllable.FindAllNearby(transform, turretMask, 5f);
+		List<Collider> all = Controllable.FindAllNearby(transform, turretMask, TURRET_CONTROL_DISTANCE);
 		
 		networkTargetPoint = pos;
 		
@@ -1310,7 +1310,7 @@ public class Player : Stats
 	
 	public void AttackGround(Vector3 pos)
 	{
-		List<Collider> all = Controllable.FindAllNearby(transform, turretMask, 5f);
+		List<Collider> all = Controllable.FindAllNearby(transform, turretMask, TURRET_CONTROL_DISTANCE);
 		
 		networkTargetPoint = pos;
 		
