@@ -1247,14 +1247,14 @@ public class Player : Stats
 		if (NetworkManager.connected && !NetworkManager.isMaster && photonView)
 		{
 			int colIndex = -1;
-			PhotonView targetStats = null;
+			PhotonView targetView = null;
 			if (stats)
 			{
 				colIndex = stats.GetColliderIndex(col);
-				targetStats = stats.photonView;
+				targetView = stats.photonView;
 			}
-			if (targetStats)
-				photonView.RPC("RPCCommandAttack", PhotonTargets.MasterClient, pos, targetStats.viewID, colIndex);
+			if (targetView)
+				photonView.RPC("RPCCommandAttack", PhotonTargets.MasterClient, pos, targetView.viewID, colIndex);
 			else
 				photonView.RPC("RPCCommandAttack", PhotonTargets.MasterClient, pos);
 		}
