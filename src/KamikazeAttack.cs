@@ -94,10 +94,10 @@ public class KamikazeAttack : Weapon
 			}
 
 			// draw the effects
-			RaycastHit garbage;
-			bool grounded = Physics.Raycast(transform.position, -Vector3.up, out garbage, 1, 1 << LayerMask.NameToLayer("GROUND"));
+			RaycastHit groundHit;
+			bool grounded = Physics.Raycast(transform.position, -Vector3.up, out groundHit, 1, 1 << LayerMask.NameToLayer("GROUND"));
 			Vector3 pos = transform.position;
-			Quaternion rot = grounded ? Quaternion.FromToRotation(Vector3.up, garbage.normal) : Quaternion.identity;	//aligned to the ground below
+			Quaternion rot = grounded ? Quaternion.FromToRotation(Vector3.up, groundHit.normal) : Quaternion.identity;	//aligned to the ground below
 			RecycleManager.instance.InstantiateGameObject(explosionEffects, pos, rot);
 
 			if (scorchEffects)

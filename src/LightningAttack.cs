@@ -304,8 +304,8 @@ public class LightningAttack : Weapon
             pos = c.bounds.center;
         }
         Vector3 dir = pos - sourcePoint.position;
-        int LAYERMASKINT = LayerMask.NameToLayer("GROUND");
-        LayerMask layerMask = affect | 1 << LAYERMASKINT;
+        int groundLayer = LayerMask.NameToLayer("GROUND");
+        LayerMask layerMask = affect | 1 << groundLayer;
         RaycastHit hit;
         Vector3 dest = sourcePoint.position + (dir.normalized * attackRange);
         Transform destTransform = null;
@@ -316,7 +316,7 @@ public class LightningAttack : Weapon
         if (Physics.Raycast(sourcePoint.position, dir, out hit, attackRange, layerMask))
         {
             dest = hit.point;
-            if(!c && hit.transform.gameObject.layer != LAYERMASKINT)
+            if(!c && hit.transform.gameObject.layer != groundLayer)
             {
                 destTransform = hit.transform;
             }
