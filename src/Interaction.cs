@@ -56,8 +56,7 @@ public class Interaction : MonoBehaviour
 		if(!Camera.main) return 0;
 		if(size < 1f) size = 1f;
 
-		float ret = Mathf.Clamp((size*UICullDistance/(Vector3.Distance(Camera.main.transform.position, t.position)-3))-0.8f, 0, 1);
-		return ret;
+		return Mathf.Clamp((size*UICullDistance/(Vector3.Distance(Camera.main.transform.position, t.position)-3))-0.8f, 0, 1);
 	}
 	
 	

@@ -35,8 +35,7 @@ public class MeleeAttack : Weapon
             }
             weaponTriggers[i].enabled = false;
             weaponTriggers[i].isTrigger = true;
-            WeaponTrigger temp = weaponTriggers[i].GetComponent<WeaponTrigger>();
-            temp.weapon = this;
+            weaponTriggers[i].GetComponent<WeaponTrigger>().weapon = this;
         }
         if (multiStageAttacks == null)
         {
@@ -48,8 +47,7 @@ public class MeleeAttack : Weapon
             {
                 multiStageAttacks[i].weaponTriggers[j].enabled = false;
                 multiStageAttacks[i].weaponTriggers[j].isTrigger = true;
-                WeaponTrigger temp = multiStageAttacks[i].weaponTriggers[j].GetComponent<WeaponTrigger>();
-                temp.weapon = this;
+                multiStageAttacks[i].weaponTriggers[j].GetComponent<WeaponTrigger>().weapon = this;
             }
         }
         hitTargets = new HashSet<Transform>();

@@ -108,8 +108,7 @@ public class Mine : Projectile {
             }
             if (check)
             {
-                int temp = 1 << check.gameObject.layer & affect.value;
-                if (temp != 0)
+                if ((1 << check.gameObject.layer & affect.value) != 0)
                 {
                     boom = true;
                     boomTime = NetworkManager.time + animQueue.GetLength("detonate");

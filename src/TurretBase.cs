@@ -151,7 +151,6 @@ public class TurretBase : Damageable {
 			
 			//Do an OnMount if there is a turret here
 			TurretAI turret = t.GetComponent<TurretAI>();
-			UpgradeItem upg = t.GetComponent<UpgradeItem>();
 			
 			if (turret) {
 				GameEventManager.instance.OnMount(this, turret);
