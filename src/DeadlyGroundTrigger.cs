@@ -50,11 +50,11 @@ public class DeadlyGroundTrigger : MonoBehaviour
                     }
                     if (r)
                     {
-                        Damageable tai = r.GetComponent<Damageable>();
-                        if (tai && !damagedAlready.Contains(tai))
+                        Damageable damageable = r.GetComponent<Damageable>();
+                        if (damageable && !damagedAlready.Contains(damageable))
                         {
-                            damagedAlready.Add(tai);
-                            tai.Damage(null, lavaDamage, Damageable.DamageType.HEAT);
+                            damagedAlready.Add(damageable);
+                            damageable.Damage(null, lavaDamage, Damageable.DamageType.HEAT);
                             RecycleManager.instance.InstantiateGameObject(damageEffect, c.bounds.center, Quaternion.identity);
                         }
                     }
