@@ -277,8 +277,8 @@ public class AICorruptor : AI
 				{
 					Vector3 dir = target.transform.position - transform.position;
 					dir.y = 0;
-					float testDir = Mathf.Abs(Quaternion.Angle(transform.rotation, Quaternion.LookRotation(dir, Vector3.up)));
-					if(testDir <= 1.0f)
+					float angle = Mathf.Abs(Quaternion.Angle(transform.rotation, Quaternion.LookRotation(dir, Vector3.up)));
+					if(angle <= 1.0f)
 					{
 						StartCorruption ();
 					}
