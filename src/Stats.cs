@@ -1045,11 +1045,11 @@ public class Stats : Damageable
 	{
 		for (int j = 0; j < s; j++)
 		{
-			Pickup p2 = ObjectManager.instance.resourcePickup;
+			Pickup resourcePrefab = ObjectManager.instance.resourcePickup;
 			Vector3 newPosition = transform.position + Random.onUnitSphere;
-			GameObject obj = RecycleManager.instance.InstantiateGameObject(p2.gameObject, newPosition, Quaternion.identity);
-			Pickup p3 = obj.GetComponent<Pickup>();
-			GameEventManager.instance.OnSpawnResource(p3);
+			GameObject obj = RecycleManager.instance.InstantiateGameObject(resourcePrefab.gameObject, newPosition, Quaternion.identity);
+			Pickup pickup = obj.GetComponent<Pickup>();
+			GameEventManager.instance.OnSpawnResource(pickup);
 
 			if (NetworkManager.connected)
 			{
