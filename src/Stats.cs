@@ -1558,7 +1558,7 @@ public class Stats : Damageable
 	{
 		if (healthIcon && iconScale > 0 && s > 0)
 		{
-			Matrix4x4 matrix2 = GUI.matrix;
+			Matrix4x4 matrix = GUI.matrix;
 			
 			float lh = health;
 			
@@ -1575,7 +1575,7 @@ public class Stats : Damageable
 			float damageScale = GameGUIManager.instance.healthIconDamageScale.Evaluate(NetworkManager.time - lastDamageTime);
 			GUIUtility.ScaleAroundPivot(new Vector2(iconScale * s * damageScale, iconScale * s * damageScale), r2.center);
 			
-			Color c2;
+			Color c;
 
 			Color skinColour = Color.white;
 
@@ -1588,16 +1588,16 @@ public class Stats : Damageable
 			{
 				if (lh < bad)
 				{
-					c2 = GameGUIManager.instance.healthBadColour;
+					c = GameGUIManager.instance.healthBadColour;
 				}
 				else
 				{
-					c2 = GameGUIManager.instance.healthMediumColour;
+					c = GameGUIManager.instance.healthMediumColour;
 				}
 			}
 			else
 			{
-				c2 = GameGUIManager.instance.healthGoodColour;
+				c = GameGUIManager.instance.healthGoodColour;
 			}
 
 			GUI.color = skinColour;
@@ -1608,7 +1608,7 @@ public class Stats : Damageable
 			
 			if (lh < maxHealth)
 			{
-				float ta = c2.a;
+				float ta = c.a;
 				
 				if (health < maxHealth / 2.2f)
 				{
@@ -1616,14 +1616,14 @@ public class Stats : Damageable
 					ta = ta * (Mathf.Sin((NetworkManager.time - lastDamageTime) * 8) + 3) / 4;
 				}
 				
-				c2.a = ta;
+				c.a = ta;
 
 				if ( ! Application.isPlaying)
 				{
 					lh = maxHealth;
 				}
 
-				GUI.color = c2;
+				GUI.color = c;
 				r2.height *= (1 - lh / maxHealth);
 				
 				Rect r3 = new Rect(0.0f, lh / maxHealth, 1.0f, 1.0f - lh / maxHealth);
@@ -1640,26 +1640,26 @@ public class Stats : Damageable
 					
 					if (isEnemy)
 					{
-						c2 = GameGUIManager.instance.enemyHealthBarDamageColour;
+						c = GameGUIManager.instance.enemyHealthBarDamageColour;
 						
 						if (damageChunkAmount < 0)
 						{
-							c2 = GameGUIManager.instance.enemyHealthBarHealColour;
+							c = GameGUIManager.instance.enemyHealthBarHealColour;
 						}
 					}
 					else
 					{
-						c2 = GameGUIManager.instance.friendlyHealthBarDamageColour;
+						c = GameGUIManager.instance.friendlyHealthBarDamageColour;
 						
 						if (damageChunkAmount < 0)
 						{
-							c2 = GameGUIManager.instance.friendlyHealthBarHealColour;
+							c = GameGUIManager.instance.friendlyHealthBarHealColour;
 						}
 					}
 					
-					c2.a = ca;
+					c.a = ca;
 					
-					GUI.color = c2;
+					GUI.color = c;
 					
 					// pos just in front of previous bar
 					Rect r4 = r;
@@ -1684,7 +1684,7 @@ public class Stats : Damageable
 				}
 			}
 			
-			GUI.matrix = matrix2;
+			GUI.matrix = matrix;
 		}
 	}
 
