@@ -39,8 +39,7 @@ public class Roam : MonoBehaviour
 				targetPos = Random.insideUnitSphere*speed * 5;
 			}
 			
-			Vector3 pp = Vector3.MoveTowards(transform.position, targetPos, 0.1f);
-			transform.LookAt(pp);
+			transform.LookAt(Vector3.MoveTowards(transform.position, targetPos, 0.1f));
 			transform.Translate((targetPos - transform.position).normalized * speed * Time.deltaTime, Space.World);
 		}
 		else
