@@ -264,7 +264,7 @@ public class AIBoss : AISoldier
 			weapon1Colliders[i].enabled = false;
 		}
 		
-		float delay = animQueue.Play("transform", 1.0f, false);
+		animQueue.Play("transform", 1.0f, false);
 	}
 
 	[RPC]
