@@ -83,7 +83,7 @@ public class AIWormling : AI
 			evolveCount++;
 			if(evolveCount >= wormlingsNeeded)
 			{
-				var splat = RecycleManager.instance.InstantiateGameObject(ObjectManager.instance.splatterEffects, transform.position, transform.rotation);
+				RecycleManager.instance.InstantiateGameObject(ObjectManager.instance.splatterEffects, transform.position, transform.rotation);
 				Vector3 spawnPos = transform.position;
 				NavMeshHit hit;
 				if(evolveInto.GetComponent<NavMeshAgent>() != null && NavMesh.SamplePosition(spawnPos, out hit, 10f, -1))
