@@ -75,8 +75,7 @@ public class SpawnBubble : Item
             return;
         }
         
-        float gs = anim["grow"].length / delay;
-        anim["grow"].speed = gs;
+        anim["grow"].speed = anim["grow"].length / delay;
 
         
         Invoke("Grow", anim["initiate"].length);
