@@ -54,25 +54,25 @@ public class RaycastAttack : Weapon
 			}
 			else if (r != null && ((1 << r.gameObject.layer) & affect.value) > 0) // check if we hit the correct layer (target's layer)
 			{
-				Damageable stats = r.GetComponent<Damageable>();
+				Damageable damageable = r.GetComponent<Damageable>();
 				
-				if (stats != null)
+				if (damageable != null)
 				{
 					lastHitTime = NetworkManager.time;
 					
 					int damage = hitDamage;
 					if (!attackSpeedBoosted && damage > 0)
 					{
-						damage = Mathf.FloorToInt(damage * this.stats.boostMultiplier);
+						damage = Mathf.FloorToInt(damage * stats.boostMultiplier);
 						if (damage < 1)
 							damage = 1;
 					}
 					
 					if (statsEffectDuration > 0)
-						stats.ApplyStatsEffect(statsEffectType, (ownerTransform ? ownerTransform : transform), statsEffectDuration);
+						damageable.ApplyStatsEffect(statsEffectType, (ownerTransform ? ownerTransform : transform), statsEffectDuration);
 						
 					if (damage > 0)
-						stats.Damage((ownerTransform ? ownerTransform : transform), damage, hit.point, damageType, hit.collider);
+						damageable.Damage((ownerTransform ? ownerTransform : transform), damage, hit.point, damageType, hit.collider);
 				}
 			}
 		} 
