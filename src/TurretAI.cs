@@ -658,8 +658,8 @@ public class TurretAI : AI
 				if(inInteractionRange) Interaction.instance.AddInteractable(this);
 			}
 			
-			bool playerHoldsArmForRepair = (Player.me.armPosition.position - transform.position).magnitude <= Interaction.instance.UIInteractDistance;
-			if(playerHoldsArmForRepair && upgrading && !upgradeArm)
+			bool inUpgradeRange = (Player.me.armPosition.position - transform.position).magnitude <= Interaction.instance.UIInteractDistance;
+			if(inUpgradeRange && upgrading && !upgradeArm)
 			{
 				upgradeArm = Player.me.Upgrading(this);
 			}
