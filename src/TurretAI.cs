@@ -1921,9 +1921,8 @@ public class TurretAI : AI
 				Vector3 pos = eyeTransform ? eyeTransform.position : transform.position;
 				Vector3 position = targetCollider.bounds.center;
 				
-				float tempRange = weapon.attackRange;
 				drawingGizmos = true;
-				HasLineOfSight(pos, position - pos, target.rigidbody, tempRange, isEnemy ? ObjectManager.instance.enemyLOSIgnore : ObjectManager.instance.friendlyLOSIgnore, weapon.affect);
+				HasLineOfSight(pos, position - pos, target.rigidbody, weapon.attackRange, isEnemy ? ObjectManager.instance.enemyLOSIgnore : ObjectManager.instance.friendlyLOSIgnore, weapon.affect);
 				drawingGizmos = false;
 			}
 		}
