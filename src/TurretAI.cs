@@ -658,8 +658,8 @@ public class TurretAI : AI
 				if(inInteractionRange) Interaction.instance.AddInteractable(this);
 			}
 			
-			bool playerHoldsArmForRepair = (Player.me.armPosition.position - transform.position).magnitude <= Interaction.instance.UIInteractDistance;
-			if(playerHoldsArmForRepair && upgrading && !upgradeArm)
+			bool inUpgradeRange = (Player.me.armPosition.position - transform.position).magnitude <= Interaction.instance.UIInteractDistance;
+			if(inUpgradeRange && upgrading && !upgradeArm)
 			{
 				upgradeArm = Player.me.Upgrading(this);
 			}
@@ -1921,9 +1921,8 @@ public class TurretAI : AI
 				Vector3 pos = eyeTransform ? eyeTransform.position : transform.position;
 				Vector3 position = targetCollider.bounds.center;
 				
-				float tempRange = weapon.attackRange;
 				drawingGizmos = true;
-				HasLineOfSight(pos, position - pos, target.rigidbody, tempRange, isEnemy ? ObjectManager.instance.enemyLOSIgnore : ObjectManager.instance.friendlyLOSIgnore, weapon.affect);
+				HasLineOfSight(pos, position - pos, target.rigidbody, weapon.attackRange, isEnemy ? ObjectManager.instance.enemyLOSIgnore : ObjectManager.instance.friendlyLOSIgnore, weapon.affect);
 				drawingGizmos = false;
 			}
 		}
