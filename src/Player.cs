@@ -420,8 +420,8 @@ public class Player : Stats
 	{
 		TurretAI oldTurret = currentTurret;
 		// find our PhotonView based on the ViewID and get the TurretAI component
-		PhotonView newTurret = PhotonView.Find(targetID.ID);
-		TurretAI turret = newTurret.GetComponent<TurretAI>();
+		PhotonView turretView = PhotonView.Find(targetID.ID);
+		TurretAI turret = turretView.GetComponent<TurretAI>();
 
 		if (currentTurret == turret)
 			return;
