@@ -35,9 +35,9 @@ public class TriggerEvent : MonoBehaviour {
 		if (fired || triggered) return;
 		if (col.attachedRigidbody) {
 			
-			int layer = 1 << col.attachedRigidbody.gameObject.layer;
+			int layerMask = 1 << col.attachedRigidbody.gameObject.layer;
 			
-			if ((layer & affectedBy) != 0) {
+			if ((layerMask & affectedBy) != 0) {
 				
 				if (mustBeCarryingSomething) {
 					if (!Player.me.currentTurret) return;
