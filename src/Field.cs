@@ -220,9 +220,9 @@ public class Field : Damageable {
 
   [RPC]
   public void RPCStartPlant(PhotonViewID playerID) {
-    PhotonView player = PhotonView.Find(playerID.ID);
-    if (player && plantTransform == null && !waitForSeed) {	//a second request for this field plants nothing
-      DoPlant(player.GetComponent<Player>());
+    PhotonView playerView = PhotonView.Find(playerID.ID);
+    if (playerView && plantTransform == null && !waitForSeed) {	//a second request for this field plants nothing
+      DoPlant(playerView.GetComponent<Player>());
     }
   }
 
