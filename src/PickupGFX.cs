@@ -132,8 +132,8 @@ public class PickupGFX : Item {
 					isCollecting = false;
 				}
 			} else if (arc) {
-				float localtimer = Mathf.Sin((NetworkManager.time - collectTime)*Mathf.PI / (distance * collectSpeed));
-				transform.position += 2f * Vector3.up * localtimer;
+				float lift = Mathf.Sin((NetworkManager.time - collectTime)*Mathf.PI / (distance * collectSpeed));
+				transform.position += 2f * Vector3.up * lift;
 			}
 		}
 	}
