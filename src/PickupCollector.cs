@@ -113,8 +113,7 @@ public class PickupCollector : MonoBehaviour {
 			GameObject child = trans.GetChild (0).gameObject;
 			
 			child.transform.parent = null;
-			PickupGFX s = child.GetComponent<PickupGFX> ();
-			return s;
+			return child.GetComponent<PickupGFX> ();
 		}
 		return null;
 	}
