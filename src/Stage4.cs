@@ -43,8 +43,8 @@ public class Stage4 : GameEventListener {
 		int count = 0;
 		foreach(Spawner i in spawners){
 			if(i){
-				Stats _s = i.GetComponent<Stats>();
-				if(_s && !_s.dead){
+				Stats stats = i.GetComponent<Stats>();
+				if(stats && !stats.dead){
 					count+=1;
 				}
 			}
