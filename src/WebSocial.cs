@@ -697,9 +697,9 @@ ClearUserData();
         }
     }
 
-    private void SetLevelCompleted(IDictionary<string, object> scoreData)
+    private void SetLevelCompleted(IDictionary<string, object> completedData)
     {
-        foreach (KeyValuePair<string, object> pair in scoreData)
+        foreach (KeyValuePair<string, object> pair in completedData)
         {
             SetLevelCompleted(pair.Key);
         }
