@@ -725,12 +725,10 @@ ClearUserData();
 				// append the persistence log
 				IDictionary<string, object> persistence = new Dictionary<string, object>();
 				if(PlayerPrefs.HasKey("persistence-change")){
-						string p = PlayerPrefs.GetString("persistence-change");
-						persistence = JSON.ParseJSON(p);
+						persistence = JSON.ParseJSON(PlayerPrefs.GetString("persistence-change"));
 				}
 				persistence[key] = json;
-				var output = JSON.Encode(persistence);
-				PlayerPrefs.SetString("persistence-change", output);
+				PlayerPrefs.SetString("persistence-change", JSON.Encode(persistence));
 		}
 
     public void LogLevelWin(string name, float timeTaken, int score)
